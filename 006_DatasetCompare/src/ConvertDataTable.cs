@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Reflection;
+
+namespace DatasetCompare
+{
+    /// <summary>
+    /// Turns any object list into an all-string DataTable for display or comparison.
+    /// </summary>
+    public static class ConvertDataTable
+    {
+        public delegate object[] CreateRowDelegate<T>(T t);
+
+        public static DataTable ToADOTable<T>(this IEnumerable<T> varlist, CreateRowDelegate<T> fn)
+        {
+            System.Data.DataTable dtsample = new System.Data.DataTable();
+            PropertyInfo[] columns = null;
+            foreach (T Record in varlist)
+            {
+
+                if (columns == null)
+                {
+                    // Columns come from the first record's runtime type and are reused for every
+                    // later record, so all items must share that type. An empty list yields a
+                    // table with no columns and no rows.
+                    columns = Record.GetType().GetProperties();
+                    int i1 = -1;
+                    foreach (PropertyInfo GetProperty in columns)
+                    {
+                        i1 = i1 + 1;
+                        // Columns are named positionally as a0, a1, … in reflection order, not by
+                        // property name; for a type with three properties that gives a0, a1 and
+                        // a2.
+                        dtsample.Columns.Add(new DataColumn("a" + i1, Type.GetType("System.String")));
+                    }
+                }
+
+                int i2 = -1;
+                DataRow dr = dtsample.NewRow();
+                foreach (PropertyInfo pinfo in columns)
+                {
+                    i2 = i2 + 1;
+                    // Null values become DBNull; others are converted to the column's string type
+                    // on assignment. The fn delegate is never called.
+                    dr["a" + i2] = pinfo.GetValue(Record, null) == null ? DBNull.Value : pinfo.GetValue(Record, null);
+                }
+
+                dtsample.Rows.Add(dr);
+            }
+            return dtsample;
+        }
+    }
+}
