@@ -41,7 +41,7 @@ namespace DatasetCompare
 
                 System.Data.SqlClient.SqlConnection CnDest1 = new System.Data.SqlClient.SqlConnection(ConfigurationSettings.AppSettings["RepConnectionString"]);
 
-                ConfigurationSettings.AppSettings["DefaultLanguage"] = En.getValFromObjects("select ObjectAttrValue from objectattributes where objectattrname = 'DefaultLanguage'", CnDest1);
+                string DefaultLanguage = En.getValFromObjects("select ObjectAttrValue from objectattributes where objectattrname = 'DefaultLanguage'", CnDest1);
                 string objtypename = En.getValFromObjects("select objecttypename from objects where objectkey=" + qgid, CnDest1);
 
                 string testres = En.runtest(CnDest1);

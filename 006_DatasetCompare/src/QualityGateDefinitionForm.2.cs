@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
+using QGExecuter;
 
 namespace DatasetCompare
 {

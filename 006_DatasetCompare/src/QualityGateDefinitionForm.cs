@@ -7,6 +7,7 @@ using Authentication;
 
 using Microsoft.AnalysisServices.AdomdClient;
 using Newtonsoft.Json;
+using QGExecuter.Functional_Modules;
 
 namespace DatasetCompare
 {

@@ -7,6 +7,7 @@ namespace DatasetCompare {
     using System.Data;
     using System.Configuration;
     using System.Net.Mail;
+    using QGExecuter.Functional_Modules;
 
     internal class SendTestResult 
     {

@@ -87,7 +87,7 @@ namespace DatasetCompare
             StringBuilder varqry = new StringBuilder();
             string DBServer = "metadata-db.example";
 
-            OleDbConnection dacAdomdDBconnection = new OleDbConnection("Provider=SQLOLEDB.1;Integrated Security=SSPI;Persist Security Info=False;" +
+            OleDbConnection dacAdomdDBconnection = new OleDbConnection(System.Configuration.ConfigurationManager.AppSettings["OlapMetaConnectionString"] ?? "Provider=SQLOLEDB.1;Integrated Security=SSPI;Persist Security Info=False;" +
                                                   "Initial Catalog=Borg;Data Source=" + DBServer);
             dacAdomdDBconnection.Open();
 
@@ -113,7 +113,7 @@ namespace DatasetCompare
             // The cube list comes from this fixed connection, not from the catalog identified by
             // DbObjectKey, so the two must refer to the same catalog for the sync to be
             // meaningful.
-            using (AdomdConnection SsasConn = new AdomdConnection("Provider=MSOLAP.3;Persist Security Info=False;Initial Catalog=Adventure Works DW Standard Edition;" +
+            using (AdomdConnection SsasConn = new AdomdConnection(System.Configuration.ConfigurationManager.AppSettings["OlapMetaSsasConnectionString"] ?? "Provider=MSOLAP.3;Persist Security Info=False;Initial Catalog=Adventure Works DW Standard Edition;" +
                                               "Data Source=localhost"))
             {
                 SsasConn.Open();

@@ -5,3 +5,17 @@ namespace DatasetCompare
     /// </summary>
     public delegate void PropertySpecEventHandler(object sender, PropertySpecEventArgs e);
 }
+
+namespace DatasetCompare
+{
+    /// <summary>
+    /// The event data of PropertySpecEventHandler.
+    /// </summary>
+    public class PropertySpecEventArgs : System.EventArgs
+    {
+    }
+}
+
+namespace DatasetCompare.DataQuality
+{
+}

@@ -32,7 +32,7 @@ namespace Olap_Manager.Platform.QualityGates
         /// </summary>
         public void Fill()
         {
-            RepositoryAction.SaveObjectAttributeToRepository(Key, "Result", "Loading Datasource " + ParentName);
+            RepositoryAction.SaveObjectAttributeToRepository(TestKey, "Result", "Loading Datasource " + ParentName);
             this.Result.StartTime = DateTime.Now;
             bool failed = false;
 
@@ -123,9 +123,9 @@ namespace Olap_Manager.Platform.QualityGates
                 this.Result.ErrorMessage = "";
             }
             
-            RepositoryAction.SaveObjectAttributeToRepository(Key, "Result", "Datasource " + ParentName + " Loaded");
-            RepositoryAction.SaveObjectAttributeToRepository(Key, "Source" + ParentName + "_RowCount", Result.NumberOfRows.ToString());
-            RepositoryAction.SaveObjectAttributeToRepository(Key, "Source" + ParentName +"_Duration", Result.msDuration.ToString());
+            RepositoryAction.SaveObjectAttributeToRepository(TestKey, "Result", "Datasource " + ParentName + " Loaded");
+            RepositoryAction.SaveObjectAttributeToRepository(TestKey, "Source" + ParentName + "_RowCount", Result.NumberOfRows.ToString());
+            RepositoryAction.SaveObjectAttributeToRepository(TestKey, "Source" + ParentName +"_Duration", Result.msDuration.ToString());
             
         }
         /// <summary>

@@ -74,6 +74,7 @@ namespace Olap_Manager.Platform.QualityGates
                         //Datasource A and B
                         DatasourceA.ParentName = "A";
                         DatasourceB.ParentName = "B";
+                        DatasourceA.TestKey = DatasourceB.TestKey = this.Key;
 
 
 
@@ -257,6 +258,8 @@ namespace Olap_Manager.Platform.QualityGates
                 }
 
                 this.ValidateTestResult();
+                RepositoryAction.SaveObjectAttributeToRepository(Key, "TestFailed", this.TestResults.TestFailed == (int)ReturnBoolResult.True ? "1" : "0");
+                RepositoryAction.SaveObjectAttributeToRepository(Key, "ResultMessage", this.TestResults.Message);
 
                 RepositoryAction.SaveObjectAttributeToRepository(Key, "Result", "Test Ended");
 

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DatasetCompare;
+using Xunit;
+
+namespace QualityGates.Tests
+{
+    // DatasetCompare (006): the test-definition window, built in-process on the SQL Server stand-in.
+    public class DatasetCompareWindowTests : IClassFixture<DatasetCompareRepository>
+    {
+        readonly SqlServerStandIn db;
+        public DatasetCompareWindowTests(DatasetCompareRepository repository) { db = repository.Db; }
+
+        int NewObject(string name, string type, params (int, string, string)[] attributes)
+        {
+            db.Execute("insert into Objects (ObjectName, ObjectTypeName) values (@name, @type)", ("@name", name), ("@type", type));
+            int key = Convert.ToInt32(db.Scalar("select max(ObjectKey) from Objects where ObjectName = @name", ("@name", name)));
+            foreach (var a in attributes)
+                db.Execute("insert into ObjectAttributes (ObjectKey, EnvironmentKey, ObjectAttrName, ObjectAttrValue) values (@k, @e, @n, @v)",
+                    ("@k", key), ("@e", a.Item1), ("@n", a.Item2), ("@v", a.Item3));
+            return key;
+        }
+
+        QualityGateDefinitionForm Window()
+        {
+            var form = new QualityGateDefinitionForm(new string[0]);
+            form.RepositoryConnectionString = db.ConnectionString;
+            return form;
+        }
+
+        static T Field<T>(object form, string name) where T : class
+        {
+            return (T)typeof(QualityGateDefinitionForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        static object Call(object form, string method, params object[] args)
+        {
+            return typeof(QualityGateDefinitionForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
+        }
+
+        static string Text(object form, string name) { return Field<Control>(form, name).Text; }
+
+        // A Compare Tables test: A's datasource has a connection for environment 3, B's only the shared one (-1).
+        int StoredTest(string value)
+        {
+            string name = Guid.NewGuid().ToString("N");
+            int a = NewObject("A " + name, "Datasource", (3, "Connection String", "Provider=SQLOLEDB;Data Source=env3"), (-1, "Connection String", "Provider=SQLOLEDB;Data Source=shared"));
+            int b = NewObject("B " + name, "Datasource", (-1, "Connection String", "Provider=SQLOLEDB;Data Source=sharedB"));
+            return NewObject("Test " + name, "Compare Tables", (-1, "value", value.Replace("#A#", a.ToString()).Replace("#B#", b.ToString())));
+        }
+
+        const string Settings = "<NewDataSet><Table1><QG_ConnectionObjectKey_DatasetA>#A#</QG_ConnectionObjectKey_DatasetA>" +
+            "<QG_ConnectionObjectKey_DatasetB>#B#</QG_ConnectionObjectKey_DatasetB><QG_GeneratedQuery_DatasetA>select k, v from A</QG_GeneratedQuery_DatasetA>" +
+            "<QG_GeneratedQuery_DatasetB>select k, v from B</QG_GeneratedQuery_DatasetB><QG_TopFilter_DatasetB>50</QG_TopFilter_DatasetB><QG_CS_Ratio>5</QG_CS_Ratio>" +
+            "<cmbCSFixOrPercent>Fixed</cmbCSFixOrPercent><showSuccResultHidden></showSuccResultHidden><Variable_A>stored</Variable_A>" +
+            "<groupByGridStoreCheckSumHidden>[{\"name\":\"k\"},{\"name\":\"d\"}]</groupByGridStoreCheckSumHidden></Table1></NewDataSet>";
+
+        [Fact]
+        public void LoadingAStoredTestFillsTheWindowWithItsSettingsAndTheEnvironmentsConnections()
+        {
+            int test = StoredTest(Settings);
+            using (var form = Window())
+            {
+                Call(form, "LoadTestIntoGUI", test, 3, new[] { test.ToString(), "UI", "3", "SpaceReplaceon the lineReplaceEmpty" });
+                Assert.Equal(new[] { test.ToString(), "Compare Tables", "select k, v from A", "select k, v from B", "1000", "50", "5", "Fixed", "2", " on the line", "3" },
+                    new[] { "txtTestID", "txtTestType", "QueryA", "QueryB", "txtTopFilterA", "txtTopFilterB", "NumericCompareRatio", "cmbCSFixOrPercent", "txtNumOfJoins", "Variable_A", "txtEnvKey" }
+                    .Select(n => Text(form, n)));
+                Assert.Equal("Provider=SQLOLEDB;Data Source=env3", Text(form, "ConnA"));
+                Assert.Equal("Provider=SQLOLEDB;Data Source=sharedB", Text(form, "ConnB"));
+                Assert.Equal("OLEDB (Oracle,MySQL,Other)", Field<ComboBox>(form, "CmbProviderA").SelectedItem);
+                Assert.True(Field<RadioButton>(form, "rbRBRFBF").Checked);
+                Assert.False(Field<CheckBox>(form, "showSuccResult").Checked);
+                Assert.True(Field<CheckBox>(form, "showDiffResult").Checked);
+                Assert.Equal(" on the line", db.Scalar("select ObjectAttrValue from ObjectAttributes where ObjectKey = @k and ObjectAttrName = 'variableAUILastRun'", ("@k", test)));
+            }
+        }
+
+        [Fact]
+        public void ATestFileKeepsEveryFieldAndIsTheFormOfTheStoredSettings()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".qat");
+            int test = StoredTest(Settings);
+            try
+            {
+                using (var saved = Window())
+                using (var opened = Window())
+                {
+                    Call(saved, "LoadTestIntoGUI", test, 3, new[] { test.ToString(), "UI", "3" });
+                    Field<CheckBox>(saved, "showExistInAAndNotInB").Checked = false;
+                    Field<ComboBox>(saved, "CmbProviderB").SelectedIndex = 1;
+                    Field<Control>(saved, "txtSame").Text = "7";
+                    Call(saved, "SaveFile", file);
+                    Call(opened, "ReloadForm", file);
+                    foreach (var field in ((Dictionary<string, Control>)Call(saved, "TestFileFields")).Values)
+                    {
+                        var copy = Field<Control>(opened, field.Name);
+                        Assert.True(field.Text == copy.Text, field.Name + ": " + field.Text + " / " + copy.Text);
+                        if (field is CheckBox) Assert.Equal(((CheckBox)field).Checked, ((CheckBox)copy).Checked);
+                    }
+                    Assert.Equal("", Text(opened, "txtSame"));
+                    Assert.True(Field<RadioButton>(opened, "rbRBRFBF").Checked);
+                    Field<RadioButton>(saved, "rbRBR").Checked = true;
+                    Call(saved, "SaveFile", file);
+                    Call(opened, "ReloadForm", file);
+                    Assert.True(Field<RadioButton>(opened, "rbRBR").Checked);
+                }
+                // The file, stored as a test's settings, loads as that test.
+                int stored = NewObject("From file " + Guid.NewGuid().ToString("N"), "Custom SQL", (-1, "value", File.ReadAllText(file)));
+                using (var form = Window())
+                {
+                    Call(form, "LoadTestIntoGUI", stored, 3, new[] { stored.ToString(), "UI", "3" });
+                    Assert.Equal(new[] { "select k, v from A", "50", "Provider=SQLOLEDB;Data Source=env3", "Fixed" },
+                        new[] { "QueryA", "txtTopFilterB", "ConnA", "cmbCSFixOrPercent" }.Select(n => Text(form, n)));
+                    Assert.False(Field<CheckBox>(form, "showExistInAAndNotInB").Checked);
+                }
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void DatasetBRunsOnConnectionBOrOnConnectionAWhenTheTestHasNoB()
+        {
+            using (var form = Window())
+            {
+                Field<Control>(form, "ConnA").Text = db.ConnectionString;
+                Field<Control>(form, "QueryB").Text = "select 1 as k union all select 2 union all select 3";
+                Field<Control>(form, "txtTopFilterB").Text = "2";
+                Field<ComboBox>(form, "CmbProviderA").SelectedIndex = 1;
+                Field<ComboBox>(form, "CmbProviderB").SelectedIndex = 1;
+                var all = (DataTable)Call(form, "FillSourceB");
+                Assert.Equal(3, all.Rows.Count);
+                Assert.Equal(2, ((DataTable)Field<DataGridView>(form, "PreviewB").DataSource).Rows.Count);
+                Assert.Equal(new[] { "3", "1" }, new[] { Text(form, "txtRowsB"), Text(form, "txtColumnsB") });
+
+                // With a connection B, A's (here unreachable) is not used.
+                Field<Control>(form, "ConnA").Text = "Data Source=127.0.0.1,1;Connect Timeout=2;User ID=sa;Password=x;";
+                Assert.True(((DataTable)Call(form, "FillSourceB")).Columns.Contains("Error"));
+                Field<Control>(form, "ConnB").Text = db.ConnectionString;
+                Assert.Equal(3, ((DataTable)Call(form, "FillSourceB")).Rows.Count);
+            }
+        }
+    }
+}
