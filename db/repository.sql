@@ -308,3 +308,7 @@ WHERE d.SrcObjectKey = @TitleKey AND o.ObjectTypeName = 'RolePlay.SetDefinition'
 GROUP BY o.ObjectKey
 ORDER BY o.ObjectKey
 GO
+
+-- ===== Added for 006 DatasetCompare (helper E2): the audit columns that SendTestResult's mail query reads.
+ALTER TABLE [dbo].[Objects] ADD [CreatedBy] NVARCHAR(200) NULL, [CreatedDate] DATETIME NULL, [ModifiedBy] NVARCHAR(200) NULL, [ModifiedDate] DATETIME NULL
+GO

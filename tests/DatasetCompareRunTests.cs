@@ -170,6 +170,18 @@ namespace QualityGates.Tests
                 Call(form, "Execute_Compare", new string[0], 1);
                 Assert.Equal(new[] { "3", "0", "0", "0" }, Counters(form));
                 Assert.Equal(0, form.TestResult);
+
+                // "Compare and save to log" of a saved test file, then A against the last logged A.
+                var file = Path.Combine(Path.GetTempPath(), "qg-" + Guid.NewGuid().ToString("N") + ".qat");
+                File.WriteAllText(file, "");
+                form.Text = file;
+                Call(form, "Execute_Compare", new[] { file }, 1);
+                Field<Control>(form, "QueryA").Text = RowsB;
+                Field<CheckBox>(form, "chkLoadLastADataset").Checked = true;
+                Call(form, "Execute_Compare", new[] { file }, 1);
+                Assert.Equal(new[] { "1", "1", "1", "1" }, Counters(form));
+                File.Delete(file);
+                File.Delete(Path.ChangeExtension(file, ".log"));
             }
         }
 

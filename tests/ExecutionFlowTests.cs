@@ -6,70 +6,76 @@ using Xunit;
 
 namespace QualityGates.Tests
 {
-    // ExecutionFlowExe.exe <flowObjectKey> on flows of query shapes stored in the repository of the
-    // SQL Server stand-in; the queries reach it through the OLE DB stand-in (SQLOLEDB).
-    public class ExecutionFlowTests : IDisposable
+    // ExecutionFlowExe.exe <flowObjectKey> on flows stored in the repository of the SQL Server stand-in:
+    // query shapes reach it through the OLE DB stand-in (SQLOLEDB), test shapes run DatasetCompare.exe.
+    public class ExecutionFlowTests : IClassFixture<ExecutionFlowTests.Repository>
     {
-        readonly SqlServerStandIn db = SqlServerStandIn.Start();
-        readonly string folder;
-        readonly int dataSource;
-
-        public ExecutionFlowTests()
+        // The repository with a table of two rows and a data source whose connection string reaches it.
+        public sealed class Repository : IDisposable
         {
-            folder = Programs.Prepare("ExecutionFlowExe", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString });
-            db.Execute("CREATE TABLE FlowRows (n int); INSERT INTO FlowRows VALUES (1); INSERT INTO FlowRows VALUES (2)");
-            dataSource = NewObject("Data Source");
-            SetAttribute(dataSource, "Connection String", "Provider=SQLOLEDB;" + db.ConnectionString);
+            public readonly SqlServerStandIn Db = SqlServerStandIn.Start();
+            public readonly int DataSource;
+
+            public Repository()
+            {
+                Db.Execute("CREATE TABLE FlowRows (n int); INSERT INTO FlowRows VALUES (1); INSERT INTO FlowRows VALUES (2)");
+                DataSource = NewObject(Db, "Data Source");
+                SetAttribute(Db, DataSource, "Connection String", "Provider=SQLOLEDB;" + Db.ConnectionString);
+            }
+
+            public void Dispose() => Db.Dispose();
         }
 
-        public void Dispose() { db.Dispose(); }
+        readonly SqlServerStandIn db;
+        readonly int dataSource;
+        string folder;
 
-        int NewObject(string type) =>
+        public ExecutionFlowTests(Repository repository)
+        {
+            db = repository.Db;
+            dataSource = repository.DataSource;
+            folder = Programs.Prepare("ExecutionFlowExe", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString });
+        }
+
+        static int NewObject(SqlServerStandIn db, string type) =>
             Convert.ToInt32(db.Scalar("INSERT INTO Objects (ObjectName, ObjectTypeName) VALUES (@type, @type); SELECT SCOPE_IDENTITY()", ("@type", type)));
 
-        void SetAttribute(int key, string name, string value) =>
+        static void SetAttribute(SqlServerStandIn db, int key, string name, string value) =>
             db.Execute("exec [SP_App_SetObject_Attribute] @key, @name, @value", ("@key", key), ("@name", name), ("@value", value));
 
         string Attribute(int key, string name) =>
             (string)db.Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @key AND ObjectAttrName = @name", ("@key", key), ("@name", name));
 
-        static string Links(params string[] ids) =>
-            ids.Length == 0 ? "" : "{\"items\":[" + string.Join(",", ids.Select(id => "{\"name\":\"" + id + "\"}")) + "]}";
+        static string Link(string id) => "{\"items\":[{\"name\":\"" + id + "\"}]}";
 
-        XElement QueryShape(string id, string query, string failWhen, int rows, string onSuccess = "", string onFailure = "", string onCompletion = "") =>
+        // A shape: a test shape when it names a test, else a query shape on the data source.
+        XElement Shape(string id, string query, string failWhen, int rows, string onSuccess = "", string onFailure = "", string onCompletion = "", int test = 0) =>
             new XElement("XML_Serializer_Tag",
-                new XElement("id", id), new XElement("shapeType", "queryShape"), new XElement("fillColor", "white"),
-                new XElement("testToExecute", ""), new XElement("queryToExecute", query), new XElement("queryDataSourceID", dataSource),
+                new XElement("id", id), new XElement("shapeType", test == 0 ? "queryShape" : "testShape"), new XElement("fillColor", "white"),
+                new XElement("testToExecute", test), new XElement("queryToExecute", query), new XElement("queryDataSourceID", dataSource),
                 new XElement("failWhenCombo", failWhen), new XElement("failWhenNumOfRowsGraterLowerEqual", rows),
                 new XElement("shapeToExecuteOnSuccess", onSuccess), new XElement("shapeIDToExecuteOnFailure", onFailure),
                 new XElement("shapeToExecuteOnCompletion", onCompletion), new XElement("External_P1", ""), new XElement("External_P2", ""));
 
-        // A -success-> B, A -failure-> C, A -completion-> D; A's query gives two rows.
-        Dictionary<string, string> RunFlow(int failWhenAGreater, string queryC, int failWhenDEqual, out ProgramResult result, out int key)
+        // Stores the flow, runs it and returns its shapes' colours as saved back on the flow.
+        Dictionary<string, string> RunFlow(int key, out ProgramResult result, params XElement[] shapes)
         {
-            key = NewObject("Execution Flow");
-            const string query = "SELECT n FROM FlowRows";
-            var flow = new XElement("array",
-                QueryShape("A", query, "Greater", failWhenAGreater, Links("B"), Links("C"), Links("D")),
-                QueryShape("B", query, "Lower", 1),
-                QueryShape("C", queryC, "Greater", 5),
-                QueryShape("D", query, "Equal", failWhenDEqual));
-            SetAttribute(key, "value", flow.ToString());
-
+            SetAttribute(db, key, "value", new XElement("array", shapes).ToString());
             result = Programs.Run(folder, "ExecutionFlowExe.exe", key.ToString());
-
             return XElement.Parse(Attribute(key, "value")).Elements().ToDictionary(s => s.Element("id").Value, s => s.Element("fillColor").Value);
         }
+
+        const string TwoRows = "SELECT n FROM FlowRows";
 
         [Fact]
         public void PassingStartShapeRunsItsSuccessAndCompletionShapes()
         {
-            var colours = RunFlow(2, "SELECT n FROM FlowRows", 5, out var result, out int key);
+            int key = NewObject(db, "Execution Flow");
+            var colours = RunFlow(key, out var result,
+                Shape("A", TwoRows, "Greater", 2, Link("B"), Link("C"), Link("D")), Shape("B", TwoRows, "Lower", 1),
+                Shape("C", TwoRows, "Greater", 5), Shape("D", TwoRows, "Equal", 5));
 
-            Assert.Equal("green", colours["A"]);
-            Assert.Equal("green", colours["B"]);
-            Assert.Equal("white", colours["C"]);
-            Assert.Equal("green", colours["D"]);
+            Assert.Equal(new[] { "green", "green", "white", "green" }, new[] { "A", "B", "C", "D" }.Select(id => colours[id]));
             Assert.Equal("0", Attribute(key, "TestFailed"));
             Assert.Equal("0", db.Scalar("SELECT TestFailed FROM QualityGatesLog WHERE ObjectKey = @key", ("@key", key)));
             Assert.Equal(0, result.ExitCode);
@@ -78,16 +84,36 @@ namespace QualityGates.Tests
         [Fact]
         public void FailingStartShapeRunsItsFailureShapeAndAFailingQueryIsLogged()
         {
-            // C's query fails: logged, and the flow goes on to D (its error row is one row, not above 5).
-            var colours = RunFlow(1, "SELECT n FROM NoSuchTable", 2, out var result, out int key);
+            // C's query fails: it is logged and the flow goes on (its error row is one row, not above 5),
+            // and the completion link runs D, which fails on Equal.
+            int key = NewObject(db, "Execution Flow");
+            var colours = RunFlow(key, out var result,
+                Shape("A", TwoRows, "Greater", 1, Link("B"), Link("C"), Link("D")), Shape("B", TwoRows, "Lower", 1),
+                Shape("C", "SELECT n FROM NoSuchTable", "Greater", 5), Shape("D", TwoRows, "Equal", 2));
 
-            Assert.Equal("red", colours["A"]);
-            Assert.Equal("white", colours["B"]);
-            Assert.Equal("green", colours["C"]);
-            Assert.Equal("red", colours["D"]);
+            Assert.Equal(new[] { "red", "white", "green", "red" }, new[] { "A", "B", "C", "D" }.Select(id => colours[id]));
             Assert.Equal("1", Attribute(key, "TestFailed"));
             Assert.Equal(1, result.ExitCode);
             Assert.NotNull(db.Scalar("SELECT EventDescription FROM AppLog WHERE ObjectKey = @key AND EventDescription LIKE 'Custom Query Have Error%'", ("@key", key)));
+        }
+
+        [Fact]
+        public void TestShapeRunsTheDatasetCompareBatchRunAndFollowsItsResult()
+        {
+            // The test compares two equal datasets, so its batch run sets its TestFailed to 0.
+            int test = NewObject(db, "Compare Tables");
+            SetAttribute(db, test, "value", "<NewDataSet><Table1><QG_ConnectionObjectKey_DatasetA>" + dataSource + "</QG_ConnectionObjectKey_DatasetA>"
+                + "<QG_ConnectionObjectKey_DatasetB>" + dataSource + "</QG_ConnectionObjectKey_DatasetB><QG_GeneratedQuery_DatasetA>" + TwoRows + "</QG_GeneratedQuery_DatasetA>"
+                + "<QG_GeneratedQuery_DatasetB>" + TwoRows + "</QG_GeneratedQuery_DatasetB><groupByGridStoreCheckSumHidden>[{\"name\":\"n\"}]</groupByGridStoreCheckSumHidden></Table1></NewDataSet>");
+            SetAttribute(db, test, "ProcessStopped", "0");
+            var datasetCompare = Programs.Prepare("DatasetCompare", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString });
+            folder = Programs.Prepare("ExecutionFlowExe", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString, ["executerPath"] = System.IO.Path.Combine(datasetCompare, "DatasetCompare.exe") });
+
+            var colours = RunFlow(NewObject(db, "Execution Flow"), out var result,
+                Shape("T", "", "", 0, Link("S"), Link("F"), test: test), Shape("S", TwoRows, "Greater", 5), Shape("F", TwoRows, "Greater", 5));
+
+            Assert.Equal(new[] { "green", "green", "white" }, new[] { "T", "S", "F" }.Select(id => colours[id]));
+            Assert.Equal(0, result.ExitCode);
         }
     }
 }

@@ -8,8 +8,14 @@ namespace QualityGates.Tests
 {
     // QualityGatesAPIs.exe <document> <action> <key or name> [connstr] on a document stand-in file
     // (two sheets, three objects), against the SQL Server stand-in.
-    public class QualityGatesAPIsTests : IDisposable
+    public class QualityGatesAPIsTests : IClassFixture<QualityGatesAPIsTests.Repository>
     {
+        public sealed class Repository : IDisposable
+        {
+            public readonly SqlServerStandIn Db = SqlServerStandIn.Start();
+            public void Dispose() => Db.Dispose();
+        }
+
         const string Document = @"<document>
   <sheet id=""SH01"" name=""Sales"">
     <object id=""CH01"" type=""11"" caption=""Sales by region"">
@@ -33,15 +39,14 @@ namespace QualityGates.Tests
   <field name=""Amount"" tables=""Sales"" total=""3""/>
 </document>";
 
-        readonly SqlServerStandIn db = SqlServerStandIn.Start();
+        readonly SqlServerStandIn db;
         readonly string folder;
 
-        public QualityGatesAPIsTests()
+        public QualityGatesAPIsTests(Repository repository)
         {
+            db = repository.Db;
             folder = Programs.Prepare("QualityGatesAPIs", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString });
         }
-
-        public void Dispose() { db.Dispose(); }
 
         string Attribute(int key, string name) =>
             (string)db.Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @key AND ObjectAttrName = @name", ("@key", key), ("@name", name));

@@ -2,7 +2,7 @@
 // 004_QlikOCXLib names but does not hold. QlikOCXClass is never created, so these stay empty.
 namespace QlikOCXLib
 {
-    public interface QlikOCX : _DQlikOCX, _DQlikOCXEvents_Event { }
+    public interface QlikOCX { }
 
     public interface _DQlikOCXEvents_Event { }
 

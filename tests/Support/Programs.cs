@@ -29,9 +29,20 @@ namespace QualityGates.Tests
 
         public static string Out(string project) { return Path.Combine(Root, "out", project); }
 
+        // The copies of one test run live in one folder, removed when the run ends.
+        static readonly string Copies = CreateCopiesFolder();
+
+        static string CreateCopiesFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "qg-tests-" + Process.GetCurrentProcess().Id);
+            Directory.CreateDirectory(folder);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
+            return folder;
+        }
+
         public static string Prepare(string project, IDictionary<string, string> config)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "qg-" + project + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var folder = Path.Combine(Copies, project + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             foreach (var file in Directory.GetFiles(Out(project), "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(folder, file.Substring(Out(project).Length + 1));
