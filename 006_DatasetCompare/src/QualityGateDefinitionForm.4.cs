@@ -55,22 +55,7 @@ namespace DatasetCompare
 
         public void SaveObjectAttributeToRepository(int ObjectKey, string AttribueName, string AttribueValue)
         {
-            try
-            {
-                var conn = new SqlConnection(RepositoryConnectionString);
-                conn.Open();
-                var cmd = new SqlCommand("exec [SP_App_SetObject_Attribute]  @ObjectKey, @AttribueName, @AttribueValue", conn);
-                cmd.Parameters.AddWithValue("@ObjectKey", ObjectKey);
-                cmd.Parameters.AddWithValue("@AttribueName", AttribueName);
-                cmd.Parameters.AddWithValue("@AttribueValue", AttribueValue);
-                cmd.ExecuteNonQuery();
-                conn.Close();
-            }
-            catch (Exception error)
-            {
-                WriteToLog Logger = new WriteToLog();
-                Logger.AddRowToLog("QG_Executer", "OnError", "SaveObjectAttributeToRepository", error.Message, ObjectKey, 3);
-            }
+            new WriteToLog().SaveObjectAttributeToRepository(ObjectKey, AttribueName, AttribueValue);
         }
 
         /// <summary>
