@@ -7,7 +7,11 @@ CREATE TABLE [dbo].[Objects] (
     [ObjectKey] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [ObjectName] NVARCHAR(500) NOT NULL,
     [ObjectTypeName] NVARCHAR(200) NOT NULL,
-    [ObjectDesc] NVARCHAR(MAX) NULL
+    [ObjectDesc] NVARCHAR(MAX) NULL,
+    [CreatedBy] NVARCHAR(200) NULL,
+    [CreatedDate] DATETIME NULL,
+    [ModifiedBy] NVARCHAR(200) NULL,
+    [ModifiedDate] DATETIME NULL
 )
 GO
 CREATE TABLE [dbo].[ObjectAttributes] (
@@ -307,8 +311,4 @@ LEFT JOIN [dbo].[ObjectAttributes] a ON a.ObjectKey = o.ObjectKey AND a.Environm
 WHERE d.SrcObjectKey = @TitleKey AND o.ObjectTypeName = 'RolePlay.SetDefinition'
 GROUP BY o.ObjectKey
 ORDER BY o.ObjectKey
-GO
-
--- ===== Added for 006 DatasetCompare (helper E2): the audit columns that SendTestResult's mail query reads.
-ALTER TABLE [dbo].[Objects] ADD [CreatedBy] NVARCHAR(200) NULL, [CreatedDate] DATETIME NULL, [ModifiedBy] NVARCHAR(200) NULL, [ModifiedDate] DATETIME NULL
 GO

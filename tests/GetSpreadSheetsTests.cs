@@ -14,7 +14,8 @@ namespace QualityGates.Tests
     public class GetSpreadSheetsTests : IClassFixture<SpreadSheetRepository>
     {
         readonly SqlServerStandIn db;
-        public GetSpreadSheetsTests(SpreadSheetRepository repository) { db = repository.Db; }
+        readonly string path;
+        public GetSpreadSheetsTests(SpreadSheetRepository repository) { db = repository.Db; path = repository.Book; }
 
         void GetSpreadSheets(string dir, string file, int key) =>
             Programs.Run(Programs.Prepare("getSpreadSheetsExcel", SpreadSheetRepository.Config(db)), "getSpreadSheetsExcel.exe",
@@ -23,7 +24,6 @@ namespace QualityGates.Tests
         [Fact]
         public void SavesTheSheetListOfTheWorkbook()
         {
-            string path = TestWorkbook.TwoSheets();
             GetSpreadSheets(Path.GetDirectoryName(path), Path.GetFileName(path), 6001);
             Assert.Matches(@"^\[\[\{name: 'Sheet1',align: 'Sheet1\$'\},\{name: 'My Data',align: '\\'My Data\$\\''\}\],\[\{LastRefresh:'\d{4}-\d\d-\d\d \d\d:\d\d:\d\d',Message:'',Fail:'0'\}\]\]$",
                 SpreadSheetRepository.Attribute(db, 6001, "SheetNames"));
@@ -41,7 +41,6 @@ namespace QualityGates.Tests
         [Fact]
         public void TXTToSQLFindsTheSheetThroughTheSavedList()
         {
-            string path = TestWorkbook.TwoSheets();
             GetSpreadSheets(Path.GetDirectoryName(path), Path.GetFileName(path), 6003);
             TXTToSQLTests.Load(db, "My Data", path, "T_MyData", 6003);
             Assert.Equal(new object[] { "v1", "v2" }, db.Query("SELECT K FROM dbo.T_MyData ORDER BY K").Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
@@ -52,7 +51,8 @@ namespace QualityGates.Tests
     public sealed class SpreadSheetRepository : IDisposable
     {
         public readonly SqlServerStandIn Db = SqlServerStandIn.Start();
-        public void Dispose() => Db.Dispose();
+        public readonly string Book = TestWorkbook.TwoSheets();
+        public void Dispose() { Db.Dispose(); Directory.Delete(Path.GetDirectoryName(Book), true); }
 
         public static Dictionary<string, string> Config(SqlServerStandIn db) =>
             new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString, ["LogLevel"] = "3" };

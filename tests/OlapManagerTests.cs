@@ -65,7 +65,7 @@ namespace QualityGates.Tests
         }
 
         static string Partition(string name, string query) =>
-            "<Partition ID=\"" + name + "\" Name=\"" + name + "\" StorageMode=\"Molap\"><Source><QueryBinding DataSourceID=\"DW\" QueryDefinition=\"" + query + "\" /></Source></Partition>";
+            "<Partition ID=\"" + name + "\" Name=\"" + name + "\"><Source><QueryBinding DataSourceID=\"DW\" QueryDefinition=\"" + query + "\" /></Source></Partition>";
 
         // The catalog's partitions as they are now: name -> element.
         static Dictionary<string, XElement> Partitions(string folder) =>

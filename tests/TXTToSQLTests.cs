@@ -10,9 +10,9 @@ namespace QualityGates.Tests
     {
         // What getSpreadSheetsExcel saves for TestWorkbook.TwoSheets().
         const string SheetNames = @"[[{name: 'Sheet1',align: 'Sheet1$'},{name: 'My Data',align: '\'My Data$\''}],[{LastRefresh:'2024-01-01 00:00:00',Message:'',Fail:'0'}]]";
-        static readonly string Book = TestWorkbook.TwoSheets();
+        readonly string Book;
         readonly SqlServerStandIn db;
-        public TXTToSQLTests(SpreadSheetRepository repository) { db = repository.Db; }
+        public TXTToSQLTests(SpreadSheetRepository repository) { db = repository.Db; Book = repository.Book; }
 
         // Runs TXTToSQL as its callers do: spaces as SpaceReplace, the target as an OLE DB connection string.
         internal static void Load(SqlServerStandIn db, string sheet, string path, string table, int key, string autotype = "false", string template = "false", string statistics = "false")

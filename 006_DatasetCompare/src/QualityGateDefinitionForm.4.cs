@@ -38,7 +38,8 @@ namespace DatasetCompare
             int EnvKey = -1;
             if (ExternalParams.Length > 2) EnvKey = Convert.ToInt32(ExternalParams[2]);
             LoadTestIntoGUI(ObjectKey, EnvKey, ExternalParams);
-            if (ExternalParams[1] == "UI") return;
+            // LoadTestIntoGUI toggles the test tree, which is closed at start: close it again.
+            if (ExternalParams[1] == "UI") { btnSelectTest_Click(this, EventArgs.Empty); return; }
 
             int NumberOfJoins;
             Int32.TryParse(txtNumOfJoins.Text, out NumberOfJoins);
@@ -55,7 +56,22 @@ namespace DatasetCompare
 
         public void SaveObjectAttributeToRepository(int ObjectKey, string AttribueName, string AttribueValue)
         {
-            new WriteToLog().SaveObjectAttributeToRepository(ObjectKey, AttribueName, AttribueValue);
+            try
+            {
+                var conn = new SqlConnection(RepositoryConnectionString);
+                conn.Open();
+                var cmd = new SqlCommand("exec [SP_App_SetObject_Attribute]  @ObjectKey, @AttribueName, @AttribueValue", conn);
+                cmd.Parameters.AddWithValue("@ObjectKey", ObjectKey);
+                cmd.Parameters.AddWithValue("@AttribueName", AttribueName);
+                cmd.Parameters.AddWithValue("@AttribueValue", AttribueValue);
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
+            catch (Exception error)
+            {
+                WriteToLog Logger = new WriteToLog();
+                Logger.AddRowToLog("QG_Executer", "OnError", "SaveObjectAttributeToRepository", error.Message, ObjectKey, 3);
+            }
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace DatasetCompare
                 this.txtTopFilterB, this.txtLastRunB, this.txtDurationB, this.txtRowsB, this.txtColumnsB, this.Variable_B);
             Place(this.LeftDataset, this.chkLoadLastADataset, "Load last A dataset from log", 450, 257, 140, 30);
             Place(this.DatasetB, this.btnFillB, "Fill B", 450, 257, 65, 23);
-            Place(this.DatasetB, this.btnFillLastAlog, "Fill last A", 520, 257, 70, 23);
+            Place(this.LeftDataset, this.btnFillLastAlog, "Fill last A", 450, 345, 70, 23);
             this.btnFillLastAlog.Enabled = false;
             this.DSPageB.Click += new System.EventHandler(this.DSPageB_Click);
             this.LeftDataset.Enter += new System.EventHandler(this.LeftDataset_Enter);

@@ -14,7 +14,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.AnalysisServices.AdomdClient
 {
-    public enum CubeType { Cube, Dimension, Unknown }
+    public enum CubeType { Cube, Dimension }
 
     public class AdomdException : Exception { public AdomdException(string message) : base(message) { } }
     public class AdomdConnectionException : AdomdException { public AdomdConnectionException(string message) : base(message) { } }
@@ -24,7 +24,6 @@ namespace Microsoft.AnalysisServices.AdomdClient
     {
         public string Name { get; internal set; }
         public CubeType Type { get; internal set; }
-        public string Description { get; internal set; }
         public override string ToString() { return Name; }
     }
 
@@ -33,7 +32,6 @@ namespace Microsoft.AnalysisServices.AdomdClient
         internal readonly List<CubeDef> items = new List<CubeDef>();
         public int Count { get { return items.Count; } }
         public CubeDef this[int index] { get { return items[index]; } }
-        public CubeDef this[string name] { get { return items.First(c => c.Name == name); } }
         public IEnumerator<CubeDef> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
     }
@@ -41,11 +39,9 @@ namespace Microsoft.AnalysisServices.AdomdClient
     public sealed class AdomdConnection : IDisposable
     {
         Microsoft.AnalysisServices.Database catalog;
-        public AdomdConnection() { }
         public AdomdConnection(string connectionString) { ConnectionString = connectionString; }
         public string ConnectionString { get; set; }
         public ConnectionState State { get { return catalog == null ? ConnectionState.Closed : ConnectionState.Open; } }
-        public string Database { get { return catalog == null ? null : catalog.Name; } }
 
         /// <summary>Reads the catalog file that Initial Catalog names (the server's first one when none is named).</summary>
         public void Open()
@@ -78,22 +74,19 @@ namespace Microsoft.AnalysisServices.AdomdClient
             get
             {
                 var list = new CubeCollection();
-                foreach (Cube c in Catalog.Cubes) list.items.Add(new CubeDef { Name = c.Name, Type = CubeType.Cube, Description = c.Description });
-                foreach (Dimension d in Catalog.Dimensions) list.items.Add(new CubeDef { Name = "$" + d.Name, Type = CubeType.Dimension, Description = d.Description });
+                foreach (Cube c in Catalog.Cubes) list.items.Add(new CubeDef { Name = c.Name, Type = CubeType.Cube });
+                foreach (Dimension d in Catalog.Dimensions) list.items.Add(new CubeDef { Name = "$" + d.Name, Type = CubeType.Dimension });
                 return list;
             }
         }
     }
 
-    public sealed class AdomdCommand : IDisposable
+    public sealed class AdomdCommand
     {
-        public AdomdCommand() { }
-        public AdomdCommand(string commandText) { CommandText = commandText; }
         public AdomdCommand(string commandText, AdomdConnection connection) { CommandText = commandText; Connection = connection; }
         public string CommandText { get; set; }
         public AdomdConnection Connection { get; set; }
         public int CommandTimeout { get; set; }
-        public void Dispose() { }
 
         /// <summary>Runs XMLA (ClearCache, Process) on the server; an MDX statement is checked against the catalog.</summary>
         public int ExecuteNonQuery()
@@ -128,14 +121,11 @@ namespace Microsoft.AnalysisServices.AdomdClient
         }
     }
 
-    public sealed class AdomdDataAdapter : IDisposable
+    public sealed class AdomdDataAdapter
     {
-        public AdomdDataAdapter() { }
-        public AdomdDataAdapter(AdomdCommand selectCommand) { SelectCommand = selectCommand; }
         public AdomdDataAdapter(string commandText, AdomdConnection connection) { SelectCommand = new AdomdCommand(commandText, connection); }
         public AdomdDataAdapter(string commandText, string connectionString) : this(commandText, new AdomdConnection(connectionString)) { }
         public AdomdCommand SelectCommand { get; set; }
-        public void Dispose() { }
 
         /// <summary>Adds the query's columns (MDX captions such as [Measures].[Sales Amount]) and rows; opens and closes the connection when it is closed.</summary>
         public int Fill(DataTable dataTable)
@@ -157,7 +147,5 @@ namespace Microsoft.AnalysisServices.AdomdClient
             }
             finally { if (!open) con.Close(); }
         }
-
-        public int Fill(DataSet dataSet) { return Fill(dataSet.Tables.Count > 0 ? dataSet.Tables[0] : dataSet.Tables.Add("Table")); }
     }
 }

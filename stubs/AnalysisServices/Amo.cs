@@ -6,7 +6,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
@@ -17,15 +16,14 @@ using System.Xml.Linq;
 
 namespace Microsoft.AnalysisServices
 {
-    public enum UpdateOptions { Default, ExpandFull, AlterDependents }
+    public enum UpdateOptions { Default, ExpandFull }
     public enum ProcessType { ProcessDefault, ProcessFull, ProcessData, ProcessIndexes, ProcessUpdate, ProcessAdd, ProcessClear, ProcessStructure, ProcessClearStructureOnly, ProcessScriptCache, ProcessRecalc }
-    public enum AnalysisState { Unprocessed, PartiallyProcessed, Processed }
+    public enum AnalysisState { Unprocessed, Processed }
     public enum ReadDefinitionAccess { None, Basic, Allowed }
     public enum ReadAccess { None, Allowed }
     public enum WriteAccess { None, Allowed }
-    public enum StorageMode { Molap, Rolap, Holap }
-    public enum TraceEventClass { CommandBegin, CommandEnd, ProgressReportBegin, ProgressReportCurrent, ProgressReportEnd, ProgressReportError }
-    public enum TraceEventSubclass { Process, ExecuteSql, ReadData, WriteData, BuildIndex }
+    public enum TraceEventClass { ProgressReportBegin, ProgressReportEnd }
+    public enum TraceEventSubclass { Process }
     public enum TraceEventSuccess { Success, Failure }
 
     public abstract class ModelComponent
@@ -33,7 +31,6 @@ namespace Microsoft.AnalysisServices
         internal ModelComponent parent;
         internal IList owner;
         internal List<XElement> extra = new List<XElement>(); // elements the model does not hold (cells, members), kept as written
-        public ModelComponent Parent { get { return parent; } }
         internal virtual string Key { get { return null; } }
         internal virtual Database OwnerDb { get { return parent == null ? null : parent.OwnerDb; } }
         public void Update() { Update(UpdateOptions.Default); }
@@ -41,14 +38,7 @@ namespace Microsoft.AnalysisServices
         {
             Database db = OwnerDb;
             if (db == null || db.server == null) throw new InvalidOperationException("The " + GetType().Name + " is not attached to a connected server.");
-            if (db.server.CaptureXml) db.server.CaptureLog.Add(Xmla.Command("Alter", db, ""));
-            else db.Save();
-        }
-        public void Drop()
-        {
-            Database db = OwnerDb;
-            if (owner != null) owner.Remove(this);
-            if (db != null && db != this) db.Update();
+            db.Save();
         }
     }
 
@@ -64,30 +54,16 @@ namespace Microsoft.AnalysisServices
     public abstract class ProcessableMajorObject : NamedComponent
     {
         public AnalysisState State { get; internal set; }
-        public DateTime LastProcessed { get; internal set; }
-        internal abstract string IdTag { get; }
         internal virtual IEnumerable<ProcessableMajorObject> Parts { get { return new ProcessableMajorObject[0]; } }
-        public void Process() { Process(ProcessType.ProcessDefault); }
-        public void Process(ProcessType type)
-        {
-            Database db = OwnerDb;
-            if (db == null || db.server == null) throw new InvalidOperationException("The " + GetType().Name + " is not attached to a connected server.");
-            string xmla = Xmla.Command("Process", this, "<Type>" + type + "</Type>");
-            if (db.server.CaptureXml) { db.server.CaptureLog.Add(xmla); return; }
-            XmlaResultCollection r = db.server.Execute(xmla);
-            if (r.ContainsErrors) throw new OperationException(r);
-        }
     }
 
     public class ModelComponentCollection<T> : System.Collections.ObjectModel.Collection<T> where T : ModelComponent, new()
     {
         internal readonly ModelComponent parent;
         internal ModelComponentCollection(ModelComponent parent) { this.parent = parent; }
-        public T this[string key] { get { T o = Find(key); if (o == null) throw new ArgumentException("The collection has no item with the key '" + key + "'."); return o; } }
         public T Find(string key) { return Items.FirstOrDefault(o => string.Equals(o.Key, key, StringComparison.OrdinalIgnoreCase)); }
         public bool Contains(string key) { return Find(key) != null; }
         public new T Add(T item) { base.Add(item); return item; }
-        public void Remove(string key) { T o = Find(key); if (o != null) Remove(o); }
         protected override void InsertItem(int index, T item)
         {
             if (item.Key != null && Contains(item.Key)) throw new ArgumentException("The collection already has an item with the key '" + item.Key + "'.");
@@ -95,14 +71,12 @@ namespace Microsoft.AnalysisServices
         }
         protected override void RemoveItem(int index) { Items[index].parent = null; Items[index].owner = null; base.RemoveItem(index); }
         protected override void ClearItems() { foreach (T o in Items) { o.parent = null; o.owner = null; } base.ClearItems(); }
-        protected override void SetItem(int index, T item) { throw new NotSupportedException(); }
     }
 
     public class NamedComponentCollection<T> : ModelComponentCollection<T> where T : NamedComponent, new()
     {
         internal NamedComponentCollection(ModelComponent parent) : base(parent) { }
         public T FindByName(string name) { return Items.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase)); }
-        public bool ContainsName(string name) { return FindByName(name) != null; }
         public T GetByName(string name)
         {
             T o = FindByName(name);
@@ -127,9 +101,7 @@ namespace Microsoft.AnalysisServices
     public class CubeDimensionCollection : NamedComponentCollection<CubeDimension> { internal CubeDimensionCollection(ModelComponent p) : base(p) { } }
     public class MeasureGroupCollection : NamedComponentCollection<MeasureGroup> { internal MeasureGroupCollection(ModelComponent p) : base(p) { } }
     public class PartitionCollection : NamedComponentCollection<Partition> { internal PartitionCollection(ModelComponent p) : base(p) { } }
-    public class AggregationDesignCollection : NamedComponentCollection<AggregationDesign> { internal AggregationDesignCollection(ModelComponent p) : base(p) { } }
     public class DataSourceCollection : NamedComponentCollection<DataSource> { internal DataSourceCollection(ModelComponent p) : base(p) { } }
-    public class DimensionAttributeCollection : NamedComponentCollection<DimensionAttribute> { internal DimensionAttributeCollection(ModelComponent p) : base(p) { } }
     public class DatabasePermissionCollection : PermissionCollection<DatabasePermission> { internal DatabasePermissionCollection(ModelComponent p) : base(p) { } }
     public class CubePermissionCollection : PermissionCollection<CubePermission> { internal CubePermissionCollection(ModelComponent p) : base(p) { } }
     public class DimensionPermissionCollection : PermissionCollection<DimensionPermission> { internal DimensionPermissionCollection(ModelComponent p) : base(p) { } }
@@ -155,13 +127,10 @@ namespace Microsoft.AnalysisServices
 
     public class Server : NamedComponent
     {
-        public Server() { Databases = new DatabaseCollection(this); SessionTrace = new SessionTrace(); CaptureLog = new StringCollection(); }
+        public Server() { Databases = new DatabaseCollection(this); SessionTrace = new SessionTrace(); }
         public DatabaseCollection Databases { get; private set; }
         public SessionTrace SessionTrace { get; private set; }
-        public StringCollection CaptureLog { get; private set; }
-        public bool CaptureXml { get; set; }
         public bool Connected { get; private set; }
-        public string ConnectionString { get; private set; }
         public string SessionID { get; private set; }
         internal string folder;
         internal int spid = new Random().Next(1000, 9999);
@@ -208,7 +177,6 @@ namespace Microsoft.AnalysisServices
             string name;
             folder = Folder(connectionString, out name);
             Name = ID = name;
-            ConnectionString = connectionString;
             Databases.Clear();
             foreach (string f in Directory.GetFiles(folder, "*.xml").OrderBy(f => f)) { Databases.Add(Load(f)); }
             SessionID = Guid.NewGuid().ToString().ToUpperInvariant();
@@ -219,15 +187,6 @@ namespace Microsoft.AnalysisServices
 
         /// <summary>Runs an XMLA command (Batch, Parallel, Process, ClearCache, Alter); errors come back in the results.</summary>
         public XmlaResultCollection Execute(string command) { return Xmla.Execute(this, command); }
-
-        public XmlaResultCollection ExecuteCaptureLog(bool transactional, bool parallel) { return ExecuteCaptureLog(transactional, parallel, false); }
-        public XmlaResultCollection ExecuteCaptureLog(bool transactional, bool parallel, bool processAffected)
-        {
-            string batch = "<Batch xmlns=\"" + Xmla.Ns + "\" Transaction=\"" + transactional.ToString().ToLower() + "\">" + (parallel ? "<Parallel>" : "")
-                + string.Concat(CaptureLog.Cast<string>()) + (parallel ? "</Parallel>" : "") + "</Batch>";
-            CaptureLog.Clear();
-            return Execute(batch);
-        }
     }
 
     public class Database : ProcessableMajorObject
@@ -245,7 +204,6 @@ namespace Microsoft.AnalysisServices
         internal Server server { get { return parent as Server; } }
         internal string path;
         internal override Database OwnerDb { get { return this; } }
-        internal override string IdTag { get { return "DatabaseID"; } }
         internal override IEnumerable<ProcessableMajorObject> Parts { get { return Dimensions.Cast<ProcessableMajorObject>().Concat(Cubes); } }
         internal void Save()
         {
@@ -263,13 +221,10 @@ namespace Microsoft.AnalysisServices
 
     public class Dimension : ProcessableMajorObject
     {
-        public Dimension() { Attributes = new DimensionAttributeCollection(this); DimensionPermissions = new DimensionPermissionCollection(this); }
-        public DimensionAttributeCollection Attributes { get; private set; }
+        public Dimension() { DimensionPermissions = new DimensionPermissionCollection(this); }
         public DimensionPermissionCollection DimensionPermissions { get; private set; }
-        internal override string IdTag { get { return "DimensionID"; } }
     }
 
-    public class DimensionAttribute : NamedComponent { }
 
     public class Cube : ProcessableMajorObject
     {
@@ -277,7 +232,6 @@ namespace Microsoft.AnalysisServices
         public CubeDimensionCollection Dimensions { get; private set; }
         public MeasureGroupCollection MeasureGroups { get; private set; }
         public CubePermissionCollection CubePermissions { get; private set; }
-        internal override string IdTag { get { return "CubeID"; } }
         internal override IEnumerable<ProcessableMajorObject> Parts { get { return MeasureGroups; } }
     }
 
@@ -289,25 +243,20 @@ namespace Microsoft.AnalysisServices
 
     public class MeasureGroup : ProcessableMajorObject
     {
-        public MeasureGroup() { Partitions = new PartitionCollection(this); AggregationDesigns = new AggregationDesignCollection(this); }
+        public MeasureGroup() { Partitions = new PartitionCollection(this); }
         public PartitionCollection Partitions { get; private set; }
-        public AggregationDesignCollection AggregationDesigns { get; private set; }
-        internal override string IdTag { get { return "MeasureGroupID"; } }
         internal override IEnumerable<ProcessableMajorObject> Parts { get { return Partitions; } }
     }
 
-    public class AggregationDesign : NamedComponent { }
 
     public class Partition : ProcessableMajorObject
     {
         public TabularBinding Source { get; set; }
         public string Slice { get; set; }
         public string StorageLocation { get; set; }
-        public StorageMode StorageMode { get; set; }
         public string AggregationDesignID { get; set; }
-        internal override string IdTag { get { return "PartitionID"; } }
-        /// <summary>A detached copy (same ID, name, binding and settings).</summary>
-        public Partition Clone() { return (Partition)Store.Read(Store.Write(this), typeof(Partition)); }
+        /// <summary>A detached, unprocessed copy (same ID, name, binding and settings).</summary>
+        public Partition Clone() { Partition p = (Partition)Store.Read(Store.Write(this), typeof(Partition)); p.State = AnalysisState.Unprocessed; return p; }
     }
 
     public abstract class TabularBinding { }
@@ -332,7 +281,6 @@ namespace Microsoft.AnalysisServices
         public RoleMember() { }
         public RoleMember(string name) { Name = name; }
         public string Name { get; set; }
-        public string Sid { get; set; }
     }
 
     public abstract class Permission : NamedComponent
@@ -351,7 +299,6 @@ namespace Microsoft.AnalysisServices
     public class DimensionPermission : Permission
     {
         public DimensionPermission() { AttributePermissions = new AttributePermissionCollection(this); }
-        public WriteAccess Write { get; set; }
         public AttributePermissionCollection AttributePermissions { get; private set; }
     }
 
@@ -360,7 +307,6 @@ namespace Microsoft.AnalysisServices
         public string AttributeID { get; set; }
         public string AllowedSet { get; set; }
         public string DeniedSet { get; set; }
-        public string DefaultMember { get; set; }
         public string VisualTotals { get; set; }
         internal override string Key { get { return AttributeID; } }
     }
@@ -404,7 +350,7 @@ namespace Microsoft.AnalysisServices
     public class XmlaMessage { public string Description { get; internal set; } }
     public class XmlaError : XmlaMessage { }
     public class XmlaMessageCollection : List<XmlaMessage> { }
-    public class XmlaResult { public string Value { get; internal set; } public XmlaMessageCollection Messages { get; private set; } = new XmlaMessageCollection(); }
+    public class XmlaResult { public XmlaMessageCollection Messages { get; private set; } = new XmlaMessageCollection(); }
     public class XmlaResultCollection : List<XmlaResult>
     {
         public bool ContainsErrors { get { return this.Any(r => r.Messages.OfType<XmlaError>().Any()); } }
@@ -412,26 +358,11 @@ namespace Microsoft.AnalysisServices
 
     public class AmoException : Exception { public AmoException(string message) : base(message) { } }
     public class ConnectionException : AmoException { public ConnectionException(string message) : base(message) { } }
-    public class OperationException : AmoException
-    {
-        public OperationException(XmlaResultCollection results) : base(string.Join(" ", results.SelectMany(r => r.Messages).Select(m => m.Description))) { Results = results; }
-        public XmlaResultCollection Results { get; private set; }
-    }
 
     /// <summary>The XMLA commands the stand-in runs.</summary>
     internal static class Xmla
     {
         internal const string Ns = "http://schemas.microsoft.com/analysisservices/2003/engine";
-
-        internal static string Command(string verb, ProcessableMajorObject o, string tail)
-        {
-            string ids = "";
-            for (ModelComponent c = o; c is ProcessableMajorObject; c = c.parent)
-                ids = "<" + ((ProcessableMajorObject)c).IdTag + ">" + SecurityElementEscape(((ProcessableMajorObject)c).ID) + "</" + ((ProcessableMajorObject)c).IdTag + ">" + ids;
-            return "<" + verb + " xmlns=\"" + Ns + "\"><Object>" + ids + "</Object>" + tail + "</" + verb + ">";
-        }
-
-        static string SecurityElementEscape(string s) { return System.Security.SecurityElement.Escape(s); }
 
         internal static XmlaResultCollection Execute(Server srv, string command)
         {
@@ -518,7 +449,6 @@ namespace Microsoft.AnalysisServices
             if (ok)
             {
                 o.State = type == ProcessType.ProcessClear ? AnalysisState.Unprocessed : AnalysisState.Processed;
-                if (o.State == AnalysisState.Processed) o.LastProcessed = DateTime.Now;
             }
             TraceEventArgs end = ev(TraceEventClass.ProgressReportEnd);
             end.EndTime = DateTime.Now;

@@ -55,7 +55,6 @@ sealed class Db
         Conn.CreateFunction("todt", (object v) => Sql.ToDate(v), true);
         Conn.CreateFunction("dtadd", (object v, double d) => Sql.ToDate(v) is string s ? Sql.DateText(Sql.ParseDate(s).AddDays(d)) : null, true);
         Conn.CreateFunction("len", (object v) => v == null ? null : (object)(long)Sql.Text(v).TrimEnd(' ').Length, true);
-        Conn.CreateFunction("charindex", (object a, object b) => a == null || b == null ? null : (object)(long)(Sql.Text(b).IndexOf(Sql.Text(a), StringComparison.OrdinalIgnoreCase) + 1), true);
         Conn.CreateFunction("objname", (string v) => v == null ? null : Sql.LastName(v), true);
         Run("CREATE TABLE IF NOT EXISTS __modules (name TEXT PRIMARY KEY COLLATE NOCASE, kind TEXT, body TEXT)");
         using var cmd = new SqliteCommand("SELECT name, kind, body FROM __modules", Conn);

@@ -22,7 +22,7 @@ readonly struct Tok
 
 static class Sql
 {
-    static readonly HashSet<string> Starters = new() { "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "SET", "IF", "BEGIN", "EXEC", "EXECUTE", "RETURN", "PRINT", "TRUNCATE", "WITH", "COMMIT", "ROLLBACK", "USE" };
+    static readonly HashSet<string> Starters = new() { "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "SET", "IF", "BEGIN", "EXEC", "EXECUTE", "RETURN", "WITH" };
     public static bool Starter(Tok t) => t.K == K.Id && Starters.Contains(t.U);
 
     public static List<Tok> Tokenize(string s)
@@ -198,9 +198,8 @@ sealed class Ctx
     readonly Dictionary<string, string> types = new();
     readonly HashSet<string> used = new();
     List<Tok> T;
-    bool returned, fmtOnly;
+    bool returned;
     object retVal;
-    int rowCount;
 
     public Ctx(Db db, List<Result> results) { this.db = db; Results = results; }
 
@@ -253,7 +252,7 @@ sealed class Ctx
             int b = Extent(CondEnd(p + 1));
             return T[b].Kw("ELSE") ? Extent(b + 1) : b;
         }
-        if (t.Kw("BEGIN") && !T[p + 1].Kw("TRAN", "TRANSACTION"))
+        if (t.Kw("BEGIN"))
         {
             int q = p + 1;
             while (!T[q].Kw("END")) { if (T[q].K == K.End) throw Syntax(T[q]); q = Extent(q); }
@@ -294,14 +293,11 @@ sealed class Ctx
                 else if (T[b].Kw("ELSE")) Exec(b + 1, Extent(b + 1));
                 return;
             case "BEGIN":
-                if (T[p + 1].Kw("TRAN", "TRANSACTION")) return;
                 for (int q = p + 1; !T[q].Kw("END") && !returned;) { int x = Extent(q); Exec(q, x); q = x; }
                 return;
-            case "COMMIT": case "ROLLBACK": case "PRINT": case "USE": return;
             case "DECLARE": Declare(p + 1, e); return;
             case "SET":
                 if (T[p + 1].K == K.Var && T[p + 2].Is("=")) SetVar(T[p + 1].V, Eval(p + 3, e));
-                else if (T[p + 1].Kw("FMTONLY")) fmtOnly = T[p + 2].Kw("ON");
                 return;   // SET NOCOUNT, ANSI options and the like change nothing here
             case "SELECT":
                 if (T[p + 1].K == K.Var && T[p + 2].Is("=")) AssignSelect(p + 1, e);
@@ -310,7 +306,6 @@ sealed class Ctx
             case "WITH": Query(Tr(p, e)); return;
             case "INSERT": Query("INSERT INTO " + Tr(T[p + 1].Kw("INTO") ? p + 2 : p + 1, e)); return;
             case "DELETE": Query("DELETE FROM " + Tr(T[p + 1].Kw("FROM") ? p + 2 : p + 1, e)); return;
-            case "TRUNCATE": Query("DELETE FROM " + Tr(p + 2, e)); rowCount = 0; Results.RemoveAt(Results.Count - 1); return;
             case "UPDATE": Query(Tr(p, e)); return;
             case "EXEC": case "EXECUTE": ExecProc(p + 1, e); return;
             case "RETURN":
@@ -420,7 +415,7 @@ sealed class Ctx
         if (r.FieldCount == 0)
         {
             while (r.NextResult()) { }
-            Results.Add(new Result { RecordsAffected = rowCount = r.RecordsAffected });
+            Results.Add(new Result { RecordsAffected = r.RecordsAffected });
             return;
         }
         int n = r.FieldCount;
@@ -444,8 +439,7 @@ sealed class Ctx
             cols.Add(new Column { Name = name, SqlType = ty });
             foreach (var row in rows) row[i] = Sql.Convert(row[i], ty);
         }
-        rowCount = rows.Count;
-        Results.Add(new Result { Columns = cols, Rows = fmtOnly ? new List<object[]>() : rows });
+        Results.Add(new Result { Columns = cols, Rows = rows });
     }
 
     // ---- mapping T-SQL onto SQLite ----
@@ -496,11 +490,7 @@ sealed class Ctx
                         int a = c - 1;
                         for (int d = 0; a > i + 1; a--) { if (T[a].Is(")")) d++; else if (T[a].Is("(")) d--; else if (d == 0 && T[a].Kw("AS")) break; }
                         parts.Add(Cast(Tr(i + 2, a), T[a + 1].V)); i = c; continue;
-                    case "CONVERT":
-                        int comma = T[i + 3].Is("(") ? Close(i + 3) + 1 : i + 3, end = comma + 1;
-                        for (int d = 0; end < c && !(d == 0 && T[end].Is(",")); end++) { if (T[end].Is("(")) d++; else if (T[end].Is(")")) d--; }
-                        parts.Add(Cast(Tr(comma + 1, end), T[i + 2].V)); i = c; continue;
-                    case "GETDATE": case "SYSDATETIME": parts.Add(("getdate()", true)); i = c; continue;
+                    case "GETDATE": parts.Add(("getdate()", true)); i = c; continue;
                     case "SCOPE_IDENTITY": parts.Add(("last_insert_rowid()", false)); i = c; continue;
                     case "ISNULL": parts.Add(("ifnull", false)); continue;
                     case "OBJECT_ID":
@@ -510,8 +500,7 @@ sealed class Ctx
             if (t.K == K.Var)
             {
                 string v = t.V.ToLowerInvariant();
-                if (v.StartsWith("@@")) parts.Add((v switch { "@@trancount" => "0", "@@identity" => "last_insert_rowid()", "@@rowcount" => rowCount.ToString(), _ => "NULL" }, false));
-                else { used.Add(v); parts.Add((v, types.TryGetValue(v, out var ty) && Sql.TypeOf(ty) == "datetime")); }
+                used.Add(v); parts.Add((v, types.TryGetValue(v, out var ty) && Sql.TypeOf(ty) == "datetime"));
                 continue;
             }
             parts.Add((t.Sqlite, false));
@@ -617,20 +606,10 @@ sealed class Ctx
             if (T[q].Is(",") || T[q].Is(";")) continue;
             while (T[q + 1].Is(".")) q += 2;
             string name = T[q].V;
-            if (what is "PROC" or "PROCEDURE" or "FUNCTION")
-            {
-                if (!db.Modules.Remove(name)) throw new SqlError("Cannot drop the " + what.ToLowerInvariant() + " '" + name + "', because it does not exist or you do not have permission.", 3701);
-                using var cmd = new SqliteCommand("DELETE FROM __modules WHERE name = $n", db.Conn);
-                cmd.Parameters.AddWithValue("$n", name);
-                cmd.ExecuteNonQuery();
-            }
-            else
-            {
-                var kind = what == "VIEW" ? "view" : "table";
-                if (Eval2("SELECT count(*) FROM sqlite_master WHERE type = '" + kind + "' AND name = '" + name.Replace("'", "''") + "' COLLATE NOCASE") is 0L)
-                    throw new SqlError("Cannot drop the " + kind + " '" + name + "', because it does not exist or you do not have permission.", 3701);
-                db.Run("DROP " + kind.ToUpperInvariant() + " \"" + name.Replace("\"", "\"\"") + "\"");
-            }
+            var kind = what == "VIEW" ? "view" : "table";
+            if (Eval2("SELECT count(*) FROM sqlite_master WHERE type = '" + kind + "' AND name = '" + name.Replace("'", "''") + "' COLLATE NOCASE") is 0L)
+                throw new SqlError("Cannot drop the " + kind + " '" + name + "', because it does not exist or you do not have permission.", 3701);
+            db.Run("DROP " + kind.ToUpperInvariant() + " \"" + name.Replace("\"", "\"\"") + "\"");
         }
     }
 

@@ -103,7 +103,6 @@ sealed class TdsConnection(Engine engine, TcpClient client)
             case 3: Rpc(new TdsReader(data, SkipHeaders(data))); break;
             case 7: BulkLoad(new TdsReader(data)); break;
             case 6: if (Trace) Console.Error.WriteLine("ATTENTION"); Done(0xFD, 0x20, 0, 0); break; // attention: the request has been answered already
-            case 14: Done(0xFD, 0, 0, 0); break;   // transaction manager request: nothing to do
             default: throw new SqlError($"TDS packet type {type} is not supported");
         }
     }

@@ -36,7 +36,9 @@ namespace QualityGates.Tests
         {
             var folder = Path.Combine(Path.GetTempPath(), "qg-tests-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(folder);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
+            EventHandler remove = (s, e) => { try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
+            AppDomain.CurrentDomain.DomainUnload += remove;
+            AppDomain.CurrentDomain.ProcessExit += remove;
             return folder;
         }
 
