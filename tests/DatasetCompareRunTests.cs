@@ -19,17 +19,45 @@ namespace QualityGates.Tests
         public void Dispose() { Db.Dispose(); }
     }
 
-    // DatasetCompare (006): the batch run of a stored test, and the compare's rules through the form's own code.
-    public class DatasetCompareRunTests : IClassFixture<DatasetCompareRepository>
+    // What both DatasetCompare test classes use: the repository, its objects and the form's members.
+    public abstract class DatasetCompareTestBase
     {
-        readonly SqlServerStandIn db;
-        public DatasetCompareRunTests(DatasetCompareRepository repository) { db = repository.Db; }
+        protected readonly SqlServerStandIn db;
+        protected DatasetCompareTestBase(DatasetCompareRepository repository) { db = repository.Db; }
 
-        int NewObject(string name, string type)
+        // A new object with its attributes (environment, name, value); returns its key.
+        protected int NewObject(string name, string type, params (int, string, string)[] attributes)
         {
             db.Execute("insert into Objects (ObjectName, ObjectTypeName) values (@name, @type)", ("@name", name), ("@type", type));
-            return Convert.ToInt32(db.Scalar("select max(ObjectKey) from Objects where ObjectName = @name", ("@name", name)));
+            int key = Convert.ToInt32(db.Scalar("select max(ObjectKey) from Objects where ObjectName = @name", ("@name", name)));
+            foreach (var a in attributes)
+                db.Execute("insert into ObjectAttributes (ObjectKey, EnvironmentKey, ObjectAttrName, ObjectAttrValue) values (@k, @e, @n, @v)",
+                    ("@k", key), ("@e", a.Item1), ("@n", a.Item2), ("@v", a.Item3));
+            return key;
         }
+
+        protected QualityGateDefinitionForm Window()
+        {
+            var form = new QualityGateDefinitionForm(new string[0]);
+            form.RepositoryConnectionString = db.ConnectionString;
+            return form;
+        }
+
+        protected static T Field<T>(object form, string name) where T : class
+        {
+            return (T)typeof(QualityGateDefinitionForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        protected static object Call(object form, string method, params object[] args)
+        {
+            return typeof(QualityGateDefinitionForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
+        }
+    }
+
+    // DatasetCompare (006): the batch run of a stored test, and the compare's rules through the form's own code.
+    public class DatasetCompareRunTests : DatasetCompareTestBase, IClassFixture<DatasetCompareRepository>
+    {
+        public DatasetCompareRunTests(DatasetCompareRepository repository) : base(repository) { }
 
         void SetAttr(int key, int env, string name, string value)
         {
@@ -54,20 +82,15 @@ namespace QualityGates.Tests
             db.Execute("create table RunB (k int, v int)");
             db.Execute("insert into RunA (k, v) values (1, 10), (2, 20), (3, 30)");
             db.Execute("insert into RunB (k, v) values (1, 10), (2, 21), (4, 40)");
-            int source = NewObject("Run source", "Datasource");
-            SetAttr(source, 7, "Connection String", "Provider=SQLOLEDB;Data Source=127.0.0.1," + db.Port + ";Initial Catalog=QualityGates;User ID=sa;Password=QualityGates1;");
-            int test = NewObject("Run A against B", "Compare Tables");
-            SetAttr(test, -1, "value", Settings(("QG_ConnectionObjectKey_DatasetA", source.ToString()), ("QG_ConnectionObjectKey_DatasetB", source.ToString()),
+            int source = NewObject("Run source", "Datasource",
+                (7, "Connection String", "Provider=SQLOLEDB;Data Source=127.0.0.1," + db.Port + ";Initial Catalog=QualityGates;User ID=sa;Password=QualityGates1;"));
+            int test = NewObject("Run A against B", "Compare Tables", (-1, "value", Settings(("QG_ConnectionObjectKey_DatasetA", source.ToString()), ("QG_ConnectionObjectKey_DatasetB", source.ToString()),
                 ("QG_GeneratedQuery_DatasetA", "select k, v from RunA order by k"), ("QG_GeneratedQuery_DatasetB", "select k, v from RunB order by k"),
-                ("groupByGridStoreCheckSumHidden", "[{\"name\":\"k\"}]"), ("mailonfailure", "qa@example.com,boss@elsewhere.org")));
-            SetAttr(test, -1, "ProcessStopped", "0");
+                ("groupByGridStoreCheckSumHidden", "[{\"name\":\"k\"}]"), ("mailonfailure", "qa@example.com,boss@elsewhere.org"))), (-1, "ProcessStopped", "0"));
             using (var smtp = new SmtpSink())
             {
-                int mail = NewObject("Mail settings", "Admin.mail");
-                SetAttr(mail, -1, "SMTP", "127.0.0.1");
-                SetAttr(mail, -1, "Port", smtp.Port.ToString());
-                SetAttr(mail, -1, "Mail_Sender", "gates@example.com");
-                SetAttr(mail, -1, "Allowed Domains(Empty or Domain1.com;Domain2.com)", "example.com");
+                NewObject("Mail settings", "Admin.mail", (-1, "SMTP", "127.0.0.1"), (-1, "Port", smtp.Port.ToString()), (-1, "Mail_Sender", "gates@example.com"),
+                    (-1, "Allowed Domains(Empty or Domain1.com;Domain2.com)", "example.com"));
                 var folder = Programs.Prepare("DatasetCompare", new Dictionary<string, string> { { "RepConnectionString", db.ConnectionString } });
 
                 var run = Programs.Run(folder, "DatasetCompare.exe", test.ToString(), "Application", "7");
@@ -91,8 +114,7 @@ namespace QualityGates.Tests
         // The form with its controls set as a loaded test sets them; queries run on the stand-in through SqlClient.
         QualityGateDefinitionForm Form(string type, string queryA, string queryB, string fixOrPercent = "Fixed", string ratio = "0")
         {
-            var form = new QualityGateDefinitionForm(new string[0]);
-            form.RepositoryConnectionString = db.ConnectionString;
+            var form = Window();
             foreach (var pair in new Dictionary<string, string> { { "txtTestType", type }, { "ConnA", db.ConnectionString }, { "ConnB", db.ConnectionString },
                 { "QueryA", queryA }, { "QueryB", queryB ?? "" }, { "txtTopFilterA", "1000" }, { "txtTopFilterB", "1000" }, { "cmbCSFixOrPercent", fixOrPercent },
                 { "NumericCompareRatio", ratio }, { "txtTestID", "-1" } })
@@ -101,16 +123,6 @@ namespace QualityGates.Tests
             Field<ComboBox>(form, "CmbProviderB").SelectedIndex = 1;
             Field<RadioButton>(form, queryB == null ? "rbRBR" : "rbRBRFBF").Checked = true;
             return form;
-        }
-
-        static T Field<T>(object form, string name) where T : class
-        {
-            return (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(form);
-        }
-
-        static void Call(object form, string method, params object[] args)
-        {
-            form.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
         }
 
         static string[] Counters(QualityGateDefinitionForm form)

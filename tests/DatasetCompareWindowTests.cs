@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using DatasetCompare;
 using Xunit;
@@ -11,37 +10,9 @@ using Xunit;
 namespace QualityGates.Tests
 {
     // DatasetCompare (006): the test-definition window, built in-process on the SQL Server stand-in.
-    public class DatasetCompareWindowTests : IClassFixture<DatasetCompareRepository>
+    public class DatasetCompareWindowTests : DatasetCompareTestBase, IClassFixture<DatasetCompareRepository>
     {
-        readonly SqlServerStandIn db;
-        public DatasetCompareWindowTests(DatasetCompareRepository repository) { db = repository.Db; }
-
-        int NewObject(string name, string type, params (int, string, string)[] attributes)
-        {
-            db.Execute("insert into Objects (ObjectName, ObjectTypeName) values (@name, @type)", ("@name", name), ("@type", type));
-            int key = Convert.ToInt32(db.Scalar("select max(ObjectKey) from Objects where ObjectName = @name", ("@name", name)));
-            foreach (var a in attributes)
-                db.Execute("insert into ObjectAttributes (ObjectKey, EnvironmentKey, ObjectAttrName, ObjectAttrValue) values (@k, @e, @n, @v)",
-                    ("@k", key), ("@e", a.Item1), ("@n", a.Item2), ("@v", a.Item3));
-            return key;
-        }
-
-        QualityGateDefinitionForm Window()
-        {
-            var form = new QualityGateDefinitionForm(new string[0]);
-            form.RepositoryConnectionString = db.ConnectionString;
-            return form;
-        }
-
-        static T Field<T>(object form, string name) where T : class
-        {
-            return (T)typeof(QualityGateDefinitionForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        }
-
-        static object Call(object form, string method, params object[] args)
-        {
-            return typeof(QualityGateDefinitionForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
-        }
+        public DatasetCompareWindowTests(DatasetCompareRepository repository) : base(repository) { }
 
         static string Text(object form, string name) { return Field<Control>(form, name).Text; }
 

@@ -43,9 +43,6 @@ namespace QualityGates.Tests
         static void SetAttribute(SqlServerStandIn db, int key, string name, string value) =>
             db.Execute("exec [SP_App_SetObject_Attribute] @key, @name, @value", ("@key", key), ("@name", name), ("@value", value));
 
-        string Attribute(int key, string name) =>
-            (string)db.Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @key AND ObjectAttrName = @name", ("@key", key), ("@name", name));
-
         static string Link(string id) => "{\"items\":[{\"name\":\"" + id + "\"}]}";
 
         // A shape: a test shape when it names a test, else a query shape on the data source.
@@ -62,7 +59,7 @@ namespace QualityGates.Tests
         {
             SetAttribute(db, key, "value", new XElement("array", shapes).ToString());
             result = Programs.Run(folder, "ExecutionFlowExe.exe", key.ToString());
-            return XElement.Parse(Attribute(key, "value")).Elements().ToDictionary(s => s.Element("id").Value, s => s.Element("fillColor").Value);
+            return XElement.Parse(db.Attribute(key, "value")).Elements().ToDictionary(s => s.Element("id").Value, s => s.Element("fillColor").Value);
         }
 
         const string TwoRows = "SELECT n FROM FlowRows";
@@ -76,7 +73,7 @@ namespace QualityGates.Tests
                 Shape("C", TwoRows, "Greater", 5), Shape("D", TwoRows, "Equal", 5));
 
             Assert.Equal(new[] { "green", "green", "white", "green" }, new[] { "A", "B", "C", "D" }.Select(id => colours[id]));
-            Assert.Equal("0", Attribute(key, "TestFailed"));
+            Assert.Equal("0", db.Attribute(key, "TestFailed"));
             Assert.Equal("0", db.Scalar("SELECT TestFailed FROM QualityGatesLog WHERE ObjectKey = @key", ("@key", key)));
             Assert.Equal(0, result.ExitCode);
         }
@@ -92,7 +89,7 @@ namespace QualityGates.Tests
                 Shape("C", "SELECT n FROM NoSuchTable", "Greater", 5), Shape("D", TwoRows, "Equal", 2));
 
             Assert.Equal(new[] { "red", "white", "green", "red" }, new[] { "A", "B", "C", "D" }.Select(id => colours[id]));
-            Assert.Equal("1", Attribute(key, "TestFailed"));
+            Assert.Equal("1", db.Attribute(key, "TestFailed"));
             Assert.Equal(1, result.ExitCode);
             Assert.NotNull(db.Scalar("SELECT EventDescription FROM AppLog WHERE ObjectKey = @key AND EventDescription LIKE 'Custom Query Have Error%'", ("@key", key)));
         }

@@ -26,7 +26,7 @@ namespace QualityGates.Tests
         {
             GetSpreadSheets(Path.GetDirectoryName(path), Path.GetFileName(path), 6001);
             Assert.Matches(@"^\[\[\{name: 'Sheet1',align: 'Sheet1\$'\},\{name: 'My Data',align: '\\'My Data\$\\''\}\],\[\{LastRefresh:'\d{4}-\d\d-\d\d \d\d:\d\d:\d\d',Message:'',Fail:'0'\}\]\]$",
-                SpreadSheetRepository.Attribute(db, 6001, "SheetNames"));
+                db.Attribute(6001, "SheetNames"));
         }
 
         [Fact]
@@ -34,7 +34,7 @@ namespace QualityGates.Tests
         {
             string file = "missing " + Guid.NewGuid().ToString("N") + ".xlsx";
             GetSpreadSheets(Path.GetTempPath(), file, 6002);
-            Assert.Matches(@"^\[\[\],\[\{LastRefresh:'[^']+',Message:'[^']*" + file + @"[^']*' ,Fail:'1'\}\]\]$", SpreadSheetRepository.Attribute(db, 6002, "SheetNames"));
+            Assert.Matches(@"^\[\[\],\[\{LastRefresh:'[^']+',Message:'[^']*" + file + @"[^']*' ,Fail:'1'\}\]\]$", db.Attribute(6002, "SheetNames"));
             Assert.Equal(1, SpreadSheetRepository.ErrorsLogged(db, "QG_GetSpreadheets", file));
         }
 
@@ -44,7 +44,7 @@ namespace QualityGates.Tests
             GetSpreadSheets(Path.GetDirectoryName(path), Path.GetFileName(path), 6003);
             TXTToSQLTests.Load(db, "My Data", path, "T_MyData", 6003);
             Assert.Equal(new object[] { "v1", "v2" }, db.Query("SELECT K FROM dbo.T_MyData ORDER BY K").Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
-            Assert.Contains("Fail:'0'", SpreadSheetRepository.Attribute(db, 6003, "ExcelToSQLResult"));
+            Assert.Contains("Fail:'0'", db.Attribute(6003, "ExcelToSQLResult"));
         }
     }
 
@@ -56,9 +56,6 @@ namespace QualityGates.Tests
 
         public static Dictionary<string, string> Config(SqlServerStandIn db) =>
             new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString, ["LogLevel"] = "3" };
-
-        public static string Attribute(SqlServerStandIn db, int key, string name) =>
-            db.Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @k AND ObjectAttrName = @n", ("@k", key), ("@n", name))?.ToString();
 
         public static int ErrorsLogged(SqlServerStandIn db, string username, string text) =>
             Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM AppLog WHERE Username = @u AND LogEvent = 'OnError' AND EventDescription LIKE @d",

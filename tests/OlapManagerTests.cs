@@ -29,12 +29,9 @@ namespace QualityGates.Tests
             return key;
         }
 
-        string Attribute(int key, string name) =>
-            db.Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @k AND ObjectAttrName = @n", ("@k", key), ("@n", name))?.ToString();
-
         ProgramResult Run(string folder, int key, string mode) => Programs.Run(folder, "Olap_Manager.exe", key.ToString(), mode);
 
-        string Prepare() => Programs.Prepare("Olap_Manager", new Dictionary<string, string> { ["RepConnectionString"] = "Provider=SQLOLEDB;" + db.ConnectionString, ["LogLevel"] = "3" });
+        string Prepare() => Programs.Prepare("Olap_Manager", new Dictionary<string, string> { ["RepConnectionString"] = "Provider=SQLOLEDB;" + db.ConnectionString });
 
         const string Xmla = "http://schemas.microsoft.com/analysisservices/2003/engine";
 
@@ -134,9 +131,9 @@ namespace QualityGates.Tests
         {
             var (folder, key, rows, none) = QualityGates();
             Assert.Equal(0, Run(folder, key, "Application").ExitCode);
-            Assert.Equal(new[] { "1", "2", "0", "0" }, new[] { Attribute(rows, "TestFailed"), Attribute(rows, "SourceA_RowCount"), Attribute(none, "TestFailed"), Attribute(none, "SourceA_RowCount") });
-            Assert.Contains("The test failed!", Attribute(rows, "ResultMessage"));
-            Assert.NotNull(Attribute(none, "SourceA_Duration"));
+            Assert.Equal(new[] { "1", "2", "0", "0" }, new[] { db.Attribute(rows, "TestFailed"), db.Attribute(rows, "SourceA_RowCount"), db.Attribute(none, "TestFailed"), db.Attribute(none, "SourceA_RowCount") });
+            Assert.Contains("The test failed!", db.Attribute(rows, "ResultMessage"));
+            Assert.NotNull(db.Attribute(none, "SourceA_Duration"));
 
             string report = Run(folder, key, "Reporter").Output;
             Assert.Contains("Two rows | Duplicate Key | TestFailed = 1 | <font size=2px>The test failed!", report);
@@ -148,8 +145,8 @@ namespace QualityGates.Tests
         {
             var (folder, key, rows, none) = QualityGates();
             Assert.Equal(0, Run(folder, key, "Duplicate Key").ExitCode);
-            Assert.Equal("1", Attribute(rows, "TestFailed"));
-            Assert.Null(Attribute(none, "TestFailed"));
+            Assert.Equal("1", db.Attribute(rows, "TestFailed"));
+            Assert.Null(db.Attribute(none, "TestFailed"));
         }
     }
 }

@@ -48,9 +48,6 @@ namespace QualityGates.Tests
             folder = Programs.Prepare("QualityGatesAPIs", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString });
         }
 
-        string Attribute(int key, string name) =>
-            (string)db.Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @key AND ObjectAttrName = @name", ("@key", key), ("@name", name));
-
         [Fact]
         public void ActionsSaveTheDocumentsTablesObjectsDataAndCounts()
         {
@@ -61,13 +58,13 @@ namespace QualityGates.Tests
             string dataConnection = "Provider=SQLOLEDB;" + db.ConnectionString;
 
             Assert.Equal(0, Programs.Run(folder, "QualityGatesAPIs.exe", document, "GetTablesNames", "41").ExitCode);
-            Assert.Equal("[[{name: 'Sales'},{name: 'Customers'}]]", Attribute(41, "JsonQVTablesnames"));
+            Assert.Equal("[[{name: 'Sales'},{name: 'Customers'}]]", db.Attribute(41, "JsonQVTablesnames"));
 
             Programs.Run(folder, "QualityGatesAPIs.exe", document, "GetObjectsIDs", "42");
             Assert.Equal("[[{SheetID: 'SH01',SheetTitle: 'Sales',ObjectTypeID: '11',ObjectTypeName: 'EQ_TYPE_STRAIGHTTABLEBOX',ObjectID: 'CH01',ObjectCaption: 'Sales by region',WebMethod: 'GetObjectData'},"
                 + "{SheetID: 'SH01',SheetTitle: 'Sales',ObjectTypeID: '1',ObjectTypeName: 'EQ_TYPE_LISTBOX',ObjectID: 'LB01',ObjectCaption: 'Region',WebMethod: 'GetObjectData'},"
                 + "{SheetID: 'SH02',SheetTitle: 'Customer\\'s',ObjectTypeID: '4',ObjectTypeName: 'EQ_TYPE_TABLEBOX',ObjectID: 'TB01',ObjectCaption: 'Customers',WebMethod: 'GetObjectData'}]]",
-                Attribute(42, "JsonQVObjectNames"));
+                db.Attribute(42, "JsonQVObjectNames"));
 
             Programs.Run(folder, "QualityGatesAPIs.exe", document, "GetObjectData", "CH01", dataConnection);
             var data = db.Query("SELECT Region, Amount FROM [CH01] ORDER BY Region");
@@ -83,7 +80,7 @@ namespace QualityGates.Tests
         {
             Programs.Run(folder, "QualityGatesAPIs.exe", Path.Combine(folder, "none.xml"), "GetTablesNames", "43");
 
-            Assert.Null(Attribute(43, "JsonQVTablesnames"));
+            Assert.Null(db.Attribute(43, "JsonQVTablesnames"));
             Assert.Equal(1, Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM AppLog WHERE EventStatus = @status", ("@status", "Function name:GetTablesNames Failed to run"))));
         }
     }

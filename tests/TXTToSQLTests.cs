@@ -38,7 +38,7 @@ namespace QualityGates.Tests
             Assert.Equal(new[] { "Id", "Name", "When", "Mixed" }, new[] { t.Columns[0].ColumnName, t.Columns[1].ColumnName, t.Columns[2].ColumnName, t.Columns[3].ColumnName });
             Assert.Equal(new object[] { "1", "a", "5" }, new[] { t.Rows[0]["Id"], t.Rows[0]["Name"], t.Rows[0]["Mixed"] });
             Assert.Equal(new object[] { "2.5", "b", "x" }, new[] { t.Rows[1]["Id"], t.Rows[1]["Name"], t.Rows[1]["Mixed"] });
-            Assert.Matches(@"^\[\{LastRefresh:'[^']+',Message:'T_Data',Fail:'0'\}\]$", SpreadSheetRepository.Attribute(db, 5001, "ExcelToSQLResult"));
+            Assert.Matches(@"^\[\{LastRefresh:'[^']+',Message:'T_Data',Fail:'0'\}\]$", db.Attribute(5001, "ExcelToSQLResult"));
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace QualityGates.Tests
             string missing = Path.Combine(Path.GetDirectoryName(Book), "nothere.xlsx");
             if (withSheetList) Load("T_Missing", key, path: missing);
             else Load(db, "Sheet1", Book, "T_Missing", key);
-            Assert.Matches(@"^\[\{LastRefresh:'[^']+',Message:'[^']*" + message + @"[^']*' ,Fail:'1'\}\]$", SpreadSheetRepository.Attribute(db, key, "ExcelToSQLResult"));
+            Assert.Matches(@"^\[\{LastRefresh:'[^']+',Message:'[^']*" + message + @"[^']*' ,Fail:'1'\}\]$", db.Attribute(key, "ExcelToSQLResult"));
             Assert.Equal(1, SpreadSheetRepository.ErrorsLogged(db, "XLSToSQL", message));
         }
     }

@@ -167,9 +167,8 @@ namespace DatasetCompare
         }
 
         /// <summary>
-        /// Runs query B on connection B and fills the B preview, counts and duration boxes as
-        /// FillQaueryBConnectionA does; a test with no connection B, or one that loads the last
-        /// logged A dataset, goes through FillQaueryBConnectionA. Returns the full table.
+        /// Fills dataset B with query B on connection B; a test with no connection B, or one that
+        /// loads the last logged A dataset, goes through FillQaueryBConnectionA.
         /// </summary>
         private DataTable FillSourceB()
         {
@@ -177,29 +176,40 @@ namespace DatasetCompare
             {
                 return FillQaueryBConnectionA();
             }
+            return FillDataset(ConnB, QueryB, CmbProviderB, txtNonQueryB, txtTopFilterB, PreviewB, txtLastRunB, txtDurationB, txtRowsB, txtColumnsB, -1);
+        }
+
+        /// <summary>
+        /// Runs a dataset's query on its connection and fills its preview (the top filter's rows),
+        /// last run, duration, rows and columns boxes, as FillQaueryBConnectionA does for B.
+        /// Returns the full table.
+        /// </summary>
+        private DataTable FillDataset(TextBox conn, TextBox query, ComboBox provider, TextBox nonQuery, TextBox topFilter, DataGridView preview,
+            TextBox lastRun, TextBox duration, TextBox rows, TextBox columns, int ObjectKey)
+        {
             SsasOlapCompare Sol = new SsasOlapCompare();
-            txtLastRunB.Text = DateTime.Now.ToString();
+            lastRun.Text = DateTime.Now.ToString();
             DateTime start = DateTime.Now;
-            PreviewB.DataSource = null;
-            if (txtNonQueryB.Enabled)
+            preview.DataSource = null;
+            if (nonQuery.Enabled)
             {
-                Sol.ClearCache(ConnB.Text, txtNonQueryB.Text);
+                Sol.ClearCache(conn.Text, nonQuery.Text);
             }
-            DataTable ERPreviewB = Sol.FillGeneralDataset(QueryB.Text, ConnB.Text, CmbProviderB.SelectedItem.ToString(), -1);
-            DataTable PreviewBhelper = ERPreviewB;
-            if (ERPreviewB.Rows.Count > Convert.ToInt32(txtTopFilterB.Text))
+            DataTable dt = Sol.FillGeneralDataset(query.Text, conn.Text, provider.SelectedItem.ToString(), ObjectKey);
+            DataTable PreviewHelper = dt;
+            if (dt.Rows.Count > Convert.ToInt32(topFilter.Text))
             {
-                PreviewBhelper = ERPreviewB.Clone();
-                for (int i = 0; i < Convert.ToInt32(txtTopFilterB.Text); i++)
+                PreviewHelper = dt.Clone();
+                for (int i = 0; i < Convert.ToInt32(topFilter.Text); i++)
                 {
-                    PreviewBhelper.LoadDataRow(ERPreviewB.Rows[i].ItemArray, false);
+                    PreviewHelper.LoadDataRow(dt.Rows[i].ItemArray, false);
                 }
             }
-            PreviewB.DataSource = PreviewBhelper;
-            txtDurationB.Text = ((DateTime.Now - start).TotalMilliseconds / 1000.0).ToString();
-            txtColumnsB.Text = ERPreviewB.Columns.Count.ToString();
-            txtRowsB.Text = ERPreviewB.Rows.Count.ToString();
-            return ERPreviewB;
+            preview.DataSource = PreviewHelper;
+            duration.Text = ((DateTime.Now - start).TotalMilliseconds / 1000.0).ToString();
+            columns.Text = dt.Columns.Count.ToString();
+            rows.Text = dt.Rows.Count.ToString();
+            return dt;
         }
     }
 }

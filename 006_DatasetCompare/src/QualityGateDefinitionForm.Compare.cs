@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using QGExecuter.Functional_Modules;
 
 namespace DatasetCompare
 {
@@ -21,11 +20,11 @@ namespace DatasetCompare
         private void Execute_Compare(string[] names, int joins)
         {
             DateTime start = DateTime.Now;
-            int key = -1;
-            int.TryParse(txtTestID.Text, out key);
+            int key;
+            if (!int.TryParse(txtTestID.Text, out key)) key = -1;
             try
             {
-                DataTable dtA = FillSourceA(key);
+                DataTable dtA = FillDataset(ConnA, QueryA, CmbProviderA, txtNonQueryA, txtTopFilterA, PreviewA, txtLastRunA, txtDurationA, txtRowsA, txtColumnsA, key);
                 DataTable dtB = null;
                 DataTable diff;
                 DataTable percent = new DataTable("DiffRowsAtoBPercent");
@@ -37,8 +36,7 @@ namespace DatasetCompare
                 {
                     dtB = FillSourceB();
                     diff = CompareAtoB(dtA, dtB, joins, percent);
-                    int failures = Convert.ToInt32(txtDiff.Text) + Convert.ToInt32(txtAonly.Text) + Convert.ToInt32(txtBonly.Text);
-                    TestResult = failures > 0 ? 1 : 0;
+                    TestResult = Convert.ToInt32(txtIncempatibleRows.Text) > 0 ? 1 : 0;
                     ResultMessage = "<font size=2px>" + (TestResult == 1 ? "The test failed!" : "Test finished Successfully!") + "</font><br><font size=1px>Pass OK: " + txtSame.Text
                         + ", Different: " + txtDiff.Text + ", Exists only in A: " + txtAonly.Text + ", Exists only in B: " + txtBonly.Text + ".</font>";
                 }
@@ -75,32 +73,6 @@ namespace DatasetCompare
             DataTable copy = table.Copy();
             copy.TableName = type.ToString();
             log.Tables.Add(copy);
-        }
-
-        /// <summary>Fills dataset A as FillQaueryBConnectionA fills B: the top filter's rows go to PreviewA.</summary>
-        private DataTable FillSourceA(int key)
-        {
-            SsasOlapCompare Sol = new SsasOlapCompare();
-            txtLastRunA.Text = DateTime.Now.ToString();
-            DateTime start = DateTime.Now;
-            PreviewA.DataSource = null;
-            if (txtNonQueryA.Enabled)
-            {
-                Sol.ClearCache(ConnA.Text, txtNonQueryA.Text);
-            }
-            DataTable dtA = Sol.FillGeneralDataset(QueryA.Text, ConnA.Text, CmbProviderA.SelectedItem.ToString(), key);
-            dtA.TableName = "DatasetA";
-            DataTable preview = dtA.Clone();
-            int top = Convert.ToInt32(txtTopFilterA.Text);
-            for (int i = 0; i < dtA.Rows.Count && i < top; i++)
-            {
-                preview.ImportRow(dtA.Rows[i]);
-            }
-            PreviewA.DataSource = preview;
-            txtDurationA.Text = ((DateTime.Now - start).TotalMilliseconds / 1000.0).ToString();
-            txtRowsA.Text = dtA.Rows.Count.ToString();
-            txtColumnsA.Text = dtA.Columns.Count.ToString();
-            return dtA;
         }
 
         /// <summary>

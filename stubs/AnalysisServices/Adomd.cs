@@ -24,7 +24,6 @@ namespace Microsoft.AnalysisServices.AdomdClient
     {
         public string Name { get; internal set; }
         public CubeType Type { get; internal set; }
-        public override string ToString() { return Name; }
     }
 
     public sealed class CubeCollection : IEnumerable<CubeDef>

@@ -1,12 +1,11 @@
 // Stand-in for Analysis Services and its management library (AMO, Microsoft.AnalysisServices): only the
 // members the parts call. A server is a folder named by the connection's Data Source under a root folder
-// (appSetting AnalysisServicesRoot, else environment variable ANALYSIS_SERVICES_ROOT, else "AnalysisServices"
-// beside the exe); a database is one XML file in it (see README). Update() writes the file back; processing
-// marks objects processed and raises session trace events; Execute runs XMLA Process/ClearCache/Alter.
+// (environment variable ANALYSIS_SERVICES_ROOT, else "AnalysisServices" beside the exe); a database is one
+// XML file in it (see README). Update() writes the file back; processing marks objects processed and raises
+// session trace events; Execute runs XMLA Process/ClearCache/Alter.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -62,7 +61,7 @@ namespace Microsoft.AnalysisServices
         internal readonly ModelComponent parent;
         internal ModelComponentCollection(ModelComponent parent) { this.parent = parent; }
         public T Find(string key) { return Items.FirstOrDefault(o => string.Equals(o.Key, key, StringComparison.OrdinalIgnoreCase)); }
-        public bool Contains(string key) { return Find(key) != null; }
+        internal bool Contains(string key) { return Find(key) != null; }
         public new T Add(T item) { base.Add(item); return item; }
         protected override void InsertItem(int index, T item)
         {
@@ -83,9 +82,8 @@ namespace Microsoft.AnalysisServices
             if (o == null) throw new AmoException("Cannot find the " + typeof(T).Name + " with the name '" + name + "'.");
             return o;
         }
-        public string GetNewID(string name) { string id = name; for (int i = 1; Contains(id); i++) id = name + " " + i; return id; }
-        public T Add(string name) { return Add(name, GetNewID(name)); }
-        public T Add(string name, string id) { T o = new T(); o.Name = name; o.ID = id; return Add(o); }
+        string GetNewID(string name) { string id = name; for (int i = 1; Contains(id); i++) id = name + " " + i; return id; }
+        public T Add(string name) { T o = new T(); o.Name = name; o.ID = GetNewID(name); return Add(o); }
     }
 
     public class PermissionCollection<T> : NamedComponentCollection<T> where T : Permission, new()
@@ -110,13 +108,12 @@ namespace Microsoft.AnalysisServices
     public class RoleCollection : NamedComponentCollection<Role>
     {
         internal RoleCollection(ModelComponent p) : base(p) { }
-        public new void Remove(Role item) { Remove(item, true); }
-        /// <summary>Removes the role; with cleanUpReferences also the database's permissions that name it.</summary>
-        public void Remove(Role item, bool cleanUpReferences)
+        /// <summary>Removes the role and the database's permissions that name it.</summary>
+        public new void Remove(Role item)
         {
             Database db = item.OwnerDb;
             base.Remove(item);
-            if (!cleanUpReferences || db == null) return;
+            if (db == null) return;
             IEnumerable<IEnumerable<Permission>> lists = new IEnumerable<Permission>[] { db.DatabasePermissions }
                 .Concat(db.Cubes.Select(c => (IEnumerable<Permission>)c.CubePermissions))
                 .Concat(db.Dimensions.Select(d => (IEnumerable<Permission>)d.DimensionPermissions))
@@ -139,8 +136,7 @@ namespace Microsoft.AnalysisServices
         {
             get
             {
-                string r = ConfigurationManager.AppSettings["AnalysisServicesRoot"];
-                if (string.IsNullOrEmpty(r)) r = Environment.GetEnvironmentVariable("ANALYSIS_SERVICES_ROOT");
+                string r = Environment.GetEnvironmentVariable("ANALYSIS_SERVICES_ROOT");
                 return string.IsNullOrEmpty(r) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AnalysisServices") : r;
             }
         }
@@ -323,10 +319,10 @@ namespace Microsoft.AnalysisServices
     public class SessionTrace
     {
         public event TraceEventHandler OnEvent;
-        public bool IsStarted { get; private set; }
-        public void Start() { IsStarted = true; }
-        public void Stop() { IsStarted = false; }
-        internal void Raise(TraceEventArgs e) { if (IsStarted && OnEvent != null) OnEvent(this, e); }
+        bool started;
+        public void Start() { started = true; }
+        public void Stop() { started = false; }
+        internal void Raise(TraceEventArgs e) { if (started && OnEvent != null) OnEvent(this, e); }
     }
 
     public class TraceEventArgs : EventArgs

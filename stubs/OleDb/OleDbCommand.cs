@@ -15,7 +15,6 @@ namespace System.Data.OleDb
     {
         readonly OleDbParameterCollection parameters = new OleDbParameterCollection();
 
-        public OleDbCommand() { }
         public OleDbCommand(string cmdText, OleDbConnection connection) { CommandText = cmdText; Connection = connection; }
 
         public override string CommandText { get; set; } = "";
@@ -141,7 +140,6 @@ namespace System.Data.OleDb
 
         public OleDbParameter Add(OleDbParameter value) { List.Add(value); return value; }
         public OleDbParameter AddWithValue(string parameterName, object value) => Add(new OleDbParameter(parameterName, value));
-        public new OleDbParameter this[int index] => List[index];
 
         public override int Add(object value) { List.Add((OleDbParameter)value); return List.Count - 1; }
         public override void AddRange(Array values) { foreach (object v in values) Add(v); }

@@ -88,8 +88,7 @@ namespace System.Data.OleDb
             return Workbook.TablesSchema(restrictions);
         }
 
-        public new OleDbCommand CreateCommand() => new OleDbCommand("", this);
-        protected override DbCommand CreateDbCommand() => CreateCommand();
+        protected override DbCommand CreateDbCommand() => new OleDbCommand("", this);
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => throw new NotSupportedException();
         public override void ChangeDatabase(string databaseName) => Inner.ChangeDatabase(databaseName);
     }

@@ -32,7 +32,7 @@ public sealed class Engine
     public void Init(string database, string scriptPath)
     {
         if (File.Exists(Path.Combine(folder, database + ".sqlite"))) return;
-        using var s = Open(database);
+        var s = Open(database);
         foreach (var batch in Regex.Split(File.ReadAllText(scriptPath), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             if (batch.Trim().Length > 0) s.Execute(batch, new List<Param>());
     }
@@ -72,10 +72,10 @@ sealed class Db
     }
 }
 
-public sealed class Session : IDisposable
+public sealed class Session
 {
     readonly Engine engine;
-    public string Database { get; set; }
+    public readonly string Database;
     internal Session(Engine e, string database) { engine = e; Database = database; }
 
     // One batch; parameters from sp_executesql (names with '@').
@@ -139,6 +139,4 @@ public sealed class Session : IDisposable
                 tx.Commit();
             });
     }
-
-    public void Dispose() { }
 }

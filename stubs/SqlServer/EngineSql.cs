@@ -353,16 +353,12 @@ sealed class Ctx
         return ty switch { "int" or "bigint" or "bit" => Sql.Convert(v, "bigint"), "datetime" => Sql.ToDate(v), "nvarchar" => Sql.Text(v), "float" or "decimal" => Sql.Convert(v, "float"), _ => v };
     }
 
-    object Eval(int p, int e)
-    {
-        object v = null;
-        Read("SELECT " + Tr(p, e), r => { if (r.Read()) v = r.IsDBNull(0) ? null : r.GetValue(0); });
-        return v;
-    }
+    object Eval(int p, int e) => Scalar("SELECT " + Tr(p, e));
 
-    bool Cond(int p, int e) => System.Convert.ToInt64(Eval2("SELECT CASE WHEN " + Tr(p, e) + " THEN 1 ELSE 0 END")) == 1;
+    bool Cond(int p, int e) => System.Convert.ToInt64(Scalar("SELECT CASE WHEN " + Tr(p, e) + " THEN 1 ELSE 0 END")) == 1;
 
-    object Eval2(string sql) { object v = null; Read(sql, r => { if (r.Read()) v = r.GetValue(0); }); return v; }
+    // The first value of the first row; null when there is none or it is NULL.
+    object Scalar(string sql) { object v = null; Read(sql, r => { if (r.Read() && !r.IsDBNull(0)) v = r.GetValue(0); }); return v; }
 
     // SELECT @a = x, @b = y FROM ...: the variables take the last row's values.
     void AssignSelect(int p, int e)
@@ -589,13 +585,13 @@ sealed class Ctx
         {
             var t = T[i];
             if (t.Kw("IDENTITY")) { identity = true; if (T[i + 1].Is("(")) i = Close(i + 1); }
-            else if (t.Kw("PRIMARY") && T[i + 1].Kw("KEY")) { if (!identity) rest.Add("PRIMARY KEY"); i++; }
+            else if (t.Kw("PRIMARY") && T[i + 1].Kw("KEY")) { rest.Add("PRIMARY KEY"); i++; }
             else if (t.Kw("DEFAULT")) { int x = T[i + 1].Is("(") ? Close(i + 1) + 1 : i + 2; rest.Add("DEFAULT (" + Tr(i + 1, x) + ")"); i = x - 1; }
             else if (t.Kw("COLLATE")) i++;
             else if (!t.Kw("CLUSTERED", "NONCLUSTERED")) rest.Add(t.Sqlite);
         }
         if (identity) return col + " INTEGER PRIMARY KEY AUTOINCREMENT";
-        return col + " " + mapped + (rest.Count > 0 ? " " + string.Join(" ", rest.Where(r => r != "PRIMARY KEY" || !identity)) : "");
+        return col + " " + mapped + (rest.Count > 0 ? " " + string.Join(" ", rest) : "");
     }
 
     void Drop(int p, int e)
@@ -607,7 +603,7 @@ sealed class Ctx
             while (T[q + 1].Is(".")) q += 2;
             string name = T[q].V;
             var kind = what == "VIEW" ? "view" : "table";
-            if (Eval2("SELECT count(*) FROM sqlite_master WHERE type = '" + kind + "' AND name = '" + name.Replace("'", "''") + "' COLLATE NOCASE") is 0L)
+            if (Scalar("SELECT count(*) FROM sqlite_master WHERE type = '" + kind + "' AND name = '" + name.Replace("'", "''") + "' COLLATE NOCASE") is 0L)
                 throw new SqlError("Cannot drop the " + kind + " '" + name + "', because it does not exist or you do not have permission.", 3701);
             db.Run("DROP " + kind.ToUpperInvariant() + " \"" + name.Replace("\"", "\"\"") + "\"");
         }

@@ -14,7 +14,7 @@ sealed class TdsConnection(Engine engine, TcpClient client)
     readonly MemoryStream output = new();
     BinaryWriter w;
     Session session;
-    string loginDatabase, bulkTable;
+    string bulkTable;
     int packetSize = 4096, lastDone = -1;
     byte packetId;
 
@@ -24,12 +24,11 @@ sealed class TdsConnection(Engine engine, TcpClient client)
         client.NoDelay = true;
         try
         {
-            for (var (type, status, data) = Read(); data != null; (type, status, data) = Read())
+            for (var (type, data) = Read(); data != null; (type, data) = Read())
             {
                 byte doneToken = type == 3 ? (byte)0xFE : (byte)0xFD;
                 try
                 {
-                    if ((status & 0x18) != 0 && session != null && session.Database != loginDatabase) session.Database = loginDatabase; // pooled connection reset
                     Handle(type, data);
                 }
                 catch (Exception e)
@@ -49,23 +48,21 @@ sealed class TdsConnection(Engine engine, TcpClient client)
             }
         }
         catch (Exception e) { if (Trace) Console.Error.WriteLine("CLOSED " + e.Message); }
-        finally { session?.Dispose(); client.Dispose(); }
+        finally { client.Dispose(); }
     }
 
-    (int, int, byte[]) Read()
+    (int, byte[]) Read()
     {
         var ms = new MemoryStream();
         var h = new byte[8];
-        int type, status, flags = 0;
         do
         {
-            if (!ReadExact(h)) return (0, 0, null);
-            type = h[0]; status = h[1]; flags |= status;
+            if (!ReadExact(h)) return (0, null);
             var body = new byte[(h[2] << 8 | h[3]) - 8];
-            if (!ReadExact(body)) return (0, 0, null);
+            if (!ReadExact(body)) return (0, null);
             ms.Write(body);
-        } while ((status & 1) == 0);
-        return (type, flags, ms.ToArray());
+        } while ((h[1] & 1) == 0);
+        return (h[0], ms.ToArray());
     }
 
     bool ReadExact(byte[] b)
@@ -120,9 +117,8 @@ sealed class TdsConnection(Engine engine, TcpClient client)
     {
         var r = new TdsReader(d, 68);
         int at = r.U16(), len = r.U16();
-        loginDatabase = len > 0 ? Encoding.Unicode.GetString(d, at, len * 2) : "master";
         int requested = BitConverter.ToInt32(d, 8);
-        session = engine.Open(loginDatabase);
+        session = engine.Open(len > 0 ? Encoding.Unicode.GetString(d, at, len * 2) : "master");
         EnvChange(1, session.Database, "master");
         EnvChange(2, "us_english", "");
         w.Write((byte)0xE3); w.Write((ushort)8); w.Write((byte)7); w.Write((byte)5); w.Write(TdsTypes.Collation); w.Write((byte)0);
@@ -167,7 +163,6 @@ sealed class TdsConnection(Engine engine, TcpClient client)
     void Batch(string sql)
     {
         if (Trace) Console.Error.WriteLine("BATCH " + sql);
-        string db = session.Database;
         var m = Regex.Match(sql, @"^\s*select @@trancount;\s*SET FMTONLY ON select \* from (.+?)\s+SET FMTONLY OFF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         Match ib;
         List<Result> results;
@@ -192,7 +187,6 @@ sealed class TdsConnection(Engine engine, TcpClient client)
             results = [];
         }
         else results = session.Execute(sql, []);
-        if (session.Database != db) EnvChange(1, session.Database, db);
         Results(results, 0xFD);
         if (lastDone < 0) Done(0xFD, 0, 0, 0);
         else output.GetBuffer()[lastDone] &= 0xFE; // the last DONE ends the response
@@ -215,14 +209,12 @@ sealed class TdsConnection(Engine engine, TcpClient client)
             }
             if (Trace) Console.Error.WriteLine($"RPC {name ?? procId.ToString()} " + string.Join(", ", ps.Select(p => $"{p.Name}={p.Value}")));
             List<Result> results;
-            string db = session.Database;
             if (procId == 10 || string.Equals(name, "sp_executesql", StringComparison.OrdinalIgnoreCase))
                 results = session.Execute((string)ps[0].Value, ps.Skip(2).ToList());
             else if (name == null)
                 throw new SqlError($"RPC procedure id {procId} is not supported");
             else
                 results = session.ExecuteProcedure(name, ps);
-            if (session.Database != db) EnvChange(1, session.Database, db);
             Results(results, 0xFF);
             w.Write((byte)0x79); w.Write(results.LastOrDefault(x => x.ReturnStatus != null)?.ReturnStatus ?? 0);
             if (r.More) r.U8(); // batch separator before the next RPC

@@ -89,6 +89,12 @@ namespace QualityGates.Tests
             }
         }
 
+        // An object's attribute as SP_App_SetObject_Attribute saves it; null when the object has none of that name.
+        public string Attribute(int key, string name)
+        {
+            return Scalar("SELECT ObjectAttrValue FROM ObjectAttributes WHERE ObjectKey = @k AND ObjectAttrName = @n", ("@k", key), ("@n", name))?.ToString();
+        }
+
         public void Dispose()
         {
             try { if (!process.HasExited) { process.Kill(); process.WaitForExit(5000); } } catch (InvalidOperationException) { }

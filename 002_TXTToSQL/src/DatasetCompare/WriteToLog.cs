@@ -31,7 +31,10 @@ namespace DatasetCompare
         }
 
         // TXTToSQL names its arguments: the same four values as above, with no object key.
-        public void AddRowToLog(string subject, string status, string source, string description) { AddRowToLog(subject, status, source, description, -1); }
+        public void AddRowToLog(string subject, string status, string source, string description)
+        {
+            AddRowToLog(subject, status, source, description, -1);
+        }
 
         public void AddRowToLog(string username, string logevent, string EventStatus, string EventDesc, int ObjectKey,int LogLevel)
         {

@@ -183,10 +183,11 @@ namespace Olap_Manager
                     JobInfo.ProcessedPartitions = 0;
                     foreach (DataRow Row in ParametersTable.Rows)
                     {
-                        Partition oPartition = oMyPartition.oMG.Partitions.FindByName(PartitionName(Row));
+                        string Name = PartitionName(Row);
+                        Partition oPartition = oMyPartition.oMG.Partitions.FindByName(Name);
                         if (oPartition == null)
                         {
-                            Repository.AddRowToLog("OM_Executer", "OnWarning", "Process Partitions", "Partition " + PartitionName(Row) + " was not found", ObjectKey, JobInfo.JobInstanceID);
+                            Repository.AddRowToLog("OM_Executer", "OnWarning", "Process Partitions", "Partition " + Name + " was not found", ObjectKey, JobInfo.JobInstanceID);
                             continue;
                         }
                         string Xmla = FillTemplate(IncrementalProcess ? IncrementalXmlaDetails : XmlaDetails, Row).Replace("{DatabaseID}", oMyPartition.DatabaseID).Replace("{CubeID}", oMyPartition.CubeID).Replace("{MeasureGroupID}", oMyPartition.MeasureGroupID).Replace("{PartitionID}", oPartition.ID);
