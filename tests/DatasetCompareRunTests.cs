@@ -55,6 +55,7 @@ namespace QualityGates.Tests
     }
 
     // DatasetCompare (006): the batch run of a stored test, and the compare's rules through the form's own code.
+    [Collection("DatasetCompare forms")] // Mono builds its file dialogs' shared folder list unlocked: one form at a time.
     public class DatasetCompareRunTests : DatasetCompareTestBase, IClassFixture<DatasetCompareRepository>
     {
         public DatasetCompareRunTests(DatasetCompareRepository repository) : base(repository) { }

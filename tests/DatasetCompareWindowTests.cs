@@ -10,6 +10,7 @@ using Xunit;
 namespace QualityGates.Tests
 {
     // DatasetCompare (006): the test-definition window, built in-process on the SQL Server stand-in.
+    [Collection("DatasetCompare forms")] // Mono builds its file dialogs' shared folder list unlocked: one form at a time.
     public class DatasetCompareWindowTests : DatasetCompareTestBase, IClassFixture<DatasetCompareRepository>
     {
         public DatasetCompareWindowTests(DatasetCompareRepository repository) : base(repository) { }
@@ -98,21 +99,25 @@ namespace QualityGates.Tests
         {
             using (var form = Window())
             {
+                // Fill B, on the Dataset B page of the shown window.
+                form.Show();
+                Field<TabControl>(form, "tabDatasets").SelectedTab = Field<TabPage>(form, "DSPageB");
+                Func<DataTable> fillB = () => { Field<Button>(form, "btnFillB").PerformClick(); return (DataTable)Field<DataGridView>(form, "PreviewB").DataSource; };
                 Field<Control>(form, "ConnA").Text = db.ConnectionString;
                 Field<Control>(form, "QueryB").Text = "select 1 as k union all select 2 union all select 3";
                 Field<Control>(form, "txtTopFilterB").Text = "2";
                 Field<ComboBox>(form, "CmbProviderA").SelectedIndex = 1;
                 Field<ComboBox>(form, "CmbProviderB").SelectedIndex = 1;
-                var all = (DataTable)Call(form, "FillSourceB");
-                Assert.Equal(3, all.Rows.Count);
-                Assert.Equal(2, ((DataTable)Field<DataGridView>(form, "PreviewB").DataSource).Rows.Count);
+                Assert.Equal(2, fillB().Rows.Count);
                 Assert.Equal(new[] { "3", "1" }, new[] { Text(form, "txtRowsB"), Text(form, "txtColumnsB") });
+                Assert.NotEqual("", Text(form, "txtLastRunB"));
 
                 // With a connection B, A's (here unreachable) is not used.
                 Field<Control>(form, "ConnA").Text = "Data Source=127.0.0.1,1;Connect Timeout=2;User ID=sa;Password=x;";
-                Assert.True(((DataTable)Call(form, "FillSourceB")).Columns.Contains("Error"));
+                Assert.True(fillB().Columns.Contains("Error"));
                 Field<Control>(form, "ConnB").Text = db.ConnectionString;
-                Assert.Equal(3, ((DataTable)Call(form, "FillSourceB")).Rows.Count);
+                Assert.Equal(2, fillB().Rows.Count);
+                Assert.Equal("3", Text(form, "txtRowsB"));
             }
         }
     }

@@ -59,23 +59,33 @@ namespace QualityGates.Tests
         {
             SetAttribute(db, key, "value", new XElement("array", shapes).ToString());
             result = Programs.Run(folder, "ExecutionFlowExe.exe", key.ToString());
-            return XElement.Parse(db.Attribute(key, "value")).Elements().ToDictionary(s => s.Element("id").Value, s => s.Element("fillColor").Value);
+            return Colours(key);
         }
+
+        Dictionary<string, string> Colours(int key) =>
+            XElement.Parse(db.Attribute(key, "value")).Elements().ToDictionary(s => s.Element("id").Value, s => s.Element("fillColor").Value);
 
         const string TwoRows = "SELECT n FROM FlowRows";
 
         [Fact]
         public void PassingStartShapeRunsItsSuccessAndCompletionShapes()
         {
+            // Each shape's query adds its id to FlowRuns. D follows both start shapes A and E on completion,
+            // so it runs once, after both. The stored flow runs a second time from the colours the first saved.
+            db.Execute("CREATE TABLE FlowRuns (n int IDENTITY(1,1), id varchar(10))");
+            Func<string, string> ran = id => "INSERT INTO FlowRuns (id) VALUES ('" + id + "'); " + TwoRows;
             int key = NewObject(db, "Execution Flow");
             var colours = RunFlow(key, out var result,
-                Shape("A", TwoRows, "Greater", 2, Link("B"), Link("C"), Link("D")), Shape("B", TwoRows, "Lower", 1),
-                Shape("C", TwoRows, "Greater", 5), Shape("D", TwoRows, "Equal", 5));
+                Shape("A", ran("A"), "Greater", 2, Link("B"), Link("C"), Link("D")), Shape("B", ran("B"), "Lower", 1),
+                Shape("C", ran("C"), "Greater", 5), Shape("D", ran("D"), "Equal", 5), Shape("E", ran("E"), "Greater", 2, onCompletion: Link("D")));
+            var second = Programs.Run(folder, "ExecutionFlowExe.exe", key.ToString());
 
-            Assert.Equal(new[] { "green", "green", "white", "green" }, new[] { "A", "B", "C", "D" }.Select(id => colours[id]));
+            Assert.Equal(new[] { "green", "green", "white", "green", "green" }, new[] { "A", "B", "C", "D", "E" }.Select(id => colours[id]));
+            Assert.Equal(colours, Colours(key));
+            Assert.Equal("ABEDABED", string.Concat(db.Query("SELECT id FROM FlowRuns ORDER BY n").Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
             Assert.Equal("0", db.Attribute(key, "TestFailed"));
             Assert.Equal("0", db.Scalar("SELECT TestFailed FROM QualityGatesLog WHERE ObjectKey = @key", ("@key", key)));
-            Assert.Equal(0, result.ExitCode);
+            Assert.Equal(new[] { 0, 0 }, new[] { result.ExitCode, second.ExitCode });
         }
 
         [Fact]

@@ -23,6 +23,8 @@ namespace WindowsFormsApplication3
                 .Where(link => link != "")
                 .SelectMany(link => JObject.Parse(link)["items"].Select(item => item["name"].Value<string>()))
                 .ToList();
+            foreach (XElement shape in shapes.Descendants("XML_Serializer_Tag"))
+                shape.SetElementValue("fillColor", "white");
             foreach (XElement shape in shapes.Descendants("XML_Serializer_Tag").Where(shape => !namedShapes.Contains(shape.Element("id").Value)).ToList())
                 flow.executeShape(shape, shapes);
 

@@ -97,6 +97,7 @@ namespace DatasetCompare
             this.CmbProviderA.SelectedIndexChanged += new System.EventHandler(this.CmbProviderA_SelectedIndexChanged);
             this.chkLoadLastADataset.CheckedChanged += new System.EventHandler(this.chkLoadLastADataset_CheckedChanged);
             this.btnFillLastAlog.Click += new System.EventHandler(this.btnFillLastAlog_Click);
+            this.btnFillB.Click += new System.EventHandler(this.btnFillLastAlog_Click);
             // compare settings and counters
             Place(this, this.groupBox2, "Compare", 640, 85, 630, 425);
             Field(this.groupBox2, this.txtSame, "Pass OK", 10, 20, 80);
