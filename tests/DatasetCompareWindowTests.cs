@@ -120,5 +120,57 @@ namespace QualityGates.Tests
                 Assert.Equal("3", Text(form, "txtRowsB"));
             }
         }
+
+        // History reads the repository from the program's settings, so the window runs in a domain whose config names the stand-in.
+        [Fact]
+        public void HistoryButtonListsTheRunsOfTheOpenTestNewestFirst()
+        {
+            string name = "History " + Guid.NewGuid().ToString("N");
+            int test = NewObject(name, "Compare Tables", (-1, "value", Settings.Replace("#A#", "-1").Replace("#B#", "-1")));
+            db.Execute("insert into QualityGatesLog (ObjectKey, LastRun, TestFailed) values (@k, getdate(), '1')", ("@k", test));
+            db.Execute("insert into QualityGatesLog (ObjectKey, LastRun, TestFailed) values (@k, getdate(), '0')", ("@k", test));
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"RepConnectionString\" value=\"" + db.ConnectionString + "\"/></appSettings></configuration>");
+            var domain = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                var window = (HistoryWindow)domain.CreateInstanceAndUnwrap(typeof(HistoryWindow).Assembly.FullName, typeof(HistoryWindow).FullName);
+                string file = Path.Combine(Path.GetTempPath(), name + ".qat");
+                Assert.Equal(new[] { "History: " + file, "0", "1" }, window.ClickHistory(test, file));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(config);
+            }
+        }
+    }
+
+    // The window on a stored test whose file is open (its caption), as after File > Open; History pressed, the history window's caption and TestFailed column.
+    public class HistoryWindow : MarshalByRefObject
+    {
+        public string[] ClickHistory(int test, string file)
+        {
+            var shown = new List<string>();
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                timer.Stop();
+                foreach (var history in Application.OpenForms.OfType<QGExecuter.TestHistory>().ToList())
+                {
+                    shown.Add(history.Text);
+                    shown.AddRange(history.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => r.Cells["TestFailed"].Value.ToString()));
+                    history.Close();
+                }
+            };
+            using (var form = new QualityGateDefinitionForm(new[] { test.ToString(), "UI", "3" }))
+            {
+                form.Text = file;
+                form.Show();
+                timer.Start();
+                ((Button)form.Controls.Find("btnTestHistory", true).Single()).PerformClick();
+            }
+            return shown.ToArray();
+        }
     }
 }

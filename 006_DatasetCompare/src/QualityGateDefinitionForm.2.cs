@@ -384,6 +384,7 @@ namespace DatasetCompare
 
         private void btnTestHistory_Click(object sender, EventArgs e)
         {
+            showHistoryToolStripMenuItem_Click(sender, e);
         }
 
         private void DSPageB_Click(object sender, EventArgs e)
