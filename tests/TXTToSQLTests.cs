@@ -14,18 +14,18 @@ namespace QualityGates.Tests
         readonly SqlServerStandIn db;
         public TXTToSQLTests(SpreadSheetRepository repository) { db = repository.Db; Book = repository.Book; }
 
-        // Runs TXTToSQL as its callers do: spaces as SpaceReplace, the target as an OLE DB connection string.
-        internal static void Load(SqlServerStandIn db, string sheet, string path, string table, int key, string autotype = "false", string template = "false", string statistics = "false")
+        // Runs TXTToSQL as its callers do: spaces as SpaceReplace, the target (database catalog) as an OLE DB connection string.
+        internal static void Load(SqlServerStandIn db, string sheet, string path, string table, int key, string autotype = "false", string template = "false", string statistics = "false", string catalog = "QualityGates")
         {
             string folder = Programs.Prepare("TXTToSQL", SpreadSheetRepository.Config(db));
             Programs.Run(folder, "TXTToSQL.exe", sheet.Replace(" ", "SpaceReplace"), Path.GetDirectoryName(path).Replace(" ", "SpaceReplace"), Path.GetFileName(path).Replace(" ", "SpaceReplace"),
-                "dbo", table, ("Provider=SQLOLEDB.1;" + db.ConnectionString).Replace(" ", "SpaceReplace"), autotype, template, statistics, key.ToString());
+                "dbo", table, ("Provider=SQLOLEDB.1;" + db.ConnectionString.Replace("Catalog=QualityGates;", "Catalog=" + catalog + ";")).Replace(" ", "SpaceReplace"), autotype, template, statistics, key.ToString());
         }
 
-        void Load(string table, int key, string autotype = "false", string template = "false", string statistics = "false", string path = null)
+        void Load(string table, int key, string autotype = "false", string template = "false", string statistics = "false", string path = null, string catalog = "QualityGates")
         {
             db.Execute("exec SP_App_SetObject_Attribute @k, 'sheetnames', @v", ("@k", key), ("@v", SheetNames));
-            Load(db, "Sheet1", path ?? Book, table, key, autotype, template, statistics);
+            Load(db, "Sheet1", path ?? Book, table, key, autotype, template, statistics, catalog);
         }
 
         DataTable Table(string table) => db.Query("SELECT * FROM dbo." + table + " ORDER BY Name");
@@ -69,6 +69,16 @@ namespace QualityGates.Tests
             Assert.Single(t.Rows);
             Assert.Equal(Path.GetFileName(Book), t.Rows[0]["FileName"]);
             Assert.Equal("2", t.Rows[0]["CountRows"].ToString());
+        }
+
+        // The target database holds no repository procedures; the result, loaded or failed, goes to the repository.
+        [Theory]
+        [InlineData(5007, "Two Sheets.xlsx", "Fail:'0'")]
+        [InlineData(5008, "nothere.xlsx", "Fail:'1'")]
+        public void ResultIsSavedInTheRepositoryWhenTheTargetIsAnotherDatabase(int key, string file, string fail)
+        {
+            Load("T_Other", key, path: Path.Combine(Path.GetDirectoryName(Book), file), catalog: "Staging");
+            Assert.Contains(fail, db.Attribute(key, "ExcelToSQLResult"));
         }
 
         [Theory]

@@ -38,9 +38,9 @@ namespace TXTToSQL
         public bool IsExistsTable(string tableOwner, string tableName,string connectionString)
         {
            
-            // Starts at 1, so if the query fails the method still reports that the table exists.
+            // Starts at 0, so if the query fails the method reports that the table is absent.
             // The exception is logged only as an information row.
-            int count = 1;
+            int count = 0;
             // Checks for type 'U' (user tables), so a view or other object with the same name
             // counts as absent.
             string commandText = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[" + EscapeObjectName(tableOwner) + "].[" + EscapeObjectName(tableName) + "]') AND type in (N'U')) SELECT 1 ELSE SELECT 0";
@@ -56,7 +56,7 @@ namespace TXTToSQL
             catch (Exception ex)
             {
                 WriteToLog wlog = new WriteToLog();
-                wlog.AddRowToLog("XLSToSQL", "OnInformation", "Start", "IsExistsTable", -1);
+                wlog.AddRowToLog("XLSToSQL", "OnInformation", "Start", "IsExistsTable " + ex.Message, -1);
             }
             finally
             {
@@ -102,20 +102,21 @@ namespace TXTToSQL
             switch (type.ToString())
             {
                 case "System.String":
-                    // A size of -1 becomes 255. Sizes above 8000 become MAX, even though NVARCHAR
-                    // allows at most 4000 characters before MAX. For example, 5000 produces
-                    // NVARCHAR(5000), which SQL Server rejects.
-                    return "NVARCHAR(" + ((columnSize == -1) ? "255" : ((columnSize > 8000) ? "MAX" : columnSize.ToString())) + ")";
+                    // A size of -1 becomes 255. Sizes above 4000, the most NVARCHAR allows before
+                    // MAX, become MAX. For example, 5000 produces NVARCHAR(MAX).
+                    return "NVARCHAR(" + ((columnSize == -1) ? "255" : ((columnSize > 4000) ? "MAX" : columnSize.ToString())) + ")";
 
                 case "System.Decimal":
                     // Any decimal with a fractional scale becomes FLOAT. Whole numbers with
-                    // precision 11 or more become BIGINT, and 10 or less become INT. For example,
-                    // precision 12 with scale 0 gives BIGINT.
+                    // precision 19 or more become DECIMAL(38,0), 10 to 18 BIGINT, and 9 or less
+                    // INT. For example, precision 12 with scale 0 gives BIGINT.
                     if (numericScale > 0)
                         return "FLOAT";
                     else
                     {
-                        if (numericPrecision > 10)
+                        if (numericPrecision > 18)
+                            return "DECIMAL(38,0)";
+                        if (numericPrecision > 9)
                             return "BIGINT";
                         else
                             return "INT";
@@ -220,8 +221,8 @@ namespace TXTToSQL
                 catch (Exception ex)
                 {
                     WriteToLog wlog = new WriteToLog();
-                    // The real exception text is logged here, unlike the check and drop helpers,
-                    // which log only a fixed label.
+                    // The real exception text is logged here, unlike the drop helper, which logs
+                    // only a fixed label.
                     wlog.AddRowToLog("XLSToSQL", "OnError", "Start", ex.Message, -1);
                     return false;
                 }

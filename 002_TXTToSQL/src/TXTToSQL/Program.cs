@@ -65,16 +65,15 @@ namespace TXTToSQL
             if ((ExternalParams.Length > 8) && (ExternalParams[8] != null)) ExcelgetStatisticsInsteadData = ExternalParams[8];
 
             Int32 SheetKey = -1;
-            // ExternalParams[9] is used unchecked for null; if TryParse fails SheetKey becomes 0,
-            // not -1.
-            if (ExternalParams.Length > 9) Int32.TryParse(ExternalParams[9].ToString(), out SheetKey);
+            // ExternalParams[9] is used unchecked for null; if TryParse fails SheetKey stays -1.
+            if ((ExternalParams.Length > 9) && !Int32.TryParse(ExternalParams[9].ToString(), out SheetKey)) SheetKey = -1;
 
 
 
             // Rebuilds the connection string without Provider and Auto Translate, which
             // SqlConnection rejects, and builds a copy with password or pwd values masked for
-            // logging. Each pair is split on '=', so a value containing '=' is cut at its first
-            // '=' and a segment without '=' throws here, outside the try block.
+            // logging. Each pair is split at its first '=', so a value may contain '='; a segment
+            // without '=' throws here, outside the try block.
             string[] words = connectionString.Split(';');
             connectionString = "";
             string maskedConnectionString = "";
@@ -82,7 +81,7 @@ namespace TXTToSQL
             {
                 if (word != "")
                 {
-                    string[] Attributes = word.Split('=');
+                    string[] Attributes = word.Split(new char[] { '=' }, 2);
                     if ((Attributes[0] != "Provider") && (Attributes[0] != "Auto Translate"))
                     {
                         connectionString = connectionString + Attributes[0] + "=" + Attributes[1] + ";";
@@ -242,8 +241,8 @@ namespace TXTToSQL
                 ds.Tables.Clear();
                 ds.Tables.Add(XLTemplateTable);
 
-                SqlConnection TemplateConnection2 = new SqlConnection(connectionString);
-                SqlBulkCopy bulk_copy = new SqlBulkCopy(TemplateConnection2);
+                using SqlConnection TemplateConnection2 = new SqlConnection(connectionString);
+                using SqlBulkCopy bulk_copy = new SqlBulkCopy(TemplateConnection2);
                 bulk_copy.DestinationTableName = "[" + txtOwner + "].[" + txtTableName + "]";
                 TemplateConnection2.Open();
 
@@ -262,9 +261,9 @@ namespace TXTToSQL
                 // Success is recorded as a one-element array with Fail '0'; the table name was
                 // quote-doubled earlier, so it does not break the single-quoted value.
                 string result = @"[{LastRefresh:'" + ts + "',Message:'" + txtTableName + "',Fail:'" + "0" + "'}]";
-                // The result is saved with the target connection string, not
-                // RepositoryConnectionString, so the procedure must exist in that database.
-                SaveObjectAttributeToRepository(SheetKey, "ExcelToSQLResult", result, connectionString);
+                // The result is saved in the repository, which holds the sheet key's attributes,
+                // not in the target database.
+                SaveObjectAttributeToRepository(SheetKey, "ExcelToSQLResult", result, RepositoryConnectionString);
 
                 TemplateConnection2.Close();
 
@@ -282,7 +281,7 @@ namespace TXTToSQL
                 string result = @"[{LastRefresh:'" + ts + "',Message:'" + ex.Message.Replace("'", "") + "' ,Fail:'1'}]";
                 // This save runs inside the catch and swallows its own errors, so a failed status
                 // save never stops the tool.
-                SaveObjectAttributeToRepository(SheetKey, "ExcelToSQLResult", result, connectionString);
+                SaveObjectAttributeToRepository(SheetKey, "ExcelToSQLResult", result, RepositoryConnectionString);
                 System.Console.WriteLine(ex.Message);
             }
         }
@@ -300,9 +299,9 @@ namespace TXTToSQL
                 StringBuilder sql = new StringBuilder();
                 sql.AppendLine(@"exec [SP_App_SetObject_Attribute]  @ObjectKey, @AttribueName, @AttribueValue");
 
-                SqlConnection connection = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection connection = new SqlConnection(RepositoryConnectionString);
                 connection.Open();
-                SqlCommand cmd = new SqlCommand(sql.ToString(), connection);
+                using SqlCommand cmd = new SqlCommand(sql.ToString(), connection);
                 cmd.Parameters.AddWithValue("@ObjectKey", ObjectKey);
                 cmd.Parameters.AddWithValue("@AttribueName", AttribueName);
                 cmd.Parameters.AddWithValue("@AttribueValue", AttribueValue);
