@@ -42,14 +42,15 @@ namespace RoleDeployment
 		{
 			ProgressLog.Add(DateTime.Now.ToShortTimeString().ToString() + ": Started");
 			ImpersonateUser impersonateUser = new ImpersonateUser();
-			// Impersonation only happens when the ImpersonateDomain setting is the literal "True",
-			// and that same setting value is also passed as the domain name.
+			// Impersonation only happens when the ImpersonateDomain setting is the literal "True";
+			// the domain name comes from the ImpersonateDomainName setting.
 			if (System.Configuration.ConfigurationSettings.AppSettings["ImpersonateDomain"] == "True")
 			{
 				impersonateUser = new ImpersonateUser();
-				impersonateUser.Impersonate(System.Configuration.ConfigurationSettings.AppSettings["ImpersonateDomain"], System.Configuration.ConfigurationSettings.AppSettings["ImpersonateUser"], System.Configuration.ConfigurationSettings.AppSettings["ImpersonatePassword"]);
+				impersonateUser.Impersonate(System.Configuration.ConfigurationSettings.AppSettings["ImpersonateDomainName"], System.Configuration.ConfigurationSettings.AppSettings["ImpersonateUser"], System.Configuration.ConfigurationSettings.AppSettings["ImpersonatePassword"]);
 
 			}
+			Microsoft.AnalysisServices.Server dest_svr = new Microsoft.AnalysisServices.Server();
 
 			try
 			{
@@ -76,7 +77,6 @@ namespace RoleDeployment
 				// from the SsasServerName and SsasCatalogName arguments, which are only used in
 				// log text.
 				ds = SQLData.FillDataset("dbo.SP_RolePlay_GetCatalogAttributes", System.Data.CommandType.StoredProcedure, cmdParms);
-				Microsoft.AnalysisServices.Server dest_svr = new Microsoft.AnalysisServices.Server();
 				Microsoft.AnalysisServices.Database dest_db = new Microsoft.AnalysisServices.Database();
 				dest_svr.Connect(ds.Tables[0].Rows[0]["ConnectionString"].ToString());
 				dest_db = dest_svr.Databases.GetByName((ds.Tables[0].Rows[0]["CatalogName"].ToString()));
@@ -310,7 +310,7 @@ namespace RoleDeployment
 
 				WriteToLog("DeployTitle Dll", "OnInformation", "DeployRole Ended", "Title '" + TitleName + "' was created successfully on SSAS Catalog: [" + SsasServerName.ToString() + "].[" + SsasCatalogName.ToString() + "] ;", TitleObjectKey);
 				Results.AppendLine("okay :-)");
-				// Impersonation is only undone on success; the catch path leaves it in place.
+				// Impersonation is undone here on success and in the catch below on failure.
 				if (System.Configuration.ConfigurationSettings.AppSettings["ImpersonateDomain"] == "True")
 				{
 					impersonateUser.Undo();
@@ -320,6 +320,14 @@ namespace RoleDeployment
 			catch (Exception e)
 			{
 				WriteToLog("DeployTitle Dll", "OnError", "Error", "Dll Failed to run." + e.Message, TitleObjectKey);
+				if (dest_svr.Connected)
+				{
+					dest_svr.Disconnect();
+				}
+				if (System.Configuration.ConfigurationSettings.AppSettings["ImpersonateDomain"] == "True")
+				{
+					impersonateUser.Undo();
+				}
 				return e.Message;
 			}
 		}
@@ -354,6 +362,7 @@ namespace RoleDeployment
 		/// </summary>
 		private void WriteToLog(string username, string logevent, string EventStatus, string EventDesc, int ObjectKey)
 		{
+			OleDbConnection Sqlcon = null;
 			try
 			{
 				StringBuilder oSqlcmd = new StringBuilder();
@@ -361,7 +370,7 @@ namespace RoleDeployment
 				// OleDb binds "?" markers by position, so the parameters must be added in the
 				// column order below; their names are ignored.
 				oSqlcmd.AppendLine("Values ( GETDATE(),'RolePlay', ?, ?, ?, ?, ?)");
-				OleDbConnection Sqlcon = new OleDbConnection(this.connectionString);
+				Sqlcon = new OleDbConnection(this.connectionString);
 				Sqlcon.Open();
 				OleDbCommand Sqlcommand = new OleDbCommand(oSqlcmd.ToString(), Sqlcon);
 				Sqlcommand.Parameters.AddWithValue("@Username", (object)username ?? DBNull.Value);
@@ -375,6 +384,13 @@ namespace RoleDeployment
 			catch (Exception WriteToLogException)
 			{
 				System.Console.Write(WriteToLogException.Message.ToString());
+			}
+			finally
+			{
+				if (Sqlcon != null)
+				{
+					Sqlcon.Close();
+				}
 			}
 		}
 	}

@@ -24,10 +24,16 @@ namespace RoleDeployment
 
 		private static IntPtr tokenHandle = new IntPtr(0);
 		private static WindowsImpersonationContext impersonatedUser;
+		private static WindowsIdentity impersonatedId;
 
 		[PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
 		public void Impersonate(string domainName, string userName, string password)
 		{
+			// An impersonation still in place is undone first, so its context and token are not lost.
+			if (impersonatedUser != null)
+			{
+				Undo();
+			}
 			tokenHandle = IntPtr.Zero;
 			// Logon type 2 is an interactive logon and provider 0 is the default provider. A
 			// failure is raised as a Win32Exception carrying the system error code.
@@ -37,8 +43,8 @@ namespace RoleDeployment
 				int ret = Marshal.GetLastWin32Error();
 				throw new System.ComponentModel.Win32Exception(ret);
 			}
-			WindowsIdentity newId = new WindowsIdentity(tokenHandle);
-			impersonatedUser = newId.Impersonate();
+			impersonatedId = new WindowsIdentity(tokenHandle);
+			impersonatedUser = impersonatedId.Impersonate();
 		}
 		/// <summary>
 		/// Must follow a successful Impersonate; otherwise impersonatedUser is null.
@@ -46,9 +52,12 @@ namespace RoleDeployment
 		public void Undo()
 		{
 			impersonatedUser.Undo();
+			impersonatedUser = null;
+			impersonatedId.Dispose();
 			if (tokenHandle != IntPtr.Zero)
 			{
 				CloseHandle(tokenHandle);
+				tokenHandle = IntPtr.Zero;
 			}
 		}
 
