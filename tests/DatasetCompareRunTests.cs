@@ -109,6 +109,16 @@ namespace QualityGates.Tests
                 Assert.True(0 == run.ExitCode, run.Output + run.Error);
                 Assert.Equal("3", Attr(test, "txtPassOK"));
                 Assert.Equal("1", Attr(test, "ResultChanged"));
+
+                // The mailed table keeps a data column named like x_id; the attached CSV quotes a value with a comma.
+                const string cityA = "select k, v, 'Paris, France' as city_id from RunA order by k";
+                SetAttr(test, -1, "value", Settings(("QG_ConnectionObjectKey_DatasetA", source.ToString()), ("QG_ConnectionObjectKey_DatasetB", source.ToString()),
+                    ("QG_GeneratedQuery_DatasetA", cityA), ("QG_GeneratedQuery_DatasetB", cityA.Replace("order", "where k < 3 order")),
+                    ("groupByGridStoreCheckSumHidden", "[{\"name\":\"k\"}]"), ("mailonfailure", "qa@example.com"), ("attachExel", "on"), ("adddataresult", "on")));
+                run = Programs.Run(folder, "DatasetCompare.exe", test.ToString(), "Application", "7");
+                Assert.True(1 == run.ExitCode, run.Output + run.Error);
+                Assert.Contains("<b>city id</b>", smtp.Data);
+                Assert.Contains(",1,10,\"Paris, France\"", File.ReadAllText(Path.Combine(folder, "Excel" + test + ".csv")));
             }
         }
 
@@ -260,11 +270,12 @@ namespace QualityGates.Tests
             }
         }
 
-        // A minimal SMTP server: accepts every command and keeps the RCPT TO addresses.
+        // A minimal SMTP server: accepts every command and keeps the RCPT TO addresses and the messages' text.
         sealed class SmtpSink : IDisposable
         {
             readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             public readonly List<string> Recipients = new List<string>();
+            public string Data = "";
             public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
             public SmtpSink()
@@ -292,7 +303,7 @@ namespace QualityGates.Tests
                                 if (command == "DATA")
                                 {
                                     writer.WriteLine("354 end with .");
-                                    while ((line = reader.ReadLine()) != null && line != ".") { }
+                                    while ((line = reader.ReadLine()) != null && line != ".") lock (Recipients) Data += line + "\n";
                                 }
                                 writer.WriteLine(command == "QUIT" ? "221 bye" : "250 ok");
                                 if (command == "QUIT") break;

@@ -20,7 +20,7 @@ namespace DatasetCompare
               
             if (con != string.Empty)
             {
-                AdomdConnection aConnection = new AdomdConnection(con);
+                using AdomdConnection aConnection = new AdomdConnection(con);
                 aConnection.Open();
                 Microsoft.AnalysisServices.AdomdClient.CubeCollection sCubes = aConnection.Cubes;
 

@@ -72,7 +72,7 @@ namespace DatasetCompare
                     // must stay in this order.
                     sqlComm.AppendLine("Values ( GETDATE(),'QualityGates', ?, ?, ?, ?, " + ObjectKey + ")");
 
-                    OleDbConnection conn = new OleDbConnection(RepositoryConnectionString);
+                    using OleDbConnection conn = new OleDbConnection(RepositoryConnectionString);
                     conn.Open();
                     OleDbCommand comm = new OleDbCommand(sqlComm.ToString(), conn);
                     comm.Parameters.AddWithValue("?", username);
@@ -89,9 +89,7 @@ namespace DatasetCompare
                 // Failures fall back to a daily text file under "Log Files", which must already
                 // exist relative to the working directory.
                 string lines = DateTime.Now.Hour + ":" + DateTime.Now.Minute + ":" + DateTime.Now.Second + "\tError\t" + errMsg.Message.ToString() + "\n";
-                // Month and day are not zero-padded, so 1 November and 11 January both give
-                // "log2024111.txt".
-                TextWriter writer = new StreamWriter("Log Files\\log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt", true);
+                TextWriter writer = new StreamWriter("Log Files\\log" + DateTime.Now.ToString("yyyyMMdd") + ".txt", true);
                 writer.WriteLine(DateTime.Now);
                 writer.Write(lines);
                 writer.Close();
@@ -114,7 +112,7 @@ namespace DatasetCompare
 
                 // SqlConnection here and OleDbConnection above share one setting, so it must be a
                 // string both providers accept.
-                SqlConnection conn = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection conn = new SqlConnection(RepositoryConnectionString);
                 conn.Open();
                 SqlCommand comm = new SqlCommand(sqlComm.ToString(), conn);
 
@@ -138,7 +136,7 @@ namespace DatasetCompare
                     throw new NullReferenceException();
                 sb.AppendLine("exec [SP_App_SetObject_Attribute]  " + ObjectKey + ", @AttribueName, @AttribueValue");
 
-                SqlConnection conn = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection conn = new SqlConnection(RepositoryConnectionString);
                 conn.Open();
 
                 SqlCommand comm = new SqlCommand(sb.ToString(), conn);
@@ -161,7 +159,7 @@ namespace DatasetCompare
 
                 sb.AppendLine("exec [Sp_QualityGates_CompareResultToPreviousLog]  " + ObjectKey);
 
-                SqlConnection conn = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection conn = new SqlConnection(RepositoryConnectionString);
                 conn.Open();
 
                 SqlCommand comm = new SqlCommand(sb.ToString(), conn);

@@ -154,7 +154,9 @@ namespace DatasetCompare {
                     {
                         if (!Convert.IsDBNull(dr[i]))
                         {
-                            sw.Write(HtmlRemoval.StripTagsRegex(dr[i].ToString()));
+                            // A value with a comma, quote or line break is quoted, its quotes doubled.
+                            string value = HtmlRemoval.StripTagsRegex(dr[i].ToString());
+                            sw.Write(value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value);
                         }
                         if (i < iColCount - 1)
                         {
@@ -514,7 +516,7 @@ namespace DatasetCompare {
             {
 
 
-                MailMessage oMail = new MailMessage();
+                using MailMessage oMail = new MailMessage();
 
                 if (Mail_Recipients.Length > 0)
                 {
@@ -591,7 +593,7 @@ namespace DatasetCompare {
 
             foreach (DataColumn targetColumn in targetTable.Columns)
             {
-                if (!targetColumn.Caption.Contains("_id") && !targetColumn.Caption.Contains("_parent")
+                if (targetColumn.Caption != "_id" && targetColumn.Caption != "_parent"
                     && !targetColumn.Caption.Contains("InternalIsLeaf\t") && !targetColumn.Caption.Contains("InternalKey")
                     && !targetColumn.Caption.Contains("InternalIsLeaf"))
                 {
@@ -624,7 +626,7 @@ namespace DatasetCompare {
 
                     foreach (DataColumn targetColumn in targetTable.Columns)
                     {
-                        if (!targetColumn.Caption.Contains("_id") && !targetColumn.Caption.Contains("_parent")
+                        if (targetColumn.Caption != "_id" && targetColumn.Caption != "_parent"
                             && !targetColumn.Caption.Contains("InternalIsLeaf\t") && !targetColumn.Caption.Contains("InternalKey")
                             && !targetColumn.Caption.Contains("InternalIsLeaf"))
                         {

@@ -72,6 +72,7 @@ namespace DatasetCompare
                 }
             }
 
+            Srv.Disconnect();
             return CubeDims;
         }
     }
@@ -87,7 +88,7 @@ namespace DatasetCompare
             StringBuilder varqry = new StringBuilder();
             string DBServer = "metadata-db.example";
 
-            OleDbConnection dacAdomdDBconnection = new OleDbConnection(System.Configuration.ConfigurationManager.AppSettings["OlapMetaConnectionString"] ?? "Provider=SQLOLEDB.1;Integrated Security=SSPI;Persist Security Info=False;" +
+            using OleDbConnection dacAdomdDBconnection = new OleDbConnection(System.Configuration.ConfigurationManager.AppSettings["OlapMetaConnectionString"] ?? "Provider=SQLOLEDB.1;Integrated Security=SSPI;Persist Security Info=False;" +
                                                   "Initial Catalog=Borg;Data Source=" + DBServer);
             dacAdomdDBconnection.Open();
 
@@ -110,11 +111,15 @@ namespace DatasetCompare
             varqry.AppendLine("from dbo.ObjectDependencies DPND");
             varqry.AppendLine("where DPND.SrcObjectKey in (@CubeCollectionKey, @DimCollectionKey) and DPND.DependencyType = 'Containment')");
 
-            // The cube list comes from this fixed connection, not from the catalog identified by
-            // DbObjectKey, so the two must refer to the same catalog for the sync to be
-            // meaningful.
-            using (AdomdConnection SsasConn = new AdomdConnection(System.Configuration.ConfigurationManager.AppSettings["OlapMetaSsasConnectionString"] ?? "Provider=MSOLAP.3;Persist Security Info=False;Initial Catalog=Adventure Works DW Standard Edition;" +
-                                              "Data Source=localhost"))
+            // The cube list comes from the server of this fixed connection, from the catalog that
+            // DbObjectKey names in its CatalogName attribute.
+            OleDbCommand dacAdomdDBCatalogCommand = new OleDbCommand("select ObjectAttrValue from dbo.ObjectAttributes where ObjectKey = ? and EnvironmentKey = -1 and ObjectAttrName = 'CatalogName'", dacAdomdDBconnection);
+            dacAdomdDBCatalogCommand.Parameters.AddWithValue("?", DbObjectKey);
+            DbConnectionStringBuilder SsasConnString = new DbConnectionStringBuilder();
+            SsasConnString.ConnectionString = System.Configuration.ConfigurationManager.AppSettings["OlapMetaSsasConnectionString"] ?? "Provider=MSOLAP.3;Persist Security Info=False;Initial Catalog=Adventure Works DW Standard Edition;" +
+                                              "Data Source=localhost";
+            SsasConnString["Initial Catalog"] = dacAdomdDBCatalogCommand.ExecuteScalar();
+            using (AdomdConnection SsasConn = new AdomdConnection(SsasConnString.ConnectionString))
             {
                 SsasConn.Open();
                 foreach(CubeDef Cube in SsasConn.Cubes)

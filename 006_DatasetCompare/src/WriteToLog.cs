@@ -45,7 +45,7 @@ namespace DatasetCompare
                         "Values ( GETDATE(),'QualityGates', @Username, @LogEvent, @EventStatus, @EventDesc, @ObjectKey)");
 
 
-                    var conn = new SqlConnection(RepositoryConnectionString);
+                    using var conn = new SqlConnection(RepositoryConnectionString);
                     conn.Open();
                     var cmd = new SqlCommand(SQLStr.ToString(), conn);
                     cmd.Parameters.AddWithValue("@Username", username);
@@ -69,7 +69,7 @@ namespace DatasetCompare
                 StringBuilder SQLStr = new StringBuilder();
                 SQLStr.AppendLine("Sp_QualityGates_Save_To_Log " + ObjectKey);
 
-                var conn = new SqlConnection(RepositoryConnectionString);
+                using var conn = new SqlConnection(RepositoryConnectionString);
                 conn.Open();
                 var cmd = new SqlCommand(SQLStr.ToString(), conn);
                 cmd.ExecuteNonQuery();
@@ -92,7 +92,7 @@ namespace DatasetCompare
                 StringBuilder SQLStr = new StringBuilder();
                 SQLStr.AppendLine("exec [SP_App_SetObject_Attribute]  @ObjectKey, @AttribueName, @AttribueValue");
 
-                var conn = new SqlConnection(RepositoryConnectionString);
+                using var conn = new SqlConnection(RepositoryConnectionString);
                 conn.Open();
                 var cmd = new SqlCommand(SQLStr.ToString(), conn);
                 cmd.Parameters.AddWithValue("@ObjectKey", ObjectKey);
@@ -114,7 +114,7 @@ namespace DatasetCompare
                 StringBuilder SQLStr = new StringBuilder();
                 SQLStr.AppendLine("exec [Sp_QualityGates_CompareResultToPreviousLog]  " + ObjectKey);
 
-                var conn = new SqlConnection(RepositoryConnectionString);
+                using var conn = new SqlConnection(RepositoryConnectionString);
                 conn.Open();
                 var cmd = new SqlCommand(SQLStr.ToString(), conn);
                 cmd.ExecuteNonQuery();

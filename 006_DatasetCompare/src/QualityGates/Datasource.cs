@@ -36,7 +36,7 @@ namespace DatasetCompare.QualityGates
                 // Provider says.
                 if (ConnectionString.IndexOf("MSDASQL.1") >= 0)
                 {
-                    OdbcConnection Conn = new OdbcConnection(ConnectionString);
+                    using OdbcConnection Conn = new OdbcConnection(ConnectionString);
                     Conn.Open();
 
                     OdbcDataAdapter DatasetCommand = new OdbcDataAdapter(Query, Conn);
@@ -77,7 +77,7 @@ namespace DatasetCompare.QualityGates
 
                     if (Provider == "OLEDB")
                     {
-                        OleDbConnection Conn = new OleDbConnection();
+                        using OleDbConnection Conn = new OleDbConnection();
                         Conn.ConnectionString = ConnectionString;
                         Conn.Open();
 
