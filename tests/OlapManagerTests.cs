@@ -114,6 +114,22 @@ namespace QualityGates.Tests
             Assert.Equal("2,1", string.Join(",", db.Query("SELECT NewPartitions, OverwrittenPartitions FROM PartitionProcessLog WHERE ObjectKey = @c", ("@c", create)).Rows[0].ItemArray));
         }
 
+        // A job whose value holds no settings fails on its own, without the settings of the job
+        // before it; a job that fails in Analysis Services fails the run too.
+        [Fact]
+        public void AFailingJobFailsTheRunAndLeavesNothingToTheNextJob()
+        {
+            var (folder, mg, create, _) = Olap();
+            int other = Add("Other", "Create Partitions", mg, ("JobEnabled", "True"), ("PartitionPrefix", "Other_"), ("ParametersDataSource", db.Attribute(create, "ParametersDataSource")),
+                ("OlapDatasourceKey", db.Attribute(create, "OlapDatasourceKey")), ("SourceMolapPartition", "Sales_Template"), ("value", "<Job />"));
+            Assert.Equal(1, Run(folder, mg, "CreateOnly").ExitCode);
+            Assert.Equal(new[] { "Sales_2014_01", "Sales_2014_02", "Sales_2014_03", "Sales_Template" }, Partitions(folder).Keys.OrderBy(k => k));
+
+            db.Execute("UPDATE ObjectAttributes SET ObjectAttrValue = CASE ObjectAttrName WHEN 'value' THEN @v ELSE 'Missing' END WHERE ObjectKey = @o AND ObjectAttrName IN ('value', 'SourceMolapPartition')",
+                ("@v", db.Attribute(create, "value")), ("@o", other));
+            Assert.Equal(1, Run(folder, other, "CreateOnly").ExitCode);
+        }
+
         // A folder with a test whose query returns two rows and one whose query returns none, both
         // failing when the rows are Greater than 0.
         (string folder, int key, int rows, int none) QualityGates()
@@ -138,6 +154,17 @@ namespace QualityGates.Tests
             string report = Run(folder, key, "Reporter").Output;
             Assert.Contains("Two rows | Duplicate Key | TestFailed = 1 | <font size=2px>The test failed!", report);
             Assert.Contains("No rows | Referential Integrity | TestFailed = 0 | <font size=2px>Test finished Successfully!", report);
+        }
+
+        // A two-source test (no checkbox) is judged by the rows of its compare.
+        [Fact]
+        public void ARowByRowTestJudgesTheComparedRows()
+        {
+            int key = Add("Compare", "QualityGates Folder", 0);
+            int test = Add("A and B", "Row By Row", key, ("value", new XElement("Test", new XElement("QG_ConnectionString_DatasetA", db.ConnectionString), new XElement("QG_GeneratedQuery_DatasetA", "SELECT 1 AS K"),
+                new XElement("QG_ConnectionString_DatasetB", db.ConnectionString), new XElement("QG_GeneratedQuery_DatasetB", "SELECT 2 AS K"), new XElement("failWhen", "Greater"), new XElement("failThan", "0")).ToString()));
+            Assert.Equal(0, Run(Prepare(), key, "Application").ExitCode);
+            Assert.Equal("1", db.Attribute(test, "TestFailed"));
         }
 
         [Fact]

@@ -86,14 +86,15 @@ namespace Olap_Manager
         /// <summary>
         /// Makes a partition per ParametersTable row in the measure group, after
         /// SourceMolapPartition. An existing one is overwritten with AllowOverwrite, else ignored;
-        /// ClearPartitions removes the prefixed partitions that the list no longer has.
+        /// ClearPartitions removes the prefixed partitions that the list no longer has. Returns 0
+        /// when done, 1 when the run failed.
         /// </summary>
-        public void ExecuteCreatePartitions()
+        public int ExecuteCreatePartitions()
         {
             if (!JobEnabled)
             {
                 Repository.AddRowToLog("OM_Executer", "OnWarning", "Create Partitions", "The job is disabled", ObjectKey, JobInfo.JobInstanceID);
-                return;
+                return 0;
             }
             int NewPartitions = 0, IgnoredPartitions = 0, OverwrittenPartitions = 0;
             Server oServer = new Server();
@@ -143,11 +144,13 @@ namespace Olap_Manager
                 }
                 oMyPartition.oMG.Update(UpdateOptions.ExpandFull);
                 Repository.UpdateNewTask("Create Ended", JobInfo, "Succeeded", "Partitions were created", NewPartitions, IgnoredPartitions, OverwrittenPartitions, ParametersTable.Rows.Count);
+                return 0;
             }
             catch (Exception Ex)
             {
                 Repository.AddRowToLog("OM_Executer", "OnError", "ExecuteCreatePartitions", Ex.Message, ObjectKey, JobInfo.JobInstanceID);
                 Repository.UpdateNewTask("Create Failed", JobInfo, "Failed", Ex.Message, NewPartitions, IgnoredPartitions, OverwrittenPartitions, ParametersTable.Rows.Count);
+                return 1;
             }
             finally
             {

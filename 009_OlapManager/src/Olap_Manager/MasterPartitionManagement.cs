@@ -32,16 +32,16 @@ namespace Olap_Manager
             // Builds a 16-digit yyMMddHHmmssffff stamp. For example, 2024-03-05 14:07:09.123 gives
             // 24 03 05 14 07 09 0123, which is 2403051407090123 and fits in a long. Each part is
             // padded by prefixing zeros and keeping the last 2 (or 4) characters.
-            strMonth = "0" + DateTime.Now.Month.ToString(); strMonth = strMonth.Substring(strMonth.Length - 2, 2);
-            strDay = "0" + DateTime.Now.Day.ToString(); strDay = strDay.Substring(strDay.Length - 2, 2);
-            strHour = "0" + DateTime.Now.Hour.ToString(); strHour = strHour.Substring(strHour.Length - 2, 2);
-            strMinute = "0" + DateTime.Now.Minute.ToString(); strMinute = strMinute.Substring(strMinute.Length - 2, 2);
-            strSecond = "0" + DateTime.Now.Second.ToString(); strSecond = strSecond.Substring(strSecond.Length - 2, 2);
+            DateTime Now = DateTime.Now;
+            strMonth = "0" + Now.Month.ToString(); strMonth = strMonth.Substring(strMonth.Length - 2, 2);
+            strDay = "0" + Now.Day.ToString(); strDay = strDay.Substring(strDay.Length - 2, 2);
+            strHour = "0" + Now.Hour.ToString(); strHour = strHour.Substring(strHour.Length - 2, 2);
+            strMinute = "0" + Now.Minute.ToString(); strMinute = strMinute.Substring(strMinute.Length - 2, 2);
+            strSecond = "0" + Now.Second.ToString(); strSecond = strSecond.Substring(strSecond.Length - 2, 2);
             // Milliseconds never exceed 999, so the 4-digit field always starts with 0.
-            strMilliSecond = "0000" + DateTime.Now.Millisecond.ToString(); strMilliSecond = strMilliSecond.Substring(strMilliSecond.Length - 4, 4);
-            // Each field reads DateTime.Now separately. A run that crosses a second or minute
-            // boundary can therefore mix parts from two instants.
-            MasterExecutionID = Convert.ToInt64(DateTime.Now.Year.ToString().Substring(2, 2) + strMonth + strDay + strHour + strMinute + strSecond + strMilliSecond);
+            strMilliSecond = "0000" + Now.Millisecond.ToString(); strMilliSecond = strMilliSecond.Substring(strMilliSecond.Length - 4, 4);
+            // All fields come from the one reading of the clock in Now.
+            MasterExecutionID = Convert.ToInt64(Now.Year.ToString().Substring(2, 2) + strMonth + strDay + strHour + strMinute + strSecond + strMilliSecond);
             try
             {
                 int ReturnValue = 0;
@@ -68,21 +68,22 @@ namespace Olap_Manager
                     else
                     {
                         Repository.AddRowToLog("OM_Executer", "OnInformation", "Jobs Founded", "Number of job(s):" + ParitionJobs.Rows.Count.ToString(), this.ObjectKey, oPartitionJob.JobInfo.JobInstanceID);
-                        // One oPartitionJob instance is reused for every row. Any field that is
-                        // not assigned below keeps the value from the previous row, which includes
-                        // the XMLA attributes when a column is absent.
+                        // One oPartitionJob instance is reused for every row; each field below,
+                        // the XMLA attributes too, is set again from this row.
                         foreach (DataRow Job in ParitionJobs.Rows)
                         {
                             try
                             {
                                 // A fresh stamp is taken per row, in the same format as
-                                // MasterExecutionID, to serve as this job's instance ID.
-                                strMonth = "0" + DateTime.Now.Month.ToString(); strMonth = strMonth.Substring(strMonth.Length - 2, 2);
-                                strDay = "0" + DateTime.Now.Day.ToString(); strDay = strDay.Substring(strDay.Length - 2, 2);
-                                strHour = "0" + DateTime.Now.Hour.ToString(); strHour = strHour.Substring(strHour.Length - 2, 2);
-                                strMinute = "0" + DateTime.Now.Minute.ToString(); strMinute = strMinute.Substring(strMinute.Length - 2, 2);
-                                strSecond = "0" + DateTime.Now.Second.ToString(); strSecond = strSecond.Substring(strSecond.Length - 2, 2);
-                                strMilliSecond = "0000" + DateTime.Now.Millisecond.ToString(); strMilliSecond = strMilliSecond.Substring(strMilliSecond.Length - 4, 4);
+                                // MasterExecutionID, to serve as this job's instance ID; it is kept
+                                // above the previous row's ID, so rows within one millisecond differ.
+                                Now = DateTime.Now;
+                                strMonth = "0" + Now.Month.ToString(); strMonth = strMonth.Substring(strMonth.Length - 2, 2);
+                                strDay = "0" + Now.Day.ToString(); strDay = strDay.Substring(strDay.Length - 2, 2);
+                                strHour = "0" + Now.Hour.ToString(); strHour = strHour.Substring(strHour.Length - 2, 2);
+                                strMinute = "0" + Now.Minute.ToString(); strMinute = strMinute.Substring(strMinute.Length - 2, 2);
+                                strSecond = "0" + Now.Second.ToString(); strSecond = strSecond.Substring(strSecond.Length - 2, 2);
+                                strMilliSecond = "0000" + Now.Millisecond.ToString(); strMilliSecond = strMilliSecond.Substring(strMilliSecond.Length - 4, 4);
 
                                 // The master job type is taken only once, from the first row that
                                 // has the column. Later rows do not change it.
@@ -91,7 +92,7 @@ namespace Olap_Manager
                                     MasterJobType = Job["ObjectKeyType"].ToString();
                                 }
 
-                                oPartitionJob.JobInfo.JobInstanceID = Convert.ToInt64(DateTime.Now.Year.ToString().Substring(2, 2) + strMonth + strDay + strHour + strMinute + strSecond + strMilliSecond);
+                                oPartitionJob.JobInfo.JobInstanceID = Math.Max(Convert.ToInt64(Now.Year.ToString().Substring(2, 2) + strMonth + strDay + strHour + strMinute + strSecond + strMilliSecond), oPartitionJob.JobInfo.JobInstanceID + 1);
                                 oPartitionJob.JobInfo.MasterExecutionID = this.MasterExecutionID;
                                 oPartitionJob.ObjectKey = Convert.ToInt32(Job["ObjectKey"].ToString());
                                 oPartitionJob.JobInfo.ObjectType = Job["ObjectTypeName"].ToString();
@@ -126,7 +127,9 @@ namespace Olap_Manager
                                 // table and its first row are read below.
                                 ds.ReadXml(new System.IO.StringReader(Job["ObjectAttrValue"].ToString()));
                                 // If the attribute XML lacks a table or row, only a warning is
-                                // logged and the job continues with the attributes it already had.
+                                // logged and the job goes on with these attributes empty.
+                                oPartitionJob.XmlaHeader = oPartitionJob.XmlaDetails = oPartitionJob.IncrementalXmlaDetails = oPartitionJob.Parameters = "";
+                                oPartitionJob.oMyPartition.IncrementalQuery = null;
                                 try
                                 {
                                     if (ds.Tables[0].Columns.Contains("XmlaHeader"))
@@ -162,7 +165,7 @@ namespace Olap_Manager
                                 // dropPartitions are never processed here.
                                 if (oPartitionJob.JobInfo.ObjectType == "Create Partitions" && JobActionType!="ProcessOnly")
                                 {
-                                    oPartitionJob.ExecuteCreatePartitions();                                    
+                                    ReturnValue = ReturnValue + oPartitionJob.ExecuteCreatePartitions();
                                 }
                                 else if (oPartitionJob.JobInfo.ObjectType == "Process Partitions" && JobActionType != "CreateOnly" && !oPartitionJob.dropPartitions)
                                 {
@@ -187,9 +190,10 @@ namespace Olap_Manager
                             }
                             catch (Exception Ex)
                             {
-                                // A failing job is logged under the current Phase and the loop
-                                // moves on. ReturnValue is not changed by the failure.
+                                // A failing job is logged under the current Phase, counted in
+                                // ReturnValue, and the loop moves on.
                                 Repository.AddRowToLog("OM_Executer", "OnError", Phase, Ex.Message, this.ObjectKey, oPartitionJob.JobInfo.JobInstanceID);
+                                ReturnValue = ReturnValue + 1;
 
                             }
                         }

@@ -26,8 +26,13 @@ namespace Olap_Manager
         public int GetHashCode(string obj)
         {
                 // Hashing the reparsed value makes "007" and "7" both hash as "7", matching
-                // Equals.
-                return int.Parse(obj).ToString().GetHashCode();
+                // Equals; null hashes as "-99" and other text as itself.
+                if (obj == null)
+                    obj = "-99";
+                int number;
+                if (int.TryParse(obj, out number))
+                    return number.ToString().GetHashCode();
+                return obj.GetHashCode();
         }
     }
 }

@@ -20,9 +20,8 @@ namespace Olap_Manager
 			Application.SetCompatibleTextRenderingDefault(false);
 			string TypeOfExecute = "";
 
-			// Any mode check reads ExternalParams[1], so a call with exactly one argument throws
-			// at the next line.
-			if (ExternalParams.Count() == 0)
+			// Any mode check reads ExternalParams[1], so a call needs the key and the mode.
+			if (ExternalParams.Count() < 2)
 			{
 				return 1;
 			}

@@ -32,10 +32,12 @@ namespace Olap_Manager
                     stringBuilder.AppendLine("Insert into [AppLog](LogEntryTimestamp,ModuleName, Username, LogEvent, EventStatus, EventDescription, ObjectKey,ExecutionID)");
                     stringBuilder.AppendLine("Values ( GETDATE(),'Obronia Executer', '" + username + "','" + logevent + "','" + EventStatus + "','" + EventDesc + "'," + ObjectKey.ToString() + "," + ExecutionID.ToString() + ")");
 
-                    OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                    connection.Open();
-                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                    connection.Close();
+                    using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                    {
+                        connection.Open();
+                        new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                        connection.Close();
+                    }
                 }
             }
             catch (Exception exception)
@@ -61,10 +63,12 @@ namespace Olap_Manager
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.AppendLine("Insert into [AppLog](LogEntryTimestamp,ModuleName, Username, LogEvent, EventStatus, EventDescription, ObjectKey,ExecutionID)");
                 stringBuilder.AppendLine("Values ( GETDATE(),'Obronia Executer', 'Obronia Executer','" + logevent + "','" + EventStatus + "','" + EventDesc + "'," + oExecuteJob.ObjectKey.ToString() + "," + oExecuteJob.JobInstanceID.ToString() + ")");
-                OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                connection.Open();
-                new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                connection.Close();
+                using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                {
+                    connection.Open();
+                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                    connection.Close();
+                }
             }
             catch (Exception exception)
             {
@@ -92,10 +96,12 @@ namespace Olap_Manager
                     StringBuilder stringBuilder = new StringBuilder();
                     stringBuilder.AppendLine("Insert into [AppLog](LogEntryTimestamp,ModuleName, Username, LogEvent, EventStatus, EventDescription, ObjectKey)");
                     stringBuilder.AppendLine("Values ( GETDATE(),'Obronia Executer', '" + username + "','" + logevent + "','" + EventStatus + "','" + EventDesc + "'," + ObjectKey.ToString() + ")");
-                    OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                    connection.Open();
-                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                    connection.Close();
+                    using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                    {
+                        connection.Open();
+                        new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                        connection.Close();
+                    }
                 }
             }
             catch (Exception exception)
@@ -119,17 +125,19 @@ namespace Olap_Manager
                 GeneratedXMLA = GeneratedXMLA.Replace("'", "''");
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.AppendLine("Insert into [PartitionProcessLog] (MasterExecutionID,ExecutionID, ObjectKey, EventStatus,  ProcessStartTime, ProcessEndTime, ServerConnection, DatabaseID, DatabaseName, CubeID, CubeName, MeasureGroupID, MeasureGroupName, EventDescription, Generator, Processor,GeneratedXMLA,ProcessedPartitions)");
-                stringBuilder.AppendLine("Values ('" + MasterExecutionID.ToString() + "','" + ExecutionID.ToString() + "','" + EscapeText(ObjectKey) + "','" + EscapeText(EventStatus) + "','" + ProcessStartTime + "','" + ProcessEndTime + "','" + EscapeText(ServerConnection) + "','" + EscapeText(DatabaseID) + "','" + EscapeText(DatabaseName) + "','" + EscapeText(CubeID) + "','" + EscapeText(CubeName) + "','" + EscapeText(MeasureGroupID) + "','" + EscapeText(MeasureGroupName) + "','" + EventDescription + "','" + EscapeText(Generator) + "','" + EscapeText(Processor) + "','" + GeneratedXMLA + "'," + ProcessedPartitions.ToString() + ")");
-                OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                connection.Open();
-                new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                connection.Close();
+                stringBuilder.AppendLine("Values ('" + MasterExecutionID.ToString() + "','" + ExecutionID.ToString() + "','" + EscapeText(ObjectKey) + "','" + EscapeText(EventStatus) + "','" + ProcessStartTime.ToString("s") + "','" + ProcessEndTime.ToString("s") + "','" + EscapeText(ServerConnection) + "','" + EscapeText(DatabaseID) + "','" + EscapeText(DatabaseName) + "','" + EscapeText(CubeID) + "','" + EscapeText(CubeName) + "','" + EscapeText(MeasureGroupID) + "','" + EscapeText(MeasureGroupName) + "','" + EventDescription + "','" + EscapeText(Generator) + "','" + EscapeText(Processor) + "','" + GeneratedXMLA + "'," + ProcessedPartitions.ToString() + ")");
+                using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                {
+                    connection.Open();
+                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                    connection.Close();
+                }
             }
             catch (Exception exception)
             {
                 this.Phase = "Catch AddRowToLog:" + EventStatus + ":" + EventDescription;
                 string path = "log_" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
-                StreamWriter writer = new StreamWriter(path, false);
+                StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
                 string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
                 writer.Write(string.Concat(textArray1));
@@ -150,11 +158,13 @@ namespace Olap_Manager
                     EventStatus = EventStatus.Replace("'", "''");
                     StringBuilder stringBuilder = new StringBuilder();
                     stringBuilder.AppendLine("Insert into [AppLog](LogEntryTimestamp,ModuleName, Username, LogEvent, EventStatus, EventDescription, ObjectKey,ExecutionID)");
-                    stringBuilder.AppendLine("Values ('" + EventTime.ToString() + "','Obronia Executer', '" + username + "','" + logevent + "','" + EventStatus + "','" + EventDesc + "'," + ObjectKey.ToString() + "," + ExecutionID.ToString() + ")");
-                    OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                    connection.Open();
-                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                    connection.Close();
+                    stringBuilder.AppendLine("Values ('" + EventTime.ToString("s") + "','Obronia Executer', '" + username + "','" + logevent + "','" + EventStatus + "','" + EventDesc + "'," + ObjectKey.ToString() + "," + ExecutionID.ToString() + ")");
+                    using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                    {
+                        connection.Open();
+                        new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                        connection.Close();
+                    }
                 }
             }
             catch (Exception exception)
@@ -251,7 +261,14 @@ namespace Olap_Manager
             OleDbConnection connection = new OleDbConnection(this.GetConnectionSettings(oPartitionJob.ParametersDataSource, oPartitionJob.JobInfo.EnvKey));
             dataTable = new DataTable("PartitionsList");
             connection.Open();
-            new OleDbDataAdapter(oPartitionJob.Parameters, connection) { TableMappings = { { "Table", "PartitionsList" } } }.Fill(dataTable);
+            try
+            {
+                new OleDbDataAdapter(oPartitionJob.Parameters, connection) { TableMappings = { { "Table", "PartitionsList" } } }.Fill(dataTable);
+            }
+            finally
+            {
+                connection.Close();
+            }
             return dataTable;
         }
 
@@ -365,10 +382,12 @@ namespace Olap_Manager
                 EventDescription = EventDescription.Replace("'", "''");
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.AppendLine("Update [PartitionProcessLog] Set Processor = 'Vision.bi Executer',LastUpdated = GETDATE(),EventStatus = '" + EscapeText(EventStatus) + "',EventDescription = '" + EventDescription + "', NewPartitions = " + NewPartitions + ", IgnoredPartitions = " + IgnoredPartitions + ", overwrittenPartitions = " + OverwrittenPartitions + ", TotalPartitions = " + TotalPartitions + " Where ExecutionID = " + oExecuteJob.JobInstanceID.ToString());
-                OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                connection.Open();
-                new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                connection.Close();
+                using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                {
+                    connection.Open();
+                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                    connection.Close();
+                }
             }
             catch (Exception exception)
             {
@@ -397,10 +416,12 @@ namespace Olap_Manager
                 {
                     stringBuilder.AppendLine("Update [PartitionProcessLog] Set Processor = 'Vision.bi Executer',ProcessEndTime = GETDATE(),LastUpdated = GETDATE(),EventStatus = '" + EscapeText(EventStatus) + "',EventDescription = '" + EventDescription + "' Where ExecutionID = " + oExecuteJob.JobInstanceID.ToString());
                 }
-                OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString);
-                connection.Open();
-                new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
-                connection.Close();
+                using (OleDbConnection connection = new OleDbConnection(this.RepositoryConnectionString))
+                {
+                    connection.Open();
+                    new OleDbCommand(stringBuilder.ToString(), connection).ExecuteNonQuery();
+                    connection.Close();
+                }
             }
             catch (Exception exception)
             {

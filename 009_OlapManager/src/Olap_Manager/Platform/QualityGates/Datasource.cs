@@ -42,10 +42,12 @@ namespace Olap_Manager.Platform.QualityGates
                 // so this check comes before the Provider tests.
                 if (ConnectionString.IndexOf("MSDASQL.1") >= 0)
                 {
-                    OdbcConnection myConnection = new OdbcConnection(ConnectionString);
-                    myConnection.Open();
-                    OdbcDataAdapter myCommand = new OdbcDataAdapter(Query, myConnection);
-                    myCommand.Fill(this.Result.Data);
+                    using (OdbcConnection myConnection = new OdbcConnection(ConnectionString))
+                    {
+                        myConnection.Open();
+                        OdbcDataAdapter myCommand = new OdbcDataAdapter(Query, myConnection);
+                        myCommand.Fill(this.Result.Data);
+                    }
                 }
                 else
                 {
@@ -82,14 +84,17 @@ namespace Olap_Manager.Platform.QualityGates
                         OleDbConnection Conn;
                         OleDbDataAdapter SqlDM = new OleDbDataAdapter();
                         Conn = new OleDbConnection();
-                        Conn.ConnectionString = ConnectionString;
-                        Conn.Open();
+                        using (Conn)
+                        {
+                            Conn.ConnectionString = ConnectionString;
+                            Conn.Open();
 
-                        SqlDM.SelectCommand = new OleDbCommand(Query, Conn);
-                        // Zero disables the command timeout, so a long OLE DB query waits until it
-                        // finishes.
-                        SqlDM.SelectCommand.CommandTimeout = 0;
-                        SqlDM.Fill(this.Result.Data);
+                            SqlDM.SelectCommand = new OleDbCommand(Query, Conn);
+                            // Zero disables the command timeout, so a long OLE DB query waits until it
+                            // finishes.
+                            SqlDM.SelectCommand.CommandTimeout = 0;
+                            SqlDM.Fill(this.Result.Data);
+                        }
                     }
 
                 }

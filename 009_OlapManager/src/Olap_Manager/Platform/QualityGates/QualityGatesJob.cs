@@ -50,17 +50,17 @@ namespace Olap_Manager.Platform.QualityGates
         public int ExecuteQGJob()
         {
             this.StartTime = DateTime.Now;
-            // A number built from yyMMddHHmmss and the first two digits of the milliseconds padded
-            // with "0000"; e.g. 7 ms gives "00", 345 ms gives "00" too. DateTime.Now is read at
-            // each step, so a tick between reads can mix values.
+            // A number built from yyMMddHHmmss and the three digits of the milliseconds, all from
+            // one reading of the clock; e.g. 7 ms gives "007", 345 ms gives "345".
+            DateTime Now = DateTime.Now;
             this.JobInstanceID = Convert.ToInt64(
-                           DateTime.Now.Year.ToString().Substring(2, 2)
-                         + DateTime.Now.Month.ToString("00")
-                         + DateTime.Now.Day.ToString("00")
-                         + DateTime.Now.Hour.ToString("00")
-                         + DateTime.Now.Minute.ToString("00")
-                         + DateTime.Now.Second.ToString("00")
-                         + ("0000" + DateTime.Now.Millisecond.ToString()).Substring(0, 2)
+                           Now.Year.ToString().Substring(2, 2)
+                         + Now.Month.ToString("00")
+                         + Now.Day.ToString("00")
+                         + Now.Hour.ToString("00")
+                         + Now.Minute.ToString("00")
+                         + Now.Second.ToString("00")
+                         + Now.Millisecond.ToString("000")
                                     );
 
             this.Load();

@@ -273,12 +273,15 @@ namespace Olap_Manager.Platform.QualityGates
                 case "Row By Row": this.CompareDatatables(); break;
                 default: break;
             }
+            // The compared table (A, with B's rows merged in for Row By Row) is the test's result.
+            this.TestResults.Data = this.DatasourceA.Result.Data;
+            this.TestResults.NumberOfReturnRows = this.DatasourceA.Result.Data.Rows.Count;
         }
 
         private void CompareDatatables()
         {
             // Merge adds B's rows to A with matching column names; B columns missing from A are
-            // dropped. NumberOfReturnRows is not set on this path.
+            // dropped. ExecuteCompare then takes A as the result.
             this.DatasourceA.Result.Data.Merge(this.DatasourceB.Result.Data, false, MissingSchemaAction.Ignore);
             this.DatasourceA.Result.Data.AcceptChanges();
         }
