@@ -91,14 +91,16 @@ namespace QualityGates.Tests
         [Fact]
         public void FailingStartShapeRunsItsFailureShapeAndAFailingQueryIsLogged()
         {
-            // C's query fails: it is logged and the flow goes on (its error row is one row, not above 5),
-            // and the completion link runs D, which fails on Equal.
+            // C's query fails: it is logged and C fails (its error row is no result row), and the completion
+            // link runs D, which fails on Equal. E names no data source, so it fails too and B, its success shape, doesn't run.
             int key = NewObject(db, "Execution Flow");
+            var noDataSource = Shape("E", TwoRows, "Greater", 5, Link("B"));
+            noDataSource.SetElementValue("queryDataSourceID", "");
             var colours = RunFlow(key, out var result,
                 Shape("A", TwoRows, "Greater", 1, Link("B"), Link("C"), Link("D")), Shape("B", TwoRows, "Lower", 1),
-                Shape("C", "SELECT n FROM NoSuchTable", "Greater", 5), Shape("D", TwoRows, "Equal", 2));
+                Shape("C", "SELECT n FROM NoSuchTable", "Greater", 5), Shape("D", TwoRows, "Equal", 2), noDataSource);
 
-            Assert.Equal(new[] { "red", "white", "green", "red" }, new[] { "A", "B", "C", "D" }.Select(id => colours[id]));
+            Assert.Equal(new[] { "red", "white", "red", "red", "red" }, new[] { "A", "B", "C", "D", "E" }.Select(id => colours[id]));
             Assert.Equal("1", db.Attribute(key, "TestFailed"));
             Assert.Equal(1, result.ExitCode);
             Assert.NotNull(db.Scalar("SELECT EventDescription FROM AppLog WHERE ObjectKey = @key AND EventDescription LIKE 'Custom Query Have Error%'", ("@key", key)));
@@ -121,6 +123,22 @@ namespace QualityGates.Tests
 
             Assert.Equal(new[] { "green", "green", "white" }, new[] { "T", "S", "F" }.Select(id => colours[id]));
             Assert.Equal(0, result.ExitCode);
+        }
+
+        [Fact]
+        public void TestShapeWhoseExecuterWritesMoreThanAPipeHoldsEnds()
+        {
+            // The executer writes 200 KB and leaves the test's TestFailed at 0.
+            int test = NewObject(db, "Compare Tables");
+            SetAttribute(db, test, "TestFailed", "0");
+            var executer = System.IO.Path.Combine(folder, "executer.sh");
+            System.IO.File.WriteAllText(executer, "#!/bin/sh\nhead -c 200000 /dev/zero\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + executer).WaitForExit();
+            folder = Programs.Prepare("ExecutionFlowExe", new Dictionary<string, string> { ["RepConnectionString"] = db.ConnectionString, ["executerPath"] = executer });
+
+            var colours = RunFlow(NewObject(db, "Execution Flow"), out var result, Shape("T", "", "", 0, Link("S"), test: test), Shape("S", TwoRows, "Greater", 5));
+
+            Assert.Equal(new[] { "green", "green" }, new[] { "T", "S" }.Select(id => colours[id]));
         }
     }
 }

@@ -50,7 +50,7 @@ namespace WindowsFormsApplication3
             {
                 if (ConnectionString.IndexOf("MSDASQL.1") >= 0) // Odbc connection
                 {
-                    OdbcConnection cnnOdbc = new OdbcConnection(ConnectionString);
+                    using OdbcConnection cnnOdbc = new OdbcConnection(ConnectionString);
                     w.AddRowToLog("QG_ExecutionFlow", "OnQuery", "Open odbc adapter", Query, objectkey);
                     cnnOdbc.Open();
                     OdbcDataAdapter daOdbc = new OdbcDataAdapter(Query, cnnOdbc);
@@ -74,7 +74,7 @@ namespace WindowsFormsApplication3
                 else if (Provider == "OLEDB (Oracle,MySQL,Other)")
                 {
                     OleDbDataAdapter da = new OleDbDataAdapter();
-                    OleDbConnection conn = new OleDbConnection();
+                    using OleDbConnection conn = new OleDbConnection();
                     conn.ConnectionString = ConnectionString;
                     conn.Open();
                     da.SelectCommand = new OleDbCommand(Query, conn);
@@ -257,6 +257,7 @@ namespace WindowsFormsApplication3
                 startInfo.RedirectStandardOutput = true;
                 using (Process p = Process.Start(startInfo)) // testID + " Application -1 "
                 {
+                    p.StandardOutput.ReadToEnd(); // read to its end, else the executer blocks once the pipe is full
                     p.WaitForExit();
                     executeNext = returnObjecAttrValueFromRepositoryString(Int32.Parse(testID), "TestFailed", repositoryConnectionString);
                     if (executeNext == "1")
@@ -298,6 +299,7 @@ namespace WindowsFormsApplication3
 
                         }
                         w.AddRowToLog("QG_ExecutionFlow", "OnError", "Return_DatatableError", "Custom Query Have Error " + errMsg, objectkey); 
+                        executeNext = "1"; // the error row is no result row: the shape fails
                     }
                     int QueryNumOfRows = dtRepQueryResult.Rows.Count;
                     if (failWhenCombo == "Greater" && QueryNumOfRows > failWhenNumOfRows) // do not continue
@@ -318,6 +320,8 @@ namespace WindowsFormsApplication3
                 catch (Exception exQuery)
                 {
                     w.AddRowToLog("QG_ExecutionFlow", "OnError", "ExecutingFlowError", "Error while executing query shape " + exQuery.Message, objectkey);   
+                    executeNext = "1";
+                    shapeToExecute.SetElementValue("fillColor", "red");
                 }
                 
             }

@@ -82,13 +82,13 @@ namespace QualityGates.Tests
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(300000))
                 {
                     process.Kill();
                     throw new TimeoutException(exe + " did not end within 5 minutes");
                 }
-                return new ProgramResult { ExitCode = process.ExitCode, Output = output, Error = error.Result };
+                return new ProgramResult { ExitCode = process.ExitCode, Output = output.Result, Error = error.Result };
             }
         }
     }
