@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using DatasetCompare;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace QualityGates.Tests
@@ -118,6 +120,75 @@ namespace QualityGates.Tests
                 Field<Control>(form, "ConnB").Text = db.ConnectionString;
                 Assert.Equal(2, fillB().Rows.Count);
                 Assert.Equal("3", Text(form, "txtRowsB"));
+            }
+        }
+
+        // Saving a Compare Tables result as the batch run does: with no grids bound, with a diff whose rows came
+        // unchanged from a database and its passed rows hidden, and with a counter that is no number.
+        [Fact]
+        public void SavingAResultSavesWhatItHasAndLaysOutTheDiffOrTheError()
+        {
+            int test = NewObject("Save " + Guid.NewGuid().ToString("N"), "Compare Tables");
+            Func<string, string> attr = n => Convert.ToString(db.Scalar("select ObjectAttrValue from ObjectAttributes where ObjectKey = @k and ObjectAttrName = @n", ("@k", test), ("@n", n)));
+            var diff = new DataTable();
+            foreach (var name in "Key,Different Columns,Row Number,InternalKey,InternalIsLeaf,_id,_parent,InternalRowType,InternalCompareResult,v".Split(','))
+                diff.Columns.Add(name);
+            diff.Rows.Add("1", "", "", "", "", "1", "", "", "Pass OK", "");
+            diff.Rows.Add("", "", "", "", "", "1A", "1", "", "", "10");
+            diff.Rows.Add("2", "", "", "", "", "2", "", "", "Different", "");
+            diff.Rows.Add("", "", "", "", "", "2A", "2", "", "", "twenty-five characters...");
+            diff.AcceptChanges();
+            using (var form = Window())
+            {
+                Field<Control>(form, "txtTestID").Text = test.ToString();
+                Field<Control>(form, "txtTestType").Text = "Compare Tables";
+                Field<Control>(form, "txtSame").Text = "4";
+                Field<Control>(form, "txtDiff").Text = "1";
+                Call(form, "SaveToRepository", new object[] { new string[0] });
+                Assert.Equal(new[] { "4", "1" }, new[] { attr("txtPassOK"), attr("txtIncempatibleRows") });
+
+                Field<CheckBox>(form, "showSuccResult").Checked = false;
+                Field<CheckBox>(form, "showDiffResult").Checked = true;
+                Field<DataGridView>(form, "DiffRowsAtoB").DataSource = diff;
+                Call(form, "SaveToRepository", new object[] { new string[0] });
+                var columns = JArray.Parse(attr("DiffRowsAtoBcolumns"))[1];
+                Assert.Equal(new object[] { "Key", "v", 150 }, new object[] { (string)columns[0]["id"], (string)columns[9]["id"], (int)columns[9]["width"] });
+
+                Field<Control>(form, "txtDiff").Text = "x";
+                Call(form, "SaveToRepository", new object[] { new string[0] });
+                var error = JArray.Parse(attr("DiffRowsAtoBcolumns"))[1].Single();
+                Assert.Equal("Error", (string)error["id"]);
+                Assert.StartsWith("Message 109: ", (string)error["header"]);
+            }
+        }
+
+        [Fact]
+        public void TheBackgroundFillRunsTheQueryItIsStartedWith()
+        {
+            int test = NewObject("Background " + Guid.NewGuid().ToString("N"), "Data Validation");
+            using (var form = Window())
+            {
+                var worker = Field<BackgroundWorker>(form, "backgroundWorker1");
+                // A query that leaves a mark: the fill's own result goes nowhere.
+                worker.RunWorkerAsync(Activator.CreateInstance(typeof(QualityGateDefinitionForm).Assembly.GetType("DatasetCompare.LogParams"),
+                    "update Objects set ObjectName = 'Filled' where ObjectKey = " + test, db.ConnectionString, "SQLOLEDB", test, "DV", "T"));
+                for (int i = 0; i < 100 && worker.IsBusy; i++) { System.Threading.Thread.Sleep(100); Application.DoEvents(); }
+                Assert.Equal("Filled", db.Scalar("select ObjectName from Objects where ObjectKey = @k", ("@k", test)));
+            }
+        }
+
+        // The test tree's bitmap nodes, added as AddRootsToTree adds one per Resources\*.bmp, carry no object key.
+        [Fact]
+        public void SelectingABitmapNodeOfTheTestTreeFetchesNothing()
+        {
+            using (var form = Window())
+            {
+                form.Show();
+                Call(form, "btnSelectTest_Click", form, EventArgs.Empty);
+                var tree = Field<TreeView>(form, "tvQualityGatesTree");
+                var bitmap = tree.Nodes.Add(null, "blank.bmp", "blank.bmp", "blank.bmp");
+                tree.SelectedNode = bitmap;
+                Assert.Equal(0, bitmap.Nodes.Count);
             }
         }
 

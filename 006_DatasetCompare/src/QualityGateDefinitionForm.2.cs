@@ -40,7 +40,7 @@ namespace DatasetCompare
             int colWidth; int CellWidth = 7; int RowsToCheck = 15;
             source = new DataTable();
             source = (DataTable)PreviewA.DataSource;
-            source.TableName = "ResultA";
+            if (source != null) { source.TableName = "ResultA"; }
 
             if (source != null)
             {
@@ -62,7 +62,7 @@ namespace DatasetCompare
             columnStyles = ""; columns = ""; colWidth = 75;
             // Column widths are sampled from at most the first 15 rows. On an empty table
             // RowsToCheck becomes 0 and only the header length counts.
-            if (source.Rows.Count < RowsToCheck) { RowsToCheck = source.Rows.Count; }
+            if (source != null && source.Rows.Count < RowsToCheck) { RowsToCheck = source.Rows.Count; }
             if (source != null)
             {
                 if (source.Columns.Count > 0)
@@ -121,11 +121,11 @@ namespace DatasetCompare
             // One flag per row of the A-to-B diff grid: 1 marks the row for removal. Marking comes
             // first and deletion happens later, so row indexes stay stable while the rows are
             // scanned.
-            Array CellsToRemove = new int[source.Rows.Count];
-            for (int RowCnt = 0; RowCnt < source.Rows.Count; RowCnt++) { CellsToRemove.SetValue(0, RowCnt); }
+            Array CellsToRemove = new int[source == null ? 0 : source.Rows.Count];
+            for (int RowCnt = 0; RowCnt < CellsToRemove.Length; RowCnt++) { CellsToRemove.SetValue(0, RowCnt); }
             try
             {
-                for (int rowCounter = 0; rowCounter < source.Rows.Count; rowCounter++)
+                for (int rowCounter = 0; rowCounter < CellsToRemove.Length; rowCounter++)
                 {
                     if (txtTestType.Text == "Compare Tables" || txtTestType.Text == "Data Validation")
                     {
@@ -204,13 +204,13 @@ namespace DatasetCompare
             {
                 if ((int)CellsToRemove.GetValue(RowCnt) == 1)
                 {
-                    // While more than one row remains, the row is deleted. The last remaining row
+                    // While more than one row remains, the row is removed. The last remaining row
                     // is instead blanked and given a placeholder status, so the saved table still
-                    // has one row. Rows.Count includes rows already marked Deleted, so this count
-                    // is taken before any AcceptChanges.
+                    // has one row. A removed row leaves the table at once, so Rows.Count is the
+                    // number of rows left.
                     if (source.Rows.Count > 1)
                     {
-                        source.Rows[RowCnt].Delete();
+                        source.Rows.RemoveAt(RowCnt);
                     }
                     else
                     {
@@ -230,7 +230,7 @@ namespace DatasetCompare
             columnStyles = ""; columns = "";RowsToCheck = 15;
             
 
-                if (source.Rows.Count < RowsToCheck) { RowsToCheck = source.Rows.Count; }
+                if (source != null && source.Rows.Count < RowsToCheck) { RowsToCheck = source.Rows.Count; }
                 if (source != null)
                 {
                     if (source.Columns.Count > 0)
@@ -319,7 +319,7 @@ namespace DatasetCompare
                 // throws out of this handler.
                 if (SaveEx != null && SaveEx.Message != null && SaveEx.Source != null )
                 {
-                    columns = "Message 109: " + SaveEx.Source + " - " + SaveEx.Message;
+                    columns = "{'id':'Error','header':'Message 109: " + (SaveEx.Source + " - " + SaveEx.Message).Replace("'", "\\'") + "','width': 800,'sortable':false,'dataIndex':'Error'}";
                 }
                 else
                 {
@@ -365,7 +365,7 @@ namespace DatasetCompare
                 PreviewLastLog.SelectedIndex = 0;
                 PreviewPageLastLogA.Hide();
                 PreviewLastLogA.Visible = false;
-                PreviewPageB.Hide();
+                PreviewPageB.Show();
                 PreviewB.Visible = true;
                 DSPageB.Show();
                 DatasetB.Show();
@@ -581,9 +581,10 @@ namespace DatasetCompare
 
         private void tvQualityGatesTree_AfterSelect(object sender, TreeViewEventArgs e)
         {
-            // The node tooltip carries the ObjectKey. Children are fetched only on the first
-            // selection, and a node that already has children is not reloaded.
-            SelectedObjectKey = Convert.ToInt32(tvQualityGatesTree.SelectedNode.ToolTipText);
+            // The node tooltip carries the ObjectKey; a bitmap node has none and loads nothing.
+            // Children are fetched only on the first selection, and a node that already has
+            // children is not reloaded.
+            if (!int.TryParse(tvQualityGatesTree.SelectedNode.ToolTipText, out SelectedObjectKey)) { return; }
             if (tvQualityGatesTree.SelectedNode.Nodes.Count == 0)
             {
                 AddChildrenToTree(SelectedObjectKey, 1);

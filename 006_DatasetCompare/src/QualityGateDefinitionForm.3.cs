@@ -555,7 +555,7 @@ namespace DatasetCompare
                             SqlDataAdapter da3 =
                                 new SqlDataAdapter(
                                     "SELECT       ObjectAttrValue FROM      ObjectAttributes " +
-                                    "WHERE    EnvironmentKey = -1 And ObjectAttrName = 'Connection String' " +
+                                    "WHERE    EnvironmentKey = -1 And ObjectAttrName in ( 'Connection String',  'ConnectionString' ) " +
                                     " And  ObjectKey =" + b_CObjectKey.ToString(), conn);
                             da3.TableMappings.Clear();
                             da3.Fill(ObjectsDS);
@@ -633,11 +633,11 @@ namespace DatasetCompare
 
         /// <summary>
         /// Runs the SSAS dataset fill only for test type "DV" when issamedbAnddbSQL is "T". The
-        /// parameters are taken from e.Result rather than e.Argument.
+        /// parameters are the LogParams passed to RunWorkerAsync (e.Argument).
         /// </summary>
         private void backgroundWorker1_DoWork_1(object sender, DoWorkEventArgs e)
         {
-            var lp = e.Result as LogParams;
+            var lp = e.Argument as LogParams;
 
             var query = lp.query.ToString();
             var ConnString = lp.ConnString.ToString();
