@@ -30,16 +30,17 @@ namespace DatasetCompare
         /// </summary>
         public void AddRowToLog(string username, string logevent, string EventStatus, string EventDesc, int ObjectKey , int LogLevel)
         {
-
+            SqlConnection cnn = null;
             try
             {
-
+                // A row is written only when LogLevel is at most the configured LogLevel.
+                if (Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["LogLevel"]) < LogLevel) return;
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("Insert into [AppLog](LogEntryTimestamp,ModuleName, Username, LogEvent, EventStatus, EventDescription, ObjectKey)");
                 // ObjectKey is an int and is placed in the text directly; the string fields go in
                 // as parameters.
                 sb.AppendLine("Values ( GETDATE(),'QualityGates', @Username, @LogEvent, @EventStatus, @EventDescription," + ObjectKey + ")");
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.Parameters.AddWithValue("@Username", username);
@@ -47,9 +48,12 @@ namespace DatasetCompare
                 cmd.Parameters.AddWithValue("@EventStatus", EventStatus);
                 cmd.Parameters.AddWithValue("@EventDescription", EventDesc);
                 cmd.ExecuteNonQuery();
-                cnn.Close();
             }
             catch (Exception) { }
+            finally
+            {
+                if (cnn != null) cnn.Close();
+            }
         }
 
         /// <summary>
@@ -57,15 +61,15 @@ namespace DatasetCompare
         /// </summary>
         public void SaveTestToLogHistory(int ObjectKey)
         {
+            SqlConnection cnn = null;
             try
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("Sp_QualityGates_Save_To_Log "+ ObjectKey.ToString());
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.ExecuteNonQuery();
-                cnn.Close();
             }
             catch (Exception ex) 
             {
@@ -73,6 +77,10 @@ namespace DatasetCompare
                 // method.
                 this.AddRowToLog("QG_Executer", "OnError", "SaveTestToLogHistory", ex.Message, -1, 3);
            
+            }
+            finally
+            {
+                if (cnn != null) cnn.Close();
             }
            
         }
@@ -83,23 +91,27 @@ namespace DatasetCompare
         /// </summary>
         public void SaveObjectAttributeToRepository(int ObjectKey, string AttribueName, string AttribueValue)
         {
+            SqlConnection cnn = null;
             try
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("exec [SP_App_SetObject_Attribute]  " + ObjectKey.ToString() + ", @AttributeName, @AttributeValue");
          
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.Parameters.AddWithValue("@AttributeName", AttribueName);
                 cmd.Parameters.Add("@AttributeValue", SqlDbType.NVarChar, -1).Value = AttribueValue;
                 cmd.ExecuteNonQuery();
-                cnn.Close();
 
             }
             catch (Exception ex) 
             {
                 this.AddRowToLog("QG_Executer", "OnError", "SaveObjectAttributeToRepository", ex.Message, -1, 3);
+            }
+            finally
+            {
+                if (cnn != null) cnn.Close();
             }
            
 
@@ -110,21 +122,25 @@ namespace DatasetCompare
         /// </summary>
         public void CompareToPreviousResult(int ObjectKey)
         {
+            SqlConnection cnn = null;
             try
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("exec [Sp_QualityGates_CompareResultToPreviousLog]  " + ObjectKey.ToString());
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.ExecuteNonQuery();
-                cnn.Close();
 
             }
 
             catch (Exception ex)
             {
                 this.AddRowToLog("QG_Executer", "OnError", "CompareToPreviousResult", ex.Message, -1, 3);
+            }
+            finally
+            {
+                if (cnn != null) cnn.Close();
             }
         
         }

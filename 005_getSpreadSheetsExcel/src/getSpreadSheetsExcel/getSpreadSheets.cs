@@ -185,23 +185,27 @@ namespace getSpreadSheetsExcel
         /// </summary>
         public void SaveObjectAttributeToRepository(int ObjectKey, string AttribueName, string AttribueValue,string RepositoryConnectionString)
         {
+            SqlConnection cnn = null;
             try {
             StringBuilder sb = new StringBuilder();  
             sb.AppendLine("exec [SP_App_SetObject_Attribute]  " + ObjectKey.ToString() + ", @AttributeName, @AttributeValue");
            
-            SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+            cnn = new SqlConnection(RepositoryConnectionString);
             cnn.Open();
             SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
             cmd.Parameters.AddWithValue("@AttributeName", AttribueName);
             cmd.Parameters.Add("@AttributeValue", SqlDbType.NVarChar, -1).Value = AttribueValue;
             cmd.ExecuteNonQuery();
-            cnn.Close();
             }
              catch (Exception ex)
             {
              DatasetCompare.WriteToLog _Writer = new DatasetCompare.WriteToLog();
                _Writer.AddRowToLog("QG_GetSpreadheets", "OnError", "SaveObjectAttributeToRepository", ex.Message, -1, 3);
            
+            }
+            finally
+            {
+                if (cnn != null) cnn.Close();
             }
         
          
