@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace QualityGates.Tests
@@ -73,6 +74,30 @@ namespace QualityGates.Tests
             // The first field of the table with a nonzero total gives the count: Customer, not Region.
             Programs.Run(folder, "QualityGatesAPIs.exe", document, "GetTableCount", "Customers", dataConnection);
             Assert.Equal("5", db.Scalar("SELECT [Count] FROM [Customers]").ToString());
+        }
+
+        [Fact]
+        public void EmptyFieldKeepsLaterValuesInTheirColumns()
+        {
+            string document = Path.Combine(folder, "gaps.xml");
+            File.WriteAllText(document, "<document><sheet id=\"SH01\" name=\"Sales\"><object id=\"GP01\" type=\"4\" caption=\"Gaps\">\nRegion\tRep\tAmount\nNorth\t\t10\n</object></sheet></document>");
+
+            Programs.Run(folder, "QualityGatesAPIs.exe", document, "GetObjectData", "GP01", "Provider=SQLOLEDB;" + db.ConnectionString);
+
+            Assert.Equal("North||10", string.Join("|", db.Query("SELECT Region, Rep, Amount FROM [GP01]").Rows[0].ItemArray));
+        }
+
+        [Fact]
+        public void FailedSaveFailsTheAction()
+        {
+            File.WriteAllText(Path.Combine(folder, "sales.xml"), Document);
+            // The save procedure takes no arguments for this run, so the save errors.
+            string procedure = Regex.Match(File.ReadAllText(Path.Combine(Programs.Root, "db", "repository.sql")), @"CREATE (PROCEDURE \[dbo\]\.\[SP_App_SetObject_Attribute\].*?)\nGO", RegexOptions.Singleline).Groups[1].Value;
+            db.Execute("ALTER PROCEDURE [dbo].[SP_App_SetObject_Attribute] AS RETURN 0");
+            try { Programs.Run(folder, "QualityGatesAPIs.exe", Path.Combine(folder, "sales.xml"), "GetObjectsIDs", "44"); }
+            finally { db.Execute("ALTER " + procedure); }
+
+            Assert.Equal(1, Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM AppLog WHERE EventStatus = @status", ("@status", "Function name:GetObjectsIDs Failed to run"))));
         }
 
         [Fact]

@@ -110,7 +110,7 @@ namespace QualityGatesAPIs
             catch (Exception ex)
             {
                 Log.AddRowToLog("QlikView API", "OnError", "Function name:" + FunctionName + " Failed to run", ex.Message, -1, Event_Type_Enum.Error);
-                return ResultMesseges.ObjectKeyFailedToParse;
+                return ResultMesseges.FunctionFailedToRun;
             }
 
         }
@@ -292,8 +292,7 @@ namespace QualityGatesAPIs
         }
 
         /// <summary>
-        /// Errors are only logged, not rethrown, so the calling action still returns Success when
-        /// the save fails.
+        /// Errors are logged and rethrown, so the calling action fails when the save fails.
         /// </summary>
         public void SaveObjectAttributeToRepository(int ObjectKey, string AttribueName, string AttribueValue, string RepositoryConnectionString)
         {
@@ -310,7 +309,7 @@ namespace QualityGatesAPIs
 
                 string connStr = RepositoryConnectionString;
 
-                SqlConnection connection = new SqlConnection(connStr);
+                using SqlConnection connection = new SqlConnection(connStr);
                 connection.Open();
 
                 SqlCommand command = new SqlCommand(query, connection);
@@ -327,6 +326,7 @@ namespace QualityGatesAPIs
             {
                 WriteToLog Log = new WriteToLog();
                 Log.AddRowToLog("QG_GetSpreadheets", "OnError", "SaveObjectAttributeToRepository", ex.Message, -1, Event_Type_Enum.Error);
+                throw;
             }
 
 
@@ -347,7 +347,7 @@ namespace QualityGatesAPIs
             {
                 if (item != "")
                 {
-                    string[] paramsArr = item.Split('=');
+                    string[] paramsArr = item.Split(new[] { '=' }, 2);
                     if (paramsArr[0] != "Provider" && paramsArr[0] != "Auto Translate")
                         connectionString += paramsArr[0].ToString() + "=" + paramsArr[1].ToString() + ";"; ;
                 }
@@ -356,8 +356,8 @@ namespace QualityGatesAPIs
 
             // Doubling ']' keeps the name inside its brackets, e.g. "a]b" becomes "[a]]b]".
             string safeTableName = (tableName ?? "").Replace("]", "]]");
-            SqlConnection conDatabase = new SqlConnection(connectionString);
-            SqlBulkCopy bulkCopy = new SqlBulkCopy(conDatabase);
+            using SqlConnection conDatabase = new SqlConnection(connectionString);
+            using SqlBulkCopy bulkCopy = new SqlBulkCopy(conDatabase);
             bulkCopy.DestinationTableName = "[" + safeTableName + "]";
             int tableCreated = 0;
             string query;

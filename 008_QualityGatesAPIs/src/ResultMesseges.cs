@@ -8,6 +8,7 @@ namespace QualityGatesAPIs
         public const string Success = "Success";
         public const string ObjectKeyFailedToParse = "ObjectKeyFailedToParse";
         public const string CallMethodFailedToParse = "CallMethodFailedToParse";
+        public const string FunctionFailedToRun = "FunctionFailedToRun";
     }
 
     /// <summary>

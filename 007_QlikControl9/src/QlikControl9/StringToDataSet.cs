@@ -16,7 +16,7 @@ namespace QlikControl9
             DataSet aDataSet = new DataSet();
             System.IO.StringReader aStringReader = new System.IO.StringReader(str);
 
-            string[] columns = aStringReader.ReadLine().Split(delimiter.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] columns = (aStringReader.ReadLine() ?? "").Split(delimiter.ToCharArray());
             aDataSet.Tables.Add(TableName);
             foreach (string column in columns)
             {
@@ -56,9 +56,9 @@ namespace QlikControl9
                 {
                     // Counts data rows from 1, excluding the header and skipped blank lines.
                     rowNum += 1;
-                    // Empty fields are dropped too; a row with more values than columns throws and
-                    // is logged below.
-                    string[] itemArray = sRow.Split(delimiter.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    // Empty fields are kept so later values stay in their columns; a row with more
+                    // values than columns throws and is logged below.
+                    string[] itemArray = sRow.Split(delimiter.ToCharArray());
                     aDataSet.Tables[TableName].Rows.Add(itemArray);
                 }
                 catch (Exception e)

@@ -36,9 +36,9 @@ namespace QlikControl9
             // statement rather than passed by the caller.
             str.AppendLine("Values ( GETDATE(),'QualityGates', @Username, @LogEvent, @EventStatus, @EventDesc, @ObjectKey)");
 
-            // The connection is closed only when the insert succeeds; an exception from Open or
-            // ExecuteNonQuery leaves it open and propagates, since this overload has no catch.
-            SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+            // The connection is disposed whether or not the insert succeeds; an exception from
+            // Open or ExecuteNonQuery propagates, since this overload has no catch.
+            using SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
             cnn.Open();
             SqlCommand cmd = new SqlCommand(str.ToString(), cnn);
             cmd.Parameters.AddWithValue("@Username", username);
@@ -60,7 +60,7 @@ namespace QlikControl9
                 // The key is concatenated into the statement as a number; being an int it cannot
                 // carry quotes or extra statements.
                 sb.AppendLine("Sp_QualityGates_Save_To_Log " + ObjectKey.ToString());
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.ExecuteNonQuery();
@@ -87,7 +87,7 @@ namespace QlikControl9
                 // the .NET values, so a null string gives a parameter with no value rather than
                 // DBNull.
                 sb.AppendLine("exec [SP_App_SetObject_Attribute]  @ObjectKey, @AttributeName, @AttributeValue");
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.Parameters.AddWithValue("@ObjectKey", ObjectKey);
@@ -117,7 +117,7 @@ namespace QlikControl9
                 // but this method does not check that.
                 sb.AppendLine("exec [Sp_QualityGates_CompareResultToPreviousLog]  " +
                               ObjectKey.ToString());
-                SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
+                using SqlConnection cnn = new SqlConnection(RepositoryConnectionString);
                 cnn.Open();
                 SqlCommand cmd = new SqlCommand(sb.ToString(), cnn);
                 cmd.ExecuteNonQuery();
