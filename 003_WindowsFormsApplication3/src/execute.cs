@@ -59,13 +59,13 @@ namespace WindowsFormsApplication3
                 }
                 else if (Provider == "SQLOLEDB")
                 {
-                    using (SqlConnection cnn_5 = new SqlConnection(ConnectionString))
+                    using (SqlConnection cnnSql = new SqlConnection(ConnectionString))
                     {
                
 
                         w.AddRowToLog("QG_ExecutionFlow", "OnQuery", "Open SqlDatAdapter adapter", Query, objectkey);
                         SqlDataAdapter da = new SqlDataAdapter();
-                        da.SelectCommand = new SqlCommand(Query, cnn_5);
+                        da.SelectCommand = new SqlCommand(Query, cnnSql);
                         da.SelectCommand.CommandTimeout = 0;
                         da.Fill(dt_to_Return);
                         w.AddRowToLog("QG_ExecutionFlow", "OnInformation", "End Retrieve Data", Query, objectkey);
