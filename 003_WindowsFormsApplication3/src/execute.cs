@@ -401,9 +401,9 @@ namespace WindowsFormsApplication3
                     }
                 }
             }
-            catch (Exception ex_variable)
+            catch (Exception exCompletion)
             {
-                w.AddRowToLog("QG_ExecutionFlow", "OnError", "ExecutingFlowError", "Error while executing competion step " + ex_variable.Message, objectkey);   
+                w.AddRowToLog("QG_ExecutionFlow", "OnError", "ExecutingFlowError", "Error while executing competion step " + exCompletion.Message, objectkey);   
             }
 
 
