@@ -37,9 +37,7 @@ namespace WindowsFormsApplication3
         }
         public int numOfRows(string connectionString)
         {
-            int numResults = default(int);
-
-            return numResults;
+            return 0;
         }
         public DataTable FillGeneralDataset(string Query, string ConnectionString, string Provider)
         {
