@@ -21,13 +21,13 @@ namespace QlikControl9
             foreach (string column in columns)
             {
                 bool added = false;
-                string preFix = "";
-                int preFixCounter = 0;
+                string suffix = "";
+                int suffixCounter = 0;
                 // Clashing names get a numeric suffix before cleaning, e.g. "A", "A" become "A"
                 // and "A_1".
                 while (!added)
                 {
-                    string colName = column + preFix;
+                    string colName = column + suffix;
                     colName = colName.Replace("#", "");
                     colName = colName.Replace("'", "");
                     colName = colName.Replace("&", "");
@@ -38,8 +38,8 @@ namespace QlikControl9
                     }
                     else
                     {
-                        preFixCounter++;
-                        preFix = "_" + preFixCounter.ToString();
+                        suffixCounter++;
+                        suffix = "_" + suffixCounter.ToString();
                     }
                 }
             }
