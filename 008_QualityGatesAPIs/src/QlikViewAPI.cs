@@ -307,9 +307,7 @@ namespace QualityGatesAPIs
 
                 query = sb.ToString();
 
-                string connStr = RepositoryConnectionString;
-
-                using SqlConnection connection = new SqlConnection(connStr);
+                using SqlConnection connection = new SqlConnection(RepositoryConnectionString);
                 connection.Open();
 
                 SqlCommand command = new SqlCommand(query, connection);
