@@ -430,21 +430,21 @@ namespace QualityGatesAPIs
             }
 
             int count = this.axQlikOCX1.ActiveDocument.GetTableCount();
-            string s = this.axQlikOCX1.ActiveDocument.GetTableName(2);
+            string tableName = this.axQlikOCX1.ActiveDocument.GetTableName(2);
 
             //get field in specific table
             Field fld = this.axQlikOCX1.ActiveDocument.GetField("CustomerID", null);
-            Int32 count1 = fld.GetValueCount(2);
+            Int32 valueCount = fld.GetValueCount(2);
 
             QlikView.IFieldDescription desc = this.axQlikOCX1.ActiveDocument.GetFieldDescription("CustomerID");
             int ObjectID = 0;
-            string mm = "";
+            string fieldValues = "";
             IArrayOfFieldValue avalues;
             avalues = axQlikOCX1.ActiveDocument.Fields("CustomerID", null).GetOptionalValues(0, false);
 
             for (int i = 0; i < avalues.Count; i++)
             {
-                mm = mm.ToString() + "," + avalues[i].Text.ToString();
+                fieldValues = fieldValues.ToString() + "," + avalues[i].Text.ToString();
             }
         }
     }
