@@ -184,37 +184,37 @@ namespace TXTToSQL
 
 
                 var tableReader = new DataTableReader(XLTemplateTable);
-                DataTable table1 = new DataTable();
-                DataTable table2 = new DataTable();
+                DataTable schemaTable = new DataTable();
+                DataTable statisticsTable = new DataTable();
 
-                table2.Columns.Add("FileName");
-                table2.Columns.Add("CountRows");
+                statisticsTable.Columns.Add("FileName");
+                statisticsTable.Columns.Add("CountRows");
 
                 // Data mode builds the target table from the sheet's own reader schema; statistics
                 // mode hand-builds a two-column schema and a single row holding the file name and
                 // its row count.
                 if (ExcelgetStatisticsInsteadData == "false")
                 {
-                    table1 = tableReader.GetSchemaTable();
+                    schemaTable = tableReader.GetSchemaTable();
                 }
                 else
                 {
-                    table1.Columns.Add("ColumnName", typeof(System.String));
-                    table1.Columns.Add("ColumnOrdinal", typeof(System.Int32));
-                    table1.Columns.Add("ColumnSize", typeof(System.Int32));
-                    table1.Columns.Add("NumericPrecision", typeof(System.Int32));
-                    table1.Columns.Add("NumericScale", typeof(System.Int32));
-                    table1.Columns.Add("DataType", typeof(System.String));
+                    schemaTable.Columns.Add("ColumnName", typeof(System.String));
+                    schemaTable.Columns.Add("ColumnOrdinal", typeof(System.Int32));
+                    schemaTable.Columns.Add("ColumnSize", typeof(System.Int32));
+                    schemaTable.Columns.Add("NumericPrecision", typeof(System.Int32));
+                    schemaTable.Columns.Add("NumericScale", typeof(System.Int32));
+                    schemaTable.Columns.Add("DataType", typeof(System.String));
 
-                    DataRow dr = table1.NewRow();
+                    DataRow dr = schemaTable.NewRow();
                     dr["ColumnName"] = "FileName";
                     dr["ColumnOrdinal"] = 0;
                     dr["ColumnSize"] = 510;
                     dr["NumericPrecision"] = 255;
                     dr["NumericScale"] = 0;
-                    table1.Rows.Add(dr);
+                    schemaTable.Rows.Add(dr);
 
-                    DataRow dr2 = table1.NewRow();
+                    DataRow dr2 = schemaTable.NewRow();
                     dr2["ColumnName"] = "CountRows";
                     dr2["ColumnOrdinal"] = 0;
                     dr2["ColumnSize"] = 510;
@@ -222,12 +222,12 @@ namespace TXTToSQL
                     dr2["NumericScale"] = 0;
                     // Only CountRows sets DataType; FileName leaves it null.
                     dr2["DataType"] = typeof(System.Int32);
-                    table1.Rows.Add(dr2);
+                    schemaTable.Rows.Add(dr2);
 
-                    DataRow dr_statistics = table2.NewRow();
+                    DataRow dr_statistics = statisticsTable.NewRow();
                     dr_statistics["FileName"] = sFileNev.Trim();
                     dr_statistics["CountRows"] = TotalNumberOfRows;
-                    table2.Rows.Add(dr_statistics);
+                    statisticsTable.Rows.Add(dr_statistics);
 
                 }
 
@@ -235,7 +235,7 @@ namespace TXTToSQL
                 // The table is created only when absent, so in template mode an existing table's
                 // columns must match the sheet for the bulk copy to succeed.
                 if (!glb.IsExistsTable(txtOwner, txtTableName, connectionString))
-                    CreateTableResult = glb.CreateTableInDatabaseFromSchema(table1, txtOwner, txtTableName, connectionString, AutoTypeGenerate: AutoTypeGenerate);
+                    CreateTableResult = glb.CreateTableInDatabaseFromSchema(schemaTable, txtOwner, txtTableName, connectionString, AutoTypeGenerate: AutoTypeGenerate);
 
                 DataSet ds = new DataSet();
                 ds.Tables.Clear();
@@ -254,7 +254,7 @@ namespace TXTToSQL
                 }
                 else
                 {
-                    bulk_copy.WriteToServer(table2);
+                    bulk_copy.WriteToServer(statisticsTable);
                 }
 
                 string ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
