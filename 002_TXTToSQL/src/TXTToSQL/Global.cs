@@ -11,7 +11,7 @@ namespace TXTToSQL
     /// Helpers for the import: checking, dropping and creating tables, mapping column types,
     /// encoding sheet names, and running ad-hoc queries.
     /// </summary>
-    class @global
+    class global
     {
         public void OnSqlRowsCopied(object sender, SqlRowsCopiedEventArgs e)
         {
