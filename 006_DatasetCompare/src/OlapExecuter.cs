@@ -31,7 +31,6 @@ namespace DatasetCompare
             {
                 olapdt.Columns[i].ColumnName = olapdt.Columns[i].ColumnName.Replace("].[", "_").Replace("[", "").Replace("]", "").Replace(" ", "");
             }
-            var N = olapdt.DefaultView;
             return olapdt;
         }
     }

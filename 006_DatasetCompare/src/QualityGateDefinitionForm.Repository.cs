@@ -135,7 +135,7 @@ namespace DatasetCompare
                         // result go with it.
                         if (source.Rows[rowCounter][8].ToString() == "Different" && !showDiffResult.Checked)
                         {
-                            string SelectedRow = (string)source.Rows[rowCounter][5].ToString();
+                            string SelectedRow = source.Rows[rowCounter][5].ToString();
                             CellsToRemove.SetValue(1, rowCounter);
                             for (int diffCounter = 0; diffCounter < source.Rows.Count; diffCounter++)
                             {
@@ -145,7 +145,7 @@ namespace DatasetCompare
                         }
                         if (source.Rows[rowCounter][8].ToString() == "Pass OK" && !showSuccResult.Checked)
                         {
-                            string SelectedRow = (string)source.Rows[rowCounter][5].ToString();
+                            string SelectedRow = source.Rows[rowCounter][5].ToString();
                             CellsToRemove.SetValue(1, rowCounter);
                             for (int SuccCounter = 0; SuccCounter < source.Rows.Count; SuccCounter++)
                             {

@@ -578,7 +578,6 @@ namespace DatasetCompare {
 
         public string ConvertToHtmlFile(DataTable targetTable)
         {
-            string retHTML = "";
             if (targetTable == null)
             {
                 throw new ArgumentNullException("targetTable");
@@ -641,8 +640,7 @@ namespace DatasetCompare {
                 j++;
             }
             htmlTableString.Append("</table>");
-            retHTML = htmlTableString.ToString();
-            return retHTML;
+            return htmlTableString.ToString();
         }
     }
 }
