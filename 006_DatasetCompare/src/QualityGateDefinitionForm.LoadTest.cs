@@ -511,15 +511,15 @@ namespace DatasetCompare
                 {
                     {
                         ObjectsDS.Tables.Clear();
-                        SqlDataAdapter da1 =
+                        SqlDataAdapter daConnectionA =
                             new SqlDataAdapter(
                                 "SELECT       ObjectAttrValue FROM      ObjectAttributes " +
                                 "WHERE    EnvironmentKey = " +
                                 EnvKey.ToString() +
                                 " And ObjectAttrName in ( 'Connection String',  'ConnectionString' ) " +
                                 " And  ObjectKey =" + a_CObjectKey.ToString(), conn);
-                        da1.TableMappings.Clear();
-                        da1.Fill(ObjectsDS);
+                        daConnectionA.TableMappings.Clear();
+                        daConnectionA.Fill(ObjectsDS);
                         if (ObjectsDS.Tables.Count > 0 && ObjectsDS.Tables[0].Rows.Count > 0)
                             ConnA.Text = ObjectsDS.Tables[0].Rows[0][0].ToString();
                     }
@@ -535,14 +535,14 @@ namespace DatasetCompare
                 {
 
                     ObjectsDS.Tables.Clear();
-                    SqlDataAdapter da2 =
+                    SqlDataAdapter daConnectionB =
                         new SqlDataAdapter(
                             "SELECT       ObjectAttrValue FROM      ObjectAttributes " +
                             "WHERE    EnvironmentKey = " + EnvKey.ToString() +
                             " And ObjectAttrName in ( 'Connection String',  'ConnectionString' ) " +
                             " And  ObjectKey =" + b_CObjectKey.ToString(), conn);
-                    da2.TableMappings.Clear();
-                    da2.Fill(ObjectsDS);
+                    daConnectionB.TableMappings.Clear();
+                    daConnectionB.Fill(ObjectsDS);
                     if (ObjectsDS.Tables.Count > 0)
                     {
                         if (ObjectsDS.Tables[0].Rows.Count > 0)
@@ -552,13 +552,13 @@ namespace DatasetCompare
                         {
                             //try to asisgn execution connection from shared connection table
                             ObjectsDS.Tables.Clear();
-                            SqlDataAdapter da3 =
+                            SqlDataAdapter daSharedConnectionB =
                                 new SqlDataAdapter(
                                     "SELECT       ObjectAttrValue FROM      ObjectAttributes " +
                                     "WHERE    EnvironmentKey = -1 And ObjectAttrName in ( 'Connection String',  'ConnectionString' ) " +
                                     " And  ObjectKey =" + b_CObjectKey.ToString(), conn);
-                            da3.TableMappings.Clear();
-                            da3.Fill(ObjectsDS);
+                            daSharedConnectionB.TableMappings.Clear();
+                            daSharedConnectionB.Fill(ObjectsDS);
                             if (ObjectsDS.Tables.Count > 0 && ObjectsDS.Tables[0].Rows.Count > 0)
                                 ConnB.Text = ObjectsDS.Tables[0].Rows[0][0].ToString();
                         }

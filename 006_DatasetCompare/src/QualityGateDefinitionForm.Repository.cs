@@ -32,7 +32,7 @@ namespace DatasetCompare
             {
             int LoadedObjectKey = Convert.ToInt32(txtTestID.Text);
 
-            double test;
+            double numericValue;
             int ParamLen = ExternalParams.Count();
 
             string columns; string columnNames; string columnStyles; DataTable source;
@@ -93,7 +93,7 @@ namespace DatasetCompare
                         // A purely numeric caption cannot be used as it stands as a data index, so
                         // it is XML-encoded, for example "2015" becomes "_x0032_015". The header
                         // still shows the raw caption.
-                        if (double.TryParse(ColumnCaption, out test))
+                        if (double.TryParse(ColumnCaption, out numericValue))
                         {
                             columnNames = XmlConvert.EncodeLocalName(ColumnCaption);
                         }
@@ -328,9 +328,9 @@ namespace DatasetCompare
 
                 string columnStyles = "{name: 'Error'}";
 
-                int passInt = Convert.ToInt32(txtTestID.Text);
+                int LoadedObjectKey = Convert.ToInt32(txtTestID.Text);
                 columnStyles = "[['myGrid'],[" + columns + "],[" + columnStyles + "]]";
-                SaveObjectAttributeToRepository(passInt, "DiffRowsAtoBcolumns", columnStyles);  //Save Columns
+                SaveObjectAttributeToRepository(LoadedObjectKey, "DiffRowsAtoBcolumns", columnStyles);  //Save Columns
             }
         }
 
