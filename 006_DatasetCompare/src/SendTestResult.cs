@@ -455,25 +455,25 @@ namespace DatasetCompare {
 
                 //Only send to mails that have been approved
                 SsasOlapCompare Helper = new SsasOlapCompare();
-                string str = "select ObjectAttrValue from objectattributes where objectattrname = 'Allowed Domains(Empty or Domain1.com;Domain2.com)'";
+                string allowedDomainsQuery = "select ObjectAttrValue from objectattributes where objectattrname = 'Allowed Domains(Empty or Domain1.com;Domain2.com)'";
                 DataTable AllowedMailUsers = new DataTable();
-                AllowedMailUsers = Helper.executeQuery(str, RepositoryConnectionString);
-                string req = AllowedMailUsers.Rows[0][0].ToString();
-                string[] domains = req.Split(';');
+                AllowedMailUsers = Helper.executeQuery(allowedDomainsQuery, RepositoryConnectionString);
+                string allowedDomains = AllowedMailUsers.Rows[0][0].ToString();
+                string[] domains = allowedDomains.Split(';');
                 string[] arrayRecipients = Mail_Recipients .Split(',');
                     
-                if (req != "") { 
+                if (allowedDomains != "") { 
                 Mail_Recipients = "";
                 for (int i = 0; i < arrayRecipients.Length; i++)
                 {
-                    Boolean NoAuth = false;
+                    Boolean InAllowedDomain = false;
                     for (int j = 0; j < domains.Length; j++) { 
                         if(IsRecipientInDomain(arrayRecipients[i].ToString(), domains[j].ToString()))
                         {
-                            NoAuth = true;
+                            InAllowedDomain = true;
                         }
                     }
-                    if (NoAuth)
+                    if (InAllowedDomain)
                     {
                         if (Mail_Recipients != "") Mail_Recipients = Mail_Recipients + ",";
                         Mail_Recipients = Mail_Recipients + arrayRecipients[i].ToString();
