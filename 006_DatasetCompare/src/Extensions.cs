@@ -227,7 +227,7 @@ namespace DatasetCompare
         /// <summary>
         /// Returns true when the value is not null.
         /// </summary>
-        public static bool isnull(this object v1)
+        public static bool isNotNull(this object v1)
         {
             if (v1 != null)
                 return true;
