@@ -25,25 +25,25 @@ namespace DatasetCompare
                     // later record, so all items must share that type. An empty list yields a
                     // table with no columns and no rows.
                     columns = Record.GetType().GetProperties();
-                    int i1 = -1;
-                    foreach (PropertyInfo GetProperty in columns)
+                    int columnIndex = -1;
+                    foreach (PropertyInfo property in columns)
                     {
-                        i1 = i1 + 1;
+                        columnIndex = columnIndex + 1;
                         // Columns are named positionally as a0, a1, … in reflection order, not by
                         // property name; for a type with three properties that gives a0, a1 and
                         // a2.
-                        dtsample.Columns.Add(new DataColumn("a" + i1, Type.GetType("System.String")));
+                        dtsample.Columns.Add(new DataColumn("a" + columnIndex, Type.GetType("System.String")));
                     }
                 }
 
-                int i2 = -1;
+                int cellIndex = -1;
                 DataRow dr = dtsample.NewRow();
                 foreach (PropertyInfo pinfo in columns)
                 {
-                    i2 = i2 + 1;
+                    cellIndex = cellIndex + 1;
                     // Null values become DBNull; others are converted to the column's string type
                     // on assignment. The fn delegate is never called.
-                    dr["a" + i2] = pinfo.GetValue(Record, null) == null ? DBNull.Value : pinfo.GetValue(Record, null);
+                    dr["a" + cellIndex] = pinfo.GetValue(Record, null) == null ? DBNull.Value : pinfo.GetValue(Record, null);
                 }
 
                 dtsample.Rows.Add(dr);
