@@ -16,7 +16,7 @@ namespace DatasetCompare
         {
             int i;
             string catalogsList = string.Empty;
-            string test=string.Empty;
+            string cubeName=string.Empty;
               
             if (con != string.Empty)
             {
@@ -31,13 +31,13 @@ namespace DatasetCompare
                     // A leading "$" is dropped from the name; an empty cube name would make
                     // Substring throw.
                     if (nCube.Name.Substring(0,1) == "$")
-                    { test = nCube.Name.Remove(0, 1).ToString(); }
+                    { cubeName = nCube.Name.Remove(0, 1).ToString(); }
                     else
-                    { test = nCube.Name.ToString(); }
+                    { cubeName = nCube.Name.ToString(); }
 
                     // Names are not XML-escaped, so the result is only well-formed if names
                     // contain no markup characters.
-                    catalogsList = catalogsList + "<" + nCube.Type + ">" + test + "</" + nCube.Type + ">";
+                    catalogsList = catalogsList + "<" + nCube.Type + ">" + cubeName + "</" + nCube.Type + ">";
                 }
             }
             return catalogsList;
