@@ -17,13 +17,13 @@ namespace QGExecuter.Functional_Modules
     {
         public DataTable Return_DatatableError(string ErrorMessage, int objectkey)
         {
-            WriteToLog q = new WriteToLog();
-            q.AddRowToLog("QG_Executer", "OnError", "Return_DatatableError", ErrorMessage, objectkey);
+            WriteToLog Logger = new WriteToLog();
+            Logger.AddRowToLog("QG_Executer", "OnError", "Return_DatatableError", ErrorMessage, objectkey);
             DataTable dt = new DataTable();
             dt.Columns.Add("Error", typeof(string));
-            DataRow drr = dt.NewRow();
-            drr["Error"] = ErrorMessage;
-            dt.Rows.Add(drr);
+            DataRow row = dt.NewRow();
+            row["Error"] = ErrorMessage;
+            dt.Rows.Add(row);
             return dt;
         }
 
@@ -33,11 +33,11 @@ namespace QGExecuter.Functional_Modules
         /// </summary>
         public DataTable FillGeneralDataset(string Query, string ConnectionString, string Provider, int objectkey)
         {
-            WriteToLog w = new WriteToLog();
+            WriteToLog Logger = new WriteToLog();
             DataTable dt_to_Return = new DataTable();
             try
             {
-                w.AddRowToLog("QG_Executer", "OnQuery", "FillGeneralDataset " + Provider, Query, objectkey);
+                Logger.AddRowToLog("QG_Executer", "OnQuery", "FillGeneralDataset " + Provider, Query, objectkey);
                 if (ConnectionString.IndexOf("MSDASQL.1") >= 0)
                 {
                     using (OdbcConnection cnnOdbc = new OdbcConnection(ConnectionString))
@@ -70,7 +70,7 @@ namespace QGExecuter.Functional_Modules
                         da.Fill(dt_to_Return);
                     }
                 }
-                w.AddRowToLog("QG_Executer", "OnInformation", "End Retrieve Data", Query, objectkey);
+                Logger.AddRowToLog("QG_Executer", "OnInformation", "End Retrieve Data", Query, objectkey);
             }
             catch (Exception ex)
             {

@@ -115,8 +115,8 @@ namespace DatasetCompare.QualityGates
 
         private void Return_DatatableError(string ErrorMessage)
         {
-            WriteToLog W = new WriteToLog();
-            W.AddRowToLog("QG_Executer", "OnError", "Return_DatatableError", ErrorMessage, -1);
+            WriteToLog Logger = new WriteToLog();
+            Logger.AddRowToLog("QG_Executer", "OnError", "Return_DatatableError", ErrorMessage, -1);
 
             // Adding the column fails if Data already has an "Error" column, so this expects one
             // Fill per Result.
