@@ -46,8 +46,8 @@ namespace Olap_Manager
                 string path = "log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
@@ -76,8 +76,8 @@ namespace Olap_Manager
                 string path = "log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
@@ -110,8 +110,8 @@ namespace Olap_Manager
                 string path = "log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
@@ -139,8 +139,8 @@ namespace Olap_Manager
                 string path = "log_" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
@@ -173,8 +173,8 @@ namespace Olap_Manager
                 string path = "log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
@@ -335,19 +335,19 @@ namespace Olap_Manager
 
         private static DataTable SelectTopFrom(DataTable dt, string rowCount)
         {
-            int num = Convert.ToInt32(rowCount);
-            if (num <= 0)
+            int rowsToTake = Convert.ToInt32(rowCount);
+            if (rowsToTake <= 0)
             {
-                num = 5;
+                rowsToTake = 5;
             }
             if (dt != null)
             {
-                if (num > dt.Rows.Count)
+                if (rowsToTake > dt.Rows.Count)
                 {
-                    num = dt.Rows.Count;
+                    rowsToTake = dt.Rows.Count;
                 }
                 DataTable table = dt.Clone();
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < rowsToTake; i++)
                 {
                     table.ImportRow(dt.Rows[i]);
                 }
@@ -395,8 +395,8 @@ namespace Olap_Manager
                 string path = "log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
@@ -429,8 +429,8 @@ namespace Olap_Manager
                 string path = "log" + DateTime.Now.Date.Year.ToString() + DateTime.Now.Date.Month.ToString() + DateTime.Now.Date.Day.ToString() + ".txt";
                 StreamWriter writer = new StreamWriter(path, true);
                 writer.WriteLine(DateTime.Now);
-                string[] textArray1 = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
-                writer.Write(string.Concat(textArray1));
+                string[] logLineParts = new string[] { DateTime.Now.Hour.ToString(), ":", DateTime.Now.Minute.ToString(), ":", DateTime.Now.Second.ToString(), "\tError\t", this.Phase, "\t", exception.Message.ToString(), "\n" };
+                writer.Write(string.Concat(logLineParts));
                 writer.Close();
             }
         }
