@@ -245,8 +245,7 @@ namespace Olap_Manager
             {
                 this.Phase = "Catch GetOlapCreatePartitionJobs";
                 this.AddRowToLog("OM_Executer", "OnError", this.Phase, exception.Message, ObjectKey, 0L);
-                DataTable table2 = new DataTable();
-                return table2;
+                return new DataTable();
             }
         }
 
