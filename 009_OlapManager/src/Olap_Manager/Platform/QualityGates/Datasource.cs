@@ -159,7 +159,7 @@ namespace Olap_Manager.Platform.QualityGates
         private void Return_DatatableError(String ErrorMessage)
         {
             RepositoryRW RepositoryAction = new RepositoryRW();
-            RepositoryAction.AddRowToLog("QG_Executer", "OnError", "Return_DatatableError", ErrorMessage, -1, (long)3);
+            RepositoryAction.AddRowToLog("QG_Executer", "OnError", "Return_DatatableError", ErrorMessage, -1, 3);
 
             // Adding the "Error" column fails if Result.Data already has a column of that name,
             // for example when Fill runs twice on the same object.

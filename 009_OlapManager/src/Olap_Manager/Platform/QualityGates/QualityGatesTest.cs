@@ -206,7 +206,7 @@ namespace Olap_Manager.Platform.QualityGates
                     {
                         // A bad setting stops loading the rest of the settings but is only logged,
                         // so the test still runs with whatever was set before it.
-                        RepositoryAction.AddRowToLog("QG_Executer", "OnError", "LoadTestIntoGUI", ex.Message, -1, (long)3);
+                        RepositoryAction.AddRowToLog("QG_Executer", "OnError", "LoadTestIntoGUI", ex.Message, -1, 3);
                     }
 
                     //For Microsoft Analysis services
