@@ -162,9 +162,9 @@ namespace RoleDeployment
 				DataSourcePermission ds_permission = new DataSourcePermission();
 				// Every data source gets the same permission, taken from the first result row
 				// only. An empty result throws here once a data source exists.
-				foreach (var ds2 in dest_db.DataSources)
+				foreach (var dataSource in dest_db.DataSources)
 				{
-					ds_permission = ((Microsoft.AnalysisServices.DataSource)ds2).DataSourcePermissions.Add(role.ID);
+					ds_permission = ((Microsoft.AnalysisServices.DataSource)dataSource).DataSourcePermissions.Add(role.ID);
 
 					switch (ds.Tables[0].Rows[0]["ReadDefinition"].ToString())
 					{
